@@ -1,0 +1,10 @@
+using System.Drawing;
+
+namespace CoreData.Desktop.Forms
+{
+	public interface ITray
+	{
+		bool Visible { get; set; }
+		Icon Icon { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace CoreData.Desktop
+{
+	public interface IAppSingleton
+	{
+		bool ActivateExisting();
+	}
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace CoreData.Desktop.Reporters
+{
+    public interface ISystemInformationReporter
+    {
+        Task ReportSystemInformationAsync(string coredataURL);
+    }
+}

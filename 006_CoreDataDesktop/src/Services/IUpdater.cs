@@ -1,0 +1,8 @@
+namespace CoreData.Desktop.Services
+{
+    public interface IUpdater
+    {
+        string UpdateUrl { get; set; }
+        bool CheckPerformUpdate();
+    }
+}

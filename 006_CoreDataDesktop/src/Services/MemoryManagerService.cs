@@ -1,0 +1,59 @@
+using System;
+using System.Threading.Tasks;
+using CoreData.Common.Config;
+using CoreData.Common.Services;
+
+namespace CoreData.Desktop.Services
+{
+    public sealed class MemoryManagerService : BaseService, IMemoryManagerService
+    {
+        #region Constructors
+
+        public MemoryManagerService(IAppActivityToken appActivityToken, IConfiguration configuration, IMemoryManagerServiceSubscriber subscriber)
+            : base("Memory Manager Service")
+        {
+            _appActivityToken = appActivityToken;
+            _configuration = configuration;
+            _subscriber = subscriber;
+        }
+
+        #endregion
+
+        protected override async Task<bool> StartInternal()
+        {
+            var updateCheckIntervalSeconds = _configuration.MemoryManagerInterval / 1000;
+            var updateCheckIntervalMilisex = _configuration.MemoryManagerInterval;
+            while (Active && !_appActivityToken.Token.IsCancellationRequested)
+            {
+                Log.Debug($"{ServiceName}: Interval = {updateCheckIntervalSeconds}");
+                try
+                {
+                    await Task.Delay(updateCheckIntervalMilisex, _appActivityToken.Token).ConfigureAwait(false);
+                    _subscriber.CheckMemoryStatus();
+                }
+                catch (OperationCanceledException oe)
+                {
+                    Log.Warn("Service [" + ServiceName + "] cancelled. Reason: " + oe.Message, oe);
+                    await Stop().ConfigureAwait(false);
+                    return false;
+                }
+                catch (Exception e)
+                {
+                    Log.Fatal("Service [" + ServiceName + "] going down...", e);
+                    await Stop().ConfigureAwait(false);
+                    throw;
+                }
+                Log.Debug($"{ServiceName}: end of cycle");
+            }
+            return true;
+        }
+
+        #region Private variables
+
+        private readonly IAppActivityToken _appActivityToken;
+        private readonly IConfiguration _configuration;
+        private readonly IMemoryManagerServiceSubscriber _subscriber;
+
+        #endregion
+    }
+}

@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json;
+
+namespace CoreData.Engine.CDDS
+{
+	public sealed class CoreDataRequestProcessor : ICoreDataRequestProcessor
+	{
+		private readonly CoreData.Desktop.Engine.ICDDEngine _engine;
+		private readonly ICDDSStrategy _pmStrategy;
+		
+		public CoreDataRequestProcessor
+			(
+			CoreData.Desktop.Engine.ICDDEngine engine,
+			ICDDSStrategy cddsStrategy
+			)
+		{
+			_engine = engine;
+			_pmStrategy = cddsStrategy;
+		}
+
+		private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+		private Dictionary<MethodAction, Func<CDDSMessage, System.Threading.Tasks.Task>> _processMap;
+
+		public Dictionary<MethodAction, Func<CDDSMessage, System.Threading.Tasks.Task>> ProcessMap
+		{
+			get
+			{
+				if (null == _processMap)
+				{
+					_processMap = new Dictionary<MethodAction, Func<CDDSMessage, System.Threading.Tasks.Task>>
+					{
+						{ MethodAction.OpenDocument, _pmStrategy.OpenDocument },
+						{ MethodAction.OpenFolder, _pmStrategy.OpenFolder },
+						{ MethodAction.DownloadAndCompare, _pmStrategy.DownloadAndCompare }
+					};
+				}
+				return _processMap;
+			}
+		}
+
+		public CDDSMessage Process(string json)
+		{
+			CDDSMessage cddsMessage = null;
+			SafeProcess(null, () =>
+			{
+				if (null == json)
+					throw new ArgumentNullException("json");
+				Log.Debug("Process Begin");
+				cddsMessage = JsonConvert.DeserializeObject<CDDSMessage>(json);
+				cddsMessage.Parameters?.ForEach(args =>
+				{
+					//Drive letter addition to support windows path
+					if (args.Value.StartsWith("/") && args.Name != "versionUrl") //VersionUrl is downloaded from backend
+					{
+						args.Value = _engine.EngineBasePath + args.Value;
+					}
+				});
+				ProcessMessage(cddsMessage);
+				Log.Debug("Process End");
+			});
+			return cddsMessage;
+		}
+
+		public void Process(CDDSMessage cddsMessage)
+		{
+			SafeProcess(cddsMessage, () =>
+			{
+				ProcessMessage(cddsMessage);
+			});
+		}
+
+		private void SafeProcess(CDDSMessage cddsMessage, Action action)
+		{
+			try
+			{
+				action();
+			}
+			catch (Exception ex)
+			{
+				throw new CDDSException(ex.Message, ex) { CDDSMessage = cddsMessage };
+			}
+		}
+
+		private void ProcessMessage(CDDSMessage cddsMessage)
+		{
+			if (null == cddsMessage)
+				throw new ArgumentNullException("cddsMessage");
+
+			var parameters = string.Empty;
+			if ((cddsMessage.Parameters != null) && (cddsMessage.Parameters.Count > 0))
+			{
+				parameters = string.Join(";", cddsMessage.Parameters.Select(p => p.Value));
+			}
+
+			Log.Debug("CDDS Message Begin: " + cddsMessage.Method + ", " + parameters);
+			if (ProcessMap.ContainsKey(cddsMessage.MethodAction))
+			{
+				ProcessMap[cddsMessage.MethodAction](cddsMessage);
+			}
+			else
+			{
+				var message = "Unknown method: " + cddsMessage.Method;
+				Log.Error(message);
+				throw new NotSupportedException(message);
+			}
+		}
+	}
+}
