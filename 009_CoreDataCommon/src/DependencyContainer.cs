@@ -12,7 +12,7 @@ namespace CoreData.Common
 {
     public class DependencyContainer
     {
-        private readonly Container _container = new Container(rules => rules
+        private Container _container = new Container(rules => rules
             .With(FactoryMethod.ConstructorWithResolvableArguments)
             .WithTrackingDisposableTransients());
 
@@ -20,7 +20,7 @@ namespace CoreData.Common
         {
             modules.DoPer(module => module.Register(_container));
 
-            _container.WithNoMoreRegistrationAllowed(false);
+            _container = _container.WithNoMoreRegistrationAllowed(false);
 
             SentryRunnerProvider.PrepareSentryAppender(
                 _container.Resolve<IConfiguration>(), 

@@ -10,7 +10,7 @@ namespace CoreData.Common
         public const int MAX_RESPONSE_ERROR_LENGTH = 200;
         private static readonly ILog Log = LogManager.GetLogger(nameof(ErrorUtils));
 
-        public static string AppendResponseBody(string body, string prefix)
+        public static string AppendResponseBody(this string body, string prefix)
         {
             string errString;
             try

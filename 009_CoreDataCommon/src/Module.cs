@@ -25,6 +25,9 @@ namespace CoreData.Common
             container.Register<IUpdateService, UpdateService>(Reuse.Singleton);
             container.Register<IInteractiveTask, InteractiveTask>(Reuse.Singleton);
             container.Register<IWebViewOperations, WebViewOperations>(Reuse.Singleton);
+            container.Register<IRegistryValueReader, RegistryValueReader>(Reuse.Singleton);
+            container.Register<IProcessLister, ProcessLister>(Reuse.Singleton);
+            container.Register<IPriviDorDetector, PriviDorDetector>(Reuse.Singleton);
         }
     }
 }

@@ -26,7 +26,7 @@ namespace CoreData.Common
             return url + "/";
         }
 
-        public static string BaseURI(string url)
+        public static string BaseURI(this string url)
         {
             var sanitizedUrl = SanitizeUrl(url);
             if (sanitizedUrl == null)

@@ -20,9 +20,9 @@ namespace CoreData.Common.Config
         /// Loaded once on first access; a load failure is swallowed and leaves every lookup
         /// returning null.
         /// </summary>
-        private static readonly Lazy<Configuration> Configuration = new Lazy<Configuration>(GetConfig);
+        private static readonly Lazy<System.Configuration.Configuration> Configuration = new Lazy<System.Configuration.Configuration>(GetConfig);
 
-        private static Configuration GetConfig()
+        private static System.Configuration.Configuration GetConfig()
         {
             var configFileName = $"{Runtime.App.Path}.config";
             Runtime.Log.Info($"Loading config(exist={File.Exists(configFileName)}): {configFileName}..");

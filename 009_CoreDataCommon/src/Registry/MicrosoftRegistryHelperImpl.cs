@@ -53,7 +53,7 @@ namespace CoreData.Common.Registry
         /// ChangeType converts the raw registry object, so a stored string "1" can be read as an
         /// int; an unconvertible value throws.
         /// </summary>
-        public T GetValue<T>(string key, T defaultValue = default, string companyName = null) => (T)Convert.ChangeType(GetValue(key, defaultValue, companyName), typeof(T));
+        public T GetValue<T>(string key, T defaultValue = default, string companyName = null) => (T)Convert.ChangeType(GetValue(key, (object)defaultValue, companyName), typeof(T));
 
         public void SetExplorerDriveLabel(string value)
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Windows.Forms;
-using CoreData.Common.UI;
 
 namespace CoreData.Common.Reporters
 {

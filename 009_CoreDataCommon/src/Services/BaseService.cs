@@ -33,6 +33,8 @@ namespace CoreData.Common.Services
 
         public bool Active { get; private set; }
 
+        protected bool IsStopRequested => !Active;
+
         /// <summary>
         /// Returns StartInternal's own result, or null when it throws, so callers can tell a
         /// refusal (false) from a failure (null).

@@ -39,11 +39,11 @@ namespace CoreData.Common.Services
             this._configuration = configuration;
             this._services = services;
 
-            // The key is ServiceName, or the type name when ServiceName is null. Two services with
-            // the same key make ToDictionary throw, so names must be unique. Every service starts
-            // as not running.
+            // The key is ServiceName, the name every lookup below uses. Two services with the same
+            // key make ToDictionary throw, so names must be unique. Every service starts as not
+            // running.
             this._serviceState = this._services.ToDictionary(
-                a => a.ServiceName ?? a.GetType().Name,
+                a => a.ServiceName,
                 _ => false);
         }
 

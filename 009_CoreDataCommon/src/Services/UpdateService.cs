@@ -34,7 +34,15 @@ namespace CoreData.Common.Services
         }
 
         /// <inheritdoc/>
-        protected override async Task<bool> StartInternal()
+        protected override Task<bool> StartInternal()
+        {
+            // The check loop runs on its own, as the connection health monitor does, so that the
+            // service runner's start completes.
+            _ = Task.Run(() => CheckForUpdatesLoop());
+            return Task.FromResult(true);
+        }
+
+        private async Task<bool> CheckForUpdatesLoop()
         {
             int updateCheckIntervalMinutes = this._configuration.UpdateCheckInterval;
             // The setting is in minutes, so 5 becomes 300000 milliseconds.
@@ -76,7 +84,7 @@ namespace CoreData.Common.Services
                 }
                 catch (Exception ex)
                 {
-                    // Any other failure stops the service and then rethrows to the caller.
+                    // Any other failure stops the service and then ends the loop's task with it.
                     Log.Fatal("Service [" + this.ServiceName + "] could not be started. Reason: " + ex.Message, ex);
 
                     await this.Stop().ConfigureAwait(false);

@@ -5,6 +5,7 @@ namespace CoreData.Common.WebView
 {
     public interface IWebViewOperations
     {
+        void Initialize();
         int WaitTimeout { get; set; }
         string SettingsPath { get; }
         /// <summary>

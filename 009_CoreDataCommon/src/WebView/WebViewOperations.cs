@@ -2,7 +2,7 @@ using log4net;
 using CoreData.Common.Config;
 using CoreData.Common.Extensions;
 using CoreData.Common.Reporters;
-using CoreData.Common.SystemInformation.Runtime;
+using static CoreData.Common.SystemInformation.Runtime;
 using Microsoft.Web.WebView2.Core;
 using System;
 using System.Collections.Generic;

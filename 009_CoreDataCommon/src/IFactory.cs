@@ -1,0 +1,7 @@
+namespace CoreData.Common
+{
+    public interface IFactory<out T>
+    {
+        T GetObject();
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace CoreData.Common
+{
+    public interface IMarshal
+    {
+        void ReleaseComObject(object comObject);
+        void ReleaseComObjects(IEnumerable<object> comObjects);
+    }
+}

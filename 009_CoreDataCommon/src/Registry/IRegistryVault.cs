@@ -1,0 +1,8 @@
+namespace CoreData.Common.Registry
+{
+    public interface IRegistryVault
+    {
+        IRegistryKey CurrentUser { get; }
+        IRegistryKey LocalMachine { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace CoreData.Common.SystemInformation
+{
+    public interface IHardwareIdProvider
+    {
+        string HardwareId { get; }
+    }
+}

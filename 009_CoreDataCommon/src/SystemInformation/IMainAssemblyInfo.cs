@@ -1,0 +1,10 @@
+using System.Reflection;
+
+namespace CoreData.Common.SystemInformation
+{
+    public interface IMainAssemblyInfo
+    {
+        Assembly Assembly { get; }
+        string ExternalUserAgent { get; set; }
+    }
+}
