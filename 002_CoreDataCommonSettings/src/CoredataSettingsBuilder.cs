@@ -1,7 +1,6 @@
 #region Usings
 
 using CoreData.Common.Config;
-using CoreData.Common.Provider;
 using CoreData.Common.WebView;
 using CoreData.Rest.Backend;
 using System;

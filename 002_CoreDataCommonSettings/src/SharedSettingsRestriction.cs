@@ -8,6 +8,11 @@ namespace CoreData.Common.Settings
     {
         None,
         Warn,
-        Lock
+        Lock,
+
+        // The names the add-in uses for the same values.
+        Full = None,
+        FullExceptAutoRunAndConnectButton = Warn,
+        Disabled = Lock
     }
 }

@@ -31,5 +31,10 @@ namespace CoreData.Desktop.Engine
                 await Task.Delay(1000);
             }
         }
+
+        public static bool IsNullOrEmpty(this string value)
+        {
+            return string.IsNullOrEmpty(value);
+        }
     }
 }

@@ -130,7 +130,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 		/// </summary>
 		public string HistoryRestore(string virtualPath)
 		{
-			var d = _fileSystemStorages.VersionHistoryCache.Lookup(virtualPath);
+			var d = _fileSystemStorages.VersionHistoryCache.Lookup(virtualPath, null);
 			if (d != null)
 			{
 				var node = d;
@@ -359,7 +359,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 					// callback.
 					if (downloadTaskInfo.Task.Wait(_configuration.CallbackEventTimeout / 2 - 1000))
 					{
-						if (downloadTaskInfo.CoredataTask.Progress.Status != TaskStatus.Completed)
+						if (downloadTaskInfo.CoredataTask.Progress.Status != TaskStatus.Done)
 						{
 							Log.Error("VersionHistoryWorkaround: CopyDocumentContent fallback::Download task failed, reporting Error");
 							throw new CallbackFS.ECBFSError("Download stream failed", ERROR_READ_FAULT);
@@ -414,7 +414,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 				// depend on the destination holding the content.
 				saveDstTaskInfo.Task.Wait();
 
-				if (saveDstTaskInfo.CoredataTask.Progress.Status != TaskStatus.Completed)
+				if (saveDstTaskInfo.CoredataTask.Progress.Status != TaskStatus.Done)
 				{
 					throw new CallbackFS.ECBFSError("Upload has failed. Can't proceed further.", ERROR_WRITE_FAULT);
 				}
@@ -433,7 +433,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 		//execute rename
 		private void ExecRename(VirtualNode node, string path)
 		{
-			var task = new RenameFileTask(node, path, node.Name);
+			var task = new RenameFileTask(node, path, node.Path);
 
 			// Any delayed rename of the same document is aborted so it cannot race with this
 			// forced rename.
@@ -445,7 +445,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 			// ERROR_WRITE_FAULT.
 			taskInfo.Task.Wait();
 
-			if (taskInfo.CoredataTask.Progress.Status != TaskStatus.Completed)
+			if (taskInfo.CoredataTask.Progress.Status != TaskStatus.Done)
 			{
 				throw new CallbackFS.ECBFSError("Rename has failed. Can't proceed further.", ERROR_WRITE_FAULT);
 			}
@@ -770,7 +770,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 			foreach (var d in deletes)
 			{
 				// Cancelling the delay token runs the delete now. It does not abort the delete.
-				d.DelayCts.Cancel();
+				d.DelayCts?.Cancel();
 			}
 
 			try
@@ -824,7 +824,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 				// if the node is locked in which case we may ignore this message.
 				// BUT until the delayed upload task has been performed we need to
 				// make sure there is actually one being performed already...
-				save.DelayCts.Cancel();
+				save.DelayCts?.Cancel();
 
                 try
                 {
@@ -1042,7 +1042,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 			// timeout budget as above.
 			if (downloadTaskInfo.Task.Wait(_configuration.CallbackEventTimeout / 2 - 1000))
 			{
-				if (downloadTaskInfo.CoredataTask.Progress.Status == TaskStatus.Completed)
+				if (downloadTaskInfo.CoredataTask.Progress.Status == TaskStatus.Done)
 				{
 					if (node.content != null)
 					{
@@ -1130,7 +1130,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 			{
 				Log.Info("Deleting Node " + path + " (" + node.Id + ")");
 				var result = await _coreDataClient.Backend.DeleteDocumentAsync(node.Id, false).ConfigureAwait(false);
-				if (result.Status != CoreData.Rest.Status.Success)
+				if (result.Status != CoreData.Rest.Status.OK)
 				{
 					Log.Error($"Failed to delete document: {node.Path} ({node.Id}). ResponseCode: {result.ResponseCode}");
 
@@ -1200,7 +1200,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 			foreach (var task in processedbyme)
 			{
 				// finished or failed
-				if (task.CoredataTask.Progress.Status != TaskStatus.Completed && task.CoredataTask.Progress.Status != TaskStatus.Failed)
+				if (task.CoredataTask.Progress.Status != TaskStatus.Done && task.CoredataTask.Progress.Status != TaskStatus.Faulted)
 				{
 					task.Cts.Cancel();
 				}

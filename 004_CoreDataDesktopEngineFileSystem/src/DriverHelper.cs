@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 
-using CoreData.Common.SystemInformation.Runtime;
+using static CoreData.Common.SystemInformation.Runtime;
 using CoreData.Common.Utils;
 using CoreData.Desktop.Engine.Filesystem;
 
@@ -47,9 +47,9 @@ namespace CoreData.Desktop.Engine.FileSystem
         {
             switch (opts)
             {
-                case DriverOperationsOptions.Install:
+                case DriverOperationsOptions.InstallDriver:
                     return "/installdriver";
-                case DriverOperationsOptions.Uninstall:
+                case DriverOperationsOptions.RemoveDriver:
                     return "/uninstalldriver";
                 default:
                     // Any other option yields a null argument, so the elevated process would start
@@ -73,8 +73,8 @@ namespace CoreData.Desktop.Engine.FileSystem
         {
             bool driverInstalled = false;
             bool reboot = false;
-            bool install = opts == DriverOperationsOptions.Install;
-            bool uninstall = opts == DriverOperationsOptions.Uninstall;
+            bool install = opts == DriverOperationsOptions.InstallDriver;
+            bool uninstall = opts == DriverOperationsOptions.RemoveDriver;
             if (install || uninstall)
             {
                 Log.Debug(install ? "Installing driver" : "Uninstalling driver");

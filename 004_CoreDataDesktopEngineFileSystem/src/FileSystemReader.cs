@@ -294,7 +294,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     // Frees the context memory. From here on only the managed context object may
                     // be used.
                     fileInfo.UserContext.Deallocate();
-                    handleInfo.UserContext = IntPtr.Zero;
+                    fileInfo.UserContext = IntPtr.Zero;
 
                     // for files, call the Notification Queue
                     if (context.Node.IsFile)
@@ -514,11 +514,11 @@ namespace CoreData.Desktop.Engine.FileSystem
                     // context.
                     if ((mask == "*") || (mask == null))
                     {
-                        fileFound = enumerationContext.GetNextFileInfo(ref fsInfo);
+                        fileFound = enumerationContext.GetNextFileInfo(out fsInfo);
                     }
                     else
                     {
-                        fileFound = enumerationContext.GetNextFileInfo(ref fsInfo, mask);
+                        fileFound = enumerationContext.GetNextFileInfo(out fsInfo, mask);
                     }
 
                     if (fileFound)

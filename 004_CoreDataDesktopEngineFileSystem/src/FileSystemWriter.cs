@@ -559,7 +559,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                                                 // Only metadata is meant to be saved here; the
                                                 // node's current content stream is uploaded to
                                                 // create the server document under the new name.
-                                                existingId = _coreDataClient.Backend.UploadFileAsync(srcNode.ParentId, srcNode.Type, Path.GetFileNameWithoutExtension(suggestedName), suggestedName, srcNode.content.Stream, CancellationToken.None).Result;
+                                                existingId = _coreDataClient.Backend.UploadFileAsync(srcNode.ParentId, srcNode.Type, Path.GetFileNameWithoutExtension(suggestedName), suggestedName, srcNode.content.Stream, CancellationToken.None, null).Result;
                                                 Log.Trace($"RenameOrMoveFile UploadFileAsync refreshed ({existingId})");
                                             }
                                             catch (AggregateException ae)
@@ -702,6 +702,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                             Log.Warn("Getting node from server instead of context");
                             node = _coreFS.GetNode(filename);
                         }
+                        ctx.Node = node;
                         // Content created here starts empty and locked; the write then extends it
                         // from the requested position.
                         if (node.content == null)

@@ -3,8 +3,6 @@ using CoreData.Common.Aspects;
 using CoreData.Common.Config;
 using CoreData.Common.Extensions;
 using CoreData.Common.SystemInformation;
-using CoreData.Common.Web;
-using CoreData.Common.WebHelpers;
 using CoreData.Rest.Backend;
 using CoreData.Rest.Services.Authentication;
 using System;
@@ -22,6 +20,7 @@ using Krystalware.UploadHelper;
 using System.Diagnostics;
 using CoreData.Common;
 using CoreData.Rest.Exceptions;
+using AuthenticationType = CoreData.Common.Authentication.AuthenticationType;
 
 namespace CoreData.Rest
 {
@@ -66,7 +65,7 @@ namespace CoreData.Rest
 
         public WebClientContext Client => _client.Value;
         public AuthenticationContext Authentication { get; set; }
-        public string RemoteUserName { get; set; }
+        public string RemoteUserName { get => Client.RemoteUserName; set => Client.RemoteUserName = value; }
 
         public void SetTimeout(int msTimeout)
         {

@@ -629,7 +629,7 @@ namespace CoreData.Rest
                 return BackendResult.Error(message, statusCode);
             }
 
-            return BackendResult.Error(message);
+            return BackendResult.Error(message, null);
         }
         public CoreDataVersion GetVersions()
         {

@@ -105,7 +105,7 @@ namespace CoreData.Common.Settings.ConnectionHealthMonitor
                 // credentials.
                 var verifyResult = VerifyConnection();
                 ok = verifyResult != null && verifyResult.IsValid;
-                _receivedUnauthorized = verifyResult?.Status == BackendVerifyResultStatus.Unauthorized;
+                _receivedUnauthorized = verifyResult?.Status == BackendVerifyResultStatus.AuthenticationFailed;
             }
 
             if (ok)

@@ -105,7 +105,7 @@ namespace CoreData.Common.Settings.ConnectionHealthMonitor
                 if (BackendVerifier.Enabled)
                 {
                     Log.WarnFormat("# of attempts left : {0}", _attemptsLeft);
-                    _reconnectionAttemptSubscriber.NotifyReconnectionAttempt(_attemptsLeft, Configuration.MaxRetryConnectionAttempts, isRepeatedAttempt);
+                    _reconnectionAttemptSubscriber.NotifyReconnectionAttempt(_attemptsLeft, Configuration.MaxRetryConnectionAttempts, !isRepeatedAttempt);
                 }
                 // Проверка доступности
                 var verifyResult = VerifyConnection();

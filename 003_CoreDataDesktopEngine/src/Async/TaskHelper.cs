@@ -109,7 +109,7 @@ namespace CoreData.Desktop.Engine.Async
 
 				// Reached only after a failure that will be retried. Success leaves the loop
 				// through the break above.
-				task.Progress.Status = TaskStatus.RetryPending;
+				task.Progress.Status = Tasks.TaskStatus.RetryPending;
 				if (delay > 0)
 					await Task.Delay(delay, ct);
 			}

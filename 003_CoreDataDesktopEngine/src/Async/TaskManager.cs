@@ -131,7 +131,7 @@ namespace CoreData.Desktop.Engine.Async
 		{
 			if (cts == null)
 				cts = new CancellationTokenSource();
-			var tinfo = QueueTask(task, cts);
+			var tinfo = QueueTask((ICoreDataTask)task, cts);
 			return new TaskInfo<T>((T)tinfo.CoreDataTask, tinfo.Cts, tinfo.DelayCts, tinfo.Task, tinfo.DelayTask);
 		}
 

@@ -5,8 +5,8 @@ namespace CoreData.Desktop.Engine.Filesystem
     /// </summary>
     public enum DriverOperationsOptions
     {
-        INSTALL_ONLY,
-        UNINSTALL_ONLY,
-        DEFAULT
+        InstallDriver,
+        RemoveDriver,
+        None
     }   
 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CoreData.Common.Utils;
-using CoreData.Common.Utils.FileSystem;
 using CoreData.Desktop.Engine.Async;
 using CoreData.Desktop.Engine.Async.Tasks;
 using CoreData.Rest.Contracts.Nodes;

@@ -5,12 +5,11 @@ using CoreData.Common;
 using CoreData.Common.Authentication;
 using CoreData.Common.Config;
 using CoreData.Common.Extensions;
-using CoreData.Common.Serial.Typing;
-using CoreData.Common.Typing.Backend;
 using CoreData.Rest.Exceptions;
 using CoreData.Rest.Services.Authentication;
 using log4net;
 using CoreData.Common.WebView;
+using AuthenticationType = CoreData.Common.Authentication.AuthenticationType;
 
 namespace CoreData.Rest.Backend
 {

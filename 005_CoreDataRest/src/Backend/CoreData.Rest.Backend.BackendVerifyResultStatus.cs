@@ -16,6 +16,11 @@ namespace CoreData.Rest.Backend
 		Cancelled,
 		Ignored,
 		AuthNotPerformed,
-		Declined
+		Declined,
+		// Names the Outlook add-in uses for the statuses above.
+		Ok = Authenticated,
+		BadCredentials = AuthenticationFailed,
+		AccessDenied = NoAuthenticatedData,
+		Waiting = AuthNotPerformed
 	}
 }

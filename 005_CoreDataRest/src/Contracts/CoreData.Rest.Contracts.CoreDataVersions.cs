@@ -7,6 +7,9 @@ namespace CoreData.Rest.Contracts
 	{
 		CoreData,
 		PriviDor,
-		CoreDataOutlook
+		CoreDataOutlook,
+		// Names the desktop program and the Outlook add-in use for their own kinds.
+		Desktop = CoreData,
+		Api = CoreDataOutlook
 	}
 }

@@ -35,10 +35,22 @@ namespace CoreData.Common.Utils
         [DllImport("user32.dll", SetLastError = true)]
         public static extern bool DestroyIcon(IntPtr hIcon);
 
+        [DllImport("kernel32.dll", EntryPoint = "GetLogicalDrives")]
+        private static extern uint GetLogicalDrivesNative();
+
         /// <summary>
-        /// Bit n set means drive letter 'a' + n is in use.
+        /// Bit n set means drive letter 'a' + n is in use; none where the system has no drive letters.
         /// </summary>
-        [DllImport("kernel32.dll")]
-        public static extern uint GetLogicalDrives();
+        public static uint GetLogicalDrives()
+        {
+            try
+            {
+                return GetLogicalDrivesNative();
+            }
+            catch (Exception e) when (e is EntryPointNotFoundException || e is DllNotFoundException)
+            {
+                return 0;
+            }
+        }
     }
 }

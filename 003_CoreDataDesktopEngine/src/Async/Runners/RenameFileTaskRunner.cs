@@ -116,11 +116,11 @@ namespace CoreData.Desktop.Engine.Async.Runners
                 try {
                     if (task.Node.IsFile) {
                         failureMsg = "Failed to rename File document";
-                        await _coreFS.RenameFileDocumentAsync(task.Node, task.DstFileName);
+                        await _coreFS.RenameFileDocumentAsync(task.Node, PathInfoHelper.GetFileName(task.DstFileName));
                     }
                     else {
                         failureMsg = "Failed to rename Folder document";
-                        await _coreFS.RenameDocumentAsync(task.Node, task.DstFileName);
+                        await _coreFS.RenameDocumentAsync(task.Node, PathInfoHelper.GetFileName(task.DstFileName));
                     }
                 }
                 catch (Exception e) {

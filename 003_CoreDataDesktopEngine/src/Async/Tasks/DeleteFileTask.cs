@@ -1,6 +1,6 @@
 using System;
 using System.Net;
-using CoreData.Common.Constants;
+using static CoreData.Common.Constants;
 using CoreData.Rest.Contracts.Nodes;
 using Newtonsoft.Json;
 

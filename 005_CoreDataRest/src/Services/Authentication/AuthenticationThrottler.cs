@@ -52,7 +52,7 @@ namespace CoreData.Rest.Services.Authentication
             // check, so an active throttler probes the network twice per attempt.
             if (Active && !_connections.CanTry(authWorker)) return AttemptResult.Empty;
 
-            if (!CheckForInternetConnection())
+            if (!CheckForInternetConnection(url: _configuration.ConnectivityCheckUrl))
             {
                 // Reports the missing connection as a result rather than Empty so callers can tell
                 // it apart from a throttled or skipped attempt.
@@ -83,7 +83,7 @@ namespace CoreData.Rest.Services.Authentication
             {
                 // The worker's user name is kept only under SSO or when authentication is not
                 // used; otherwise, and on any failure, it is cleared so no stale name survives.
-                if (_configuration.Sso || _configuration.AuthenticationType == AuthenticationType.NotUsed)
+                if (_configuration.Sso || _configuration.AuthenticationType == CoreData.Common.Authentication.AuthenticationType.NotUsed)
                 {
                     _configuration.SsoUsername = authWorker.Username ?? string.Empty;
                 }
@@ -149,7 +149,7 @@ namespace CoreData.Rest.Services.Authentication
 
             public bool CanTry(IAuthenticationWorker authWorker)
             {
-                if (!CheckForInternetConnection())
+                if (!CheckForInternetConnection(url: _config.ConnectivityCheckUrl))
                 {
                     Log.Info("No internet connection. Auth attempt can not be performed: " + DisplayInfo);
                     return false;

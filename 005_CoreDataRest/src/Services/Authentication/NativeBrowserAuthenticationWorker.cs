@@ -1,6 +1,5 @@
 using CoreData.Common;
 using CoreData.Common.Config;
-using CoreData.Common.Config.ConfigData.Cache;
 using CoreData.Common.Authentication;
 using CoreData.Common.Authentication.Browser;
 using CoreData.Rest.Services;
@@ -17,7 +16,6 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using CoreData.Rest.Backend.FaultResponses;
 using HtmlAgilityPack;
 
 namespace CoreData.Rest.Services.Authentication
