@@ -16,6 +16,6 @@ namespace CoreData.Desktop
         /// <summary>
         /// Gets the assembly.
         /// </summary>
-        public Assembly Assembly => null;
+        public Assembly Assembly => typeof(DesktopMainAssemblyInfo).Assembly;
     }
 }

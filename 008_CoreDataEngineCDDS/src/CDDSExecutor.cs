@@ -64,7 +64,7 @@ namespace CoreData.Engine.CDDS
 			var filename = StripDriveletter(fullFilename);
 
             // make sure we check all the way down through the path up front so that we don't end up with a bunch of cache misses, and then a hit, then more misses
-			var node = _coreFS.GetNode(filename, true);
+			var node = _coreFS.GetNode(filename, true, null);
 
             if (node == null)
 			{
@@ -161,7 +161,7 @@ namespace CoreData.Engine.CDDS
 		{
 			try
 			{
-				HttpWebResponse response = _client.HttpRequestAsync(HttpMethod.Get, url, _backendVerifier.Connection.Context, r => { r.AllowAutoRedirect = true; }, CancellationToken.None).Result;
+				HttpWebResponse response = _client.HttpRequestAsync(HttpMethod.GET, url, _backendVerifier.Connection.Context, r => { r.AllowAutoRedirect = true; }, CancellationToken.None, null, null, null).Result;
 
 				var stream = response?.GetResponseStream();
 				if (null == stream)

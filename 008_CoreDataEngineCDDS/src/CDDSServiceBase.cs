@@ -80,7 +80,7 @@ namespace CoreData.Engine.CDDS
 		{
 			bool stopRequested = false;
 			
-			while (IsStopRequested == false && stopRequested == false && CddsListener != null)
+			while (Active && stopRequested == false && CddsListener != null)
 			{
 				try
 				{
@@ -190,6 +190,7 @@ namespace CoreData.Engine.CDDS
 			response.StatusDescription = HttpWorkerRequest.GetStatusDescription((int)statusCode);
 			if(statusCode == HttpStatusCode.OK)
 			{
+				response.ContentType = "image/png";
 				// return an image for the response
 				using (Image image = new Bitmap(1, 1))
 				{
@@ -199,7 +200,6 @@ namespace CoreData.Engine.CDDS
 						stream.WriteTo(response.OutputStream);
 					}
 				}
-				response.ContentType = "image/png";
 			}
 			
 			response.Close();

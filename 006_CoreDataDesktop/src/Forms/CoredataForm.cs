@@ -37,7 +37,6 @@ using CoreData.Rest;
 using CoreData.Rest.Backend;
 using CoreData.Rest.Contracts;
 using CoreData.Rest.Contracts.Exceptions;
-using CoreData.Rest.Contracts.Models.Enums;
 using CoreData.Rest.Contracts.Nodes;
 using CoreData.Rest.Services;
 using log4net;

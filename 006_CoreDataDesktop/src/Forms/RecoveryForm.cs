@@ -31,10 +31,17 @@ namespace CoreData.Desktop.Forms
 
 			tvRecovery.ImageList = _smallImageList;
 			//put the first image of folder
-			Icon folderIcon = IconReader.GetFolderIcon(IconReader.IconSize.Small, IconReader.FolderType.Open);
-			// Added first so the folder icon gets index 0, which CreateTreePath gives to top-level
-			// nodes.
-			_smallImageList.Images.Add(folderIcon);
+			try
+			{
+				Icon folderIcon = IconReader.GetFolderIcon(IconReader.IconSize.Small, IconReader.FolderType.Open);
+				// Added first so the folder icon gets index 0, which CreateTreePath gives to top-level
+				// nodes.
+				_smallImageList.Images.Add(folderIcon);
+			}
+			catch (Exception ex) // no shell icons where there is no Windows shell: the tree shows none
+			{
+				log4net.LogManager.GetLogger(typeof(RecoveryForm)).Warn("Folder icon not available", ex);
+			}
 		}
 
 		public RecoveryForm()

@@ -154,7 +154,8 @@ namespace CoreData.Desktop.Services
 				{
 					_cddsClient.Unregister();
 				}
-				_engine.Stop();
+				if (_engine.IsEngineStarted)
+					_engine.Stop();
 			}
 
 			_mainForm.SafeInvoke(() =>

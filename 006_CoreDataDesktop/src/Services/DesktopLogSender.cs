@@ -103,6 +103,7 @@ namespace CoreData.Desktop.Services
 			switch (Configuration.SendLogsType)
 			{
 				case SendLogsType.ViaDefaultMailClient:
+				case SendLogsType.ViaDefaultMailClientWithPassword:
 					reason = "Logs are successfully sent to \"CoreData Support<" + Configuration.SendLogEmailTo + ">\"";
 					break;
 				case SendLogsType.ViaDefaultMailClientWithLogsLocation:

@@ -19,7 +19,15 @@ namespace CoreData.Desktop.Services
 
         #endregion
 
-        protected override async Task<bool> StartInternal()
+        protected override Task<bool> StartInternal()
+        {
+            // The check loop runs on its own, as the connection health monitor does, so that the
+            // service runner's start completes.
+            _ = Task.Run(() => CheckMemoryLoop());
+            return Task.FromResult(true);
+        }
+
+        private async Task<bool> CheckMemoryLoop()
         {
             var updateCheckIntervalSeconds = _configuration.MemoryManagerInterval / 1000;
             var updateCheckIntervalMilisex = _configuration.MemoryManagerInterval;

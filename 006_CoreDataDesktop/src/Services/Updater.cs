@@ -84,7 +84,7 @@ namespace CoreData.Desktop.Services
 				}
 			};
 
-			using (var response = _webClient.HttpRequest(HttpMethod.Get, url, context, null, null, beforeSendingRequest, true))
+			using (var response = _webClient.HttpRequest(HttpMethod.GET, url, context, null, null, beforeSendingRequest, true))
 			{
 				// read response stream & write it to local filesystem.
 				using (var stream = response.GetResponseStream())

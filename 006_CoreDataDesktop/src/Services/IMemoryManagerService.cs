@@ -1,0 +1,11 @@
+using CoreData.Common.Services;
+
+namespace CoreData.Desktop.Services
+{
+    /// <summary>
+    /// Frees the memory manager's unused contents every MemoryManagerInterval.
+    /// </summary>
+    public interface IMemoryManagerService : IService
+    {
+    }
+}

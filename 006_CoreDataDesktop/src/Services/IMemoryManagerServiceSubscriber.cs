@@ -1,0 +1,7 @@
+namespace CoreData.Desktop.Services
+{
+    public interface IMemoryManagerServiceSubscriber
+    {
+        void CheckMemoryStatus();
+    }
+}

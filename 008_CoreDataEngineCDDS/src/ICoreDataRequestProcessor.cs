@@ -1,0 +1,9 @@
+namespace CoreData.Engine.CDDS
+{
+	public interface ICoreDataRequestProcessor
+	{
+		CDDSMessage Process(string json);
+
+		void Process(CDDSMessage cddsMessage);
+	}
+}
