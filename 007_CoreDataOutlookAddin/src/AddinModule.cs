@@ -30,6 +30,7 @@ using CoreData.Common.Settings;
 using CoreData.Common.WebView;
 using CoreData.Outlook.Addin.Models;
 using CoreData.Outlook.Addin.Processors;
+using Office = Microsoft.Office.Core;
 
 namespace CoreData.Outlook.Addin
 {
@@ -1033,7 +1034,7 @@ namespace CoreData.Outlook.Addin
       var desktopState = _priviDorDetector.Detect();
       switch (desktopState)
       {
-        case PriviDorState.NotRunning:
+        case PriviDorState.NotInstalled:
           return SharedSettingsRestriction.Full;
         case PriviDorState.Running:
           // When no URL is configured yet, the settings stay fully editable even while the desktop
@@ -1412,12 +1413,14 @@ namespace CoreData.Outlook.Addin
     /// </summary>
     private void adxRibbonMenuSendToCoredataRecentProjects_OnCreate(object sender, ADXRibbonCreateMenuEventArgs e)
     {
+      CheckSession();
       var projects = CoreDataOutlookClient.GetRecentlyFiledProjects(CoreData);
       FillRecentProjectsRibbonMenu(e, projects);
     }
 
     private void adxRibbonMenuSendToCoredataRecentlyVisitedProjects_OnCreate(object sender, ADXRibbonCreateMenuEventArgs e)
     {
+      CheckSession();
       var projects = CoreDataOutlookClient.GetRecentlyVisitedProjects(CoreData);
       FillRecentProjectsRibbonMenu(e, projects);
     }
@@ -2217,9 +2220,9 @@ namespace CoreData.Outlook.Addin
       //
       // imageListCoredataLarge
       //
+      imageListCoredataLarge.ColorDepth = System.Windows.Forms.ColorDepth.Depth24Bit;
       imageListCoredataLarge.ImageStream = (System.Windows.Forms.ImageListStreamer)resources.GetObject("imageListCoredataLarge.ImageStream");
       imageListCoredataLarge.TransparentColor = System.Drawing.Color.Transparent;
-      imageListCoredataLarge.ColorDepth = System.Windows.Forms.ColorDepth.Depth24Bit;
       imageListCoredataLarge.Images.SetKeyName(0, "Logo");
       imageListCoredataLarge.Images.SetKeyName(1, "Add");
       imageListCoredataLarge.Images.SetKeyName(2, "Send");

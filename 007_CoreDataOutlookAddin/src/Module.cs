@@ -2,7 +2,7 @@ using CoreData.Common.Config;
 using CoreData.Common.Logging;
 using CoreData.Common.Services;
 using CoreData.Common.SystemInformation;
-using CoreData.Common.SystemInformation.Runtime;
+using static CoreData.Common.SystemInformation.Runtime;
 using CoreData.Outlook.Addin.Processors;
 using CoreData.Outlook.Addin.Services;
 using DryIoc;
@@ -65,7 +65,7 @@ namespace CoreData.Outlook.Addin
             {
                 new Common.Module(),
                 new Common.Settings.Module(),
-                new Rest.Module(),
+                new global::CoreData.Rest.Module(),
                 new Module()
             }));
         }

@@ -2,7 +2,6 @@ using CoreData.Common;
 using CoreData.Common.Config;
 using CoreData.Common.Logging;
 using CoreData.Common.SystemInformation;
-using CoreData.Common.Web.Http.OAuth;
 using Microsoft.Office.Interop.Outlook;
 using System;
 using System.IO;

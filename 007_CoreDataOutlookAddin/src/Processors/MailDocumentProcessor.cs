@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CoreData.Common;
 using CoreData.Common.Config;
-using CoreData.Common.Constants.Outlook;
+using static CoreData.Common.Constants.Outlook;
 using CoreData.Common.Extensions;
 using CoreData.Outlook.Addin.Models;
 using CoreData.Outlook.Addin.Rest;
@@ -162,15 +162,15 @@ namespace CoreData.Outlook.Addin.Processors
             string projId = _mailItemProcessor.GetProperty(mail, "http://coredata.is/mailproperties/projectid");
             string projName = _mailItemProcessor.GetProperty(mail, "http://coredata.is/mailproperties/projectname");
             string[] parts = { docId, projId, projName };
-            // GetProperty yields an empty string, not null, for a missing property, so these null
-            // checks only fire if it returns null.
-            if (parts.All(p => p == null))
+            // GetProperty yields an empty string, not null, for a missing property, so an empty
+            // part counts as not set.
+            if (parts.All(string.IsNullOrEmpty))
             {
                 Log.Warn("Mail is linked to CoreData, but properties are not set!");
                 return null;
             }
 
-            if (parts.All(p => p != null))
+            if (!parts.Any(string.IsNullOrEmpty))
             {
                 CoreDocumentInfo result = new CoreDocumentInfo(docId, projId, projName);
                 Log.DebugFormat("Mail is linked to CoreData and has doc info: {0}", result);

@@ -1,0 +1,8 @@
+namespace CoreData.Outlook.Addin.Contracts
+{
+    public class CoreMailAttachment
+    {
+        public string filename { get; set; }
+        public int size { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using CoreData.Common;
+
+namespace CoreData.Outlook.Addin.Processors
+{
+    public interface ISentItemsEnumerationStrategyFactory : IFactory<ISentItemsEnumerationStrategy>
+    {
+    }
+}
