@@ -1000,7 +1000,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 				return false;
 			}
 			var remotenode = _coreDataClient.Backend.GetNodeByVirtualPath(node.Path);
-			if (string.Equals(node.Version, remotenode?.Version, StringComparison.OrdinalIgnoreCase))
+			if (remotenode == null || string.Equals(node.Version, remotenode.Version, StringComparison.OrdinalIgnoreCase))
 			{
 				return false;
 			}

@@ -241,13 +241,13 @@ namespace CoreData.Desktop.Engine.Filesystem
 
         public void CreateDirectoryPath(string existingPath, string path)
         {
-            // path must start with existingPath plus a backslash; the rest is split and created
+            // path must start with existingPath plus a separator; the rest is split and created
             // one level at a time.
-            var dirs = path.Substring(existingPath.Length + 1).Split('\\');
+            var dirs = path.Substring(existingPath.Length + 1).Split('\\', '/');
             string checkPath = existingPath;
             foreach (var dir in dirs)
             {
-                checkPath = checkPath + "\\" + dir;
+                checkPath = Path.Combine(checkPath, dir);
                 Log.Trace($"CreateDirectoryPath: creating \"{checkPath}\"");
                 Directory.CreateDirectory(checkPath);
                 Log.Trace($"CreateDirectoryPath: created \"{checkPath}\"");

@@ -1,0 +1,130 @@
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using CoreData.Desktop.Engine.Async;
+using CoreData.Desktop.Engine.Async.Persistance;
+using CoreData.Desktop.Engine.Async.Tasks;
+using CoreData.Desktop.Engine.Filesystem;
+using CoreData.Desktop.Engine.Node.Cache;
+using CoreData.Rest.Contracts.Nodes;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace CoreData.Tests.Engine
+{
+    /// <summary>The drive sets process-wide variables (CBFS_PORT, XDG_DATA_HOME for a moment), so it runs alone.</summary>
+    [CollectionDefinition(nameof(DriveCollection), DisableParallelization = true)]
+    public class DriveCollection { }
+
+    /// <summary>Each job through the driver stand-in's kernel side (HTTP on the mounted volume) against the server stand-in.</summary>
+    [Collection(nameof(DriveCollection))]
+    public class DriveTests : IClassFixture<DriveFixture>
+    {
+        private readonly DriveFixture _drive;
+
+        public DriveTests(DriveFixture drive) => _drive = drive;
+
+        private (HttpStatusCode Status, string Body) Drive(string method, string path, string body = null, string destination = null) =>
+            _drive.Send(method, _drive.DriveUrl + path, body, destination);
+
+        /// <summary>The server's node at a path, or null.</summary>
+        private JObject Server(string path)
+        {
+            var body = _drive.Get(_drive.ServerUrl + "/api/v2/nav" + path);
+            return body == null ? null : JObject.Parse(body);
+        }
+
+        private string ServerContent(string path) => _drive.Get($"{_drive.ServerUrl}/api/v2/files/{Server(path)["id"]}/content/");
+
+        private void WaitForServer(string path, string content) =>
+            DriveFixture.WaitFor(() => Server(path) != null && ServerContent(path) == content, $"{path} holding \"{content}\" on the server");
+
+        private void WaitForQueue() => DriveFixture.WaitFor(() => !_drive.Get<ITaskManager>().GetTasksInfo().Any(), "an empty task queue");
+
+        /// <summary>The drive's listing of a folder: name and attributes.</summary>
+        private System.Collections.Generic.Dictionary<string, uint> Listing(string folder) =>
+            Drive("GET", folder).Body.Split('\n').Where(l => l.Length > 0).Select(l => l.Split('\t')).ToDictionary(f => f[0], f => uint.Parse(f[2]));
+
+        [Fact]
+        public void ListsAFolderAndReadsAFile()
+        {
+            Assert.Contains("readme.txt\t11\t", Drive("GET", "ws/docs").Body);
+            Assert.Equal("hello drive", Drive("GET", "ws/docs/readme.txt").Body);
+            Assert.Equal(HttpStatusCode.NotFound, Drive("GET", "ws/docs/nothing.txt").Status);
+        }
+
+        [Fact]
+        public void WritesANewFileAndANewVersionThatAreUploaded()
+        {
+            Assert.Equal(HttpStatusCode.Created, Drive("PUT", "ws/docs/new.txt", "fresh content").Status);
+            WaitForServer("/ws/docs/new.txt", "fresh content");
+            Assert.Contains("new.txt\t13\t", Drive("GET", "ws/docs").Body);
+            Assert.Equal("fresh content", Drive("GET", "ws/docs/new.txt").Body);
+            Assert.Equal(HttpStatusCode.NoContent, Drive("PUT", "ws/docs/new.txt", "second version").Status);
+            WaitForServer("/ws/docs/new.txt", "second version");
+        }
+
+        [Fact]
+        public void CreatesAFolder()
+        {
+            Assert.Equal(HttpStatusCode.Created, Drive("MKCOL", "ws/docs/made").Status);
+            DriveFixture.WaitFor(() => (string)Server("/ws/docs/made")?["type"] == "Folder", "the new folder on the server");
+            Assert.Equal(0x10u, Listing("ws/docs")["made"] & 0x10);
+        }
+
+        [Fact]
+        public void RenamesAndMovesFiles()
+        {
+            Assert.Equal(HttpStatusCode.Created, Drive("MOVE", "ws/docs/old.txt", destination: "/ws/docs/renamed.txt").Status);
+            Assert.Equal(HttpStatusCode.Created, Drive("MOVE", "ws/docs/travel.txt", destination: _drive.DriveUrl + "ws/archive/travel.txt").Status);
+            WaitForServer("/ws/docs/renamed.txt", "old name");
+            WaitForServer("/ws/archive/travel.txt", "to move");
+            Assert.Null(Server("/ws/docs/old.txt"));
+            Assert.Null(Server("/ws/docs/travel.txt"));
+            Assert.Equal("to move", Drive("GET", "ws/archive/travel.txt").Body);
+        }
+
+        [Fact]
+        public void DeletesAFile()
+        {
+            Assert.Equal(HttpStatusCode.NoContent, Drive("DELETE", "ws/docs/gone.txt").Status);
+            DriveFixture.WaitFor(() => Server("/ws/docs/gone.txt") == null, "the delete on the server");
+            Assert.DoesNotContain("gone.txt", Drive("GET", "ws/docs").Body);
+        }
+
+        [Fact]
+        public void AFailedUploadKeepsItsCopyInTheRecoveryStore()
+        {
+            Drive("GET", "ws/docs/lost.txt");
+            Assert.Equal(HttpStatusCode.NoContent, _drive.Send("DELETE", $"{_drive.ServerUrl}/api/v2/docs/{Server("/ws/docs/lost.txt")["id"]}/").Status);
+            Assert.Equal(HttpStatusCode.NoContent, Drive("PUT", "ws/docs/lost.txt", "second").Status);
+            WaitForQueue();
+            var store = _drive.Get<ILocalRecoveryStore>();
+            var copy = store.LatestRecoveryStoreFilepath("/ws/docs/lost.txt");
+            Assert.NotNull(copy);
+            using (var reader = new StreamReader(store.RecoverFile(copy))) Assert.Equal("second", reader.ReadToEnd());
+        }
+
+        [Fact]
+        public void TheTaskQueuePersistsAndReloads()
+        {
+            WaitForQueue();
+            var node = _drive.Get<IVirtualNodeController>().Create("File", "/ws/docs/queued.txt", "queued.txt");
+            node.ParentId = (string)Server("/ws/docs")["id"];
+            node.content = new LocalContent(new MemoryStream(Encoding.UTF8.GetBytes("from the queue")), NodeCache.LOCAL_CONTENT_TIMEOUT);
+            Assert.NotNull(_drive.Get<ILocalRecoveryStore>().AddFile(node));
+            var tasks = _drive.Get<ITaskManager>();
+            var delayed = tasks.QueueDelayed(new UploadFileTask(node), 600000);
+
+            var loaded = _drive.Get<ITaskPersistor>().Load().OfType<UploadFileTask>().Single(t => t.Node.Path == node.Path);
+            delayed.Cts.Cancel();
+            delayed.DelayCts.Cancel();
+            Assert.ThrowsAny<System.AggregateException>(() => delayed.Task.Wait(60000));
+            Assert.Empty(_drive.Get<ITaskPersistor>().Load());
+
+            tasks.QueueTask(loaded);
+            WaitForServer("/ws/docs/queued.txt", "from the queue");
+        }
+    }
+}
