@@ -1,0 +1,150 @@
+using System.Linq;
+using System.Windows.Forms;
+using AddinExpress.MSO;
+using AddinExpress.OL;
+using CoreData.Common.Logging;
+using CoreData.Common.SystemInformation;
+using Microsoft.Office.Interop.Outlook;
+using Xunit;
+
+namespace CoreData.Tests.Addin
+{
+    /// <summary>The add-in's jobs through AddinModule as Add-in Express joins it (see AddinFixture).</summary>
+    [Collection("Serial")]
+    public class AddinTests : IClassFixture<AddinFixture>
+    {
+        private const string Send = "adxRibbonButton_f9c0c5a6a21d4fb985ed8b12bd7d816a", SendContext = "adxRibbonButton_0e60e06931ae492c9ed4b866949d14c1",
+            Clear = "adxRibbonButton_891b95fcafc3473abd1035fb841593f4", SendAndFile = "adxRibbonButton_1f80a953cdd74ee5a61dec7476fdbd54",
+            CheckUpdates = "adxRibbonButton_f9sdsda6a85d4fb985ed8b13cd7d816a", LogDebug = "adxRibbonButton_f9c0c5a4723499b985ed8b13563d816a",
+            LogInfo = "adxRibbonButton_f9c0c5a0953499b985e44413563d816a", Favorites = "adxRibbonMenu_c2da173cdfd047e5832a01d66c7324e8";
+        private const string MessageId = "http://coredata.is/mailproperties/messageid";
+        private readonly AddinFixture _app;
+
+        public AddinTests(AddinFixture app)
+        {
+            _app = app;
+            while (_app.Dialogs.TryDequeue(out _)) { }
+            _app.Answer = DialogResult.No;
+        }
+
+        private int FilingPosts() => _app.Requests().Count(r => r.StartsWith("POST /outlook/file/?"));
+
+        private string WaitForDialog(string part)
+        {
+            string found = null;
+            AddinFixture.WaitFor(() => (found = _app.Dialogs.FirstOrDefault(d => d.Contains(part))) != null, "a dialog with " + part);
+            return found;
+        }
+
+        private void Click(string id, object context) => _app.Post(() => _app.Control<ADXRibbonButton>(id).PerformClick(context));
+
+        [Fact]
+        public void SendToCoreDataOfAFiledMailAsksAndFilesNothingWhenDeclined()
+        {
+            var mail = _app.Mail("Lunch on Friday", "<lunch@example.com>");
+            var explorer = new ExplorerClass(mail);
+            _app.Outlook.CurrentExplorer = explorer;
+            var posts = FilingPosts();
+            Click(Send, explorer);
+            Assert.Contains("Lunch on Friday", WaitForDialog("MailExistsMessageBox"));
+            System.Threading.Thread.Sleep(2000);
+            Assert.Equal(posts, FilingPosts());
+            Assert.Equal("<lunch@example.com>", mail.UserProperties.Find(MessageId)?.Value);
+        }
+
+        [Fact]
+        public void SendToCoreDataOfANewMailPostsTheFilingPageAndReportsTheRefusedUpload()
+        {
+            var mail = _app.Mail("Quarterly report");
+            var explorer = new ExplorerClass(mail);
+            _app.Outlook.CurrentExplorer = explorer;
+            var posts = FilingPosts();
+            Click(SendContext, explorer.Selection);
+            AddinFixture.WaitFor(() => FilingPosts() > posts, "the filing page request");
+            Assert.Contains("Failed to upload message content", WaitForDialog("Message upload failed"));
+            Assert.Null(mail.UserProperties.Find(MessageId));
+        }
+
+        [Fact]
+        public void FavouritesMenuListsTheServersProjectsAndFilesToThePickedOne()
+        {
+            var mail = _app.Mail("Site visit photos");
+            var explorer = new ExplorerClass(mail);
+            _app.Outlook.CurrentExplorer = explorer;
+            var menu = _app.Control<ADXRibbonMenu>(Favorites);
+            _app.OnUi(menu.PerformCreate);
+            var button = Assert.Single(menu.Controls.OfType<ADXRibbonButton>());
+            Assert.Equal("id1", button.Id);
+            Assert.Equal("P0001 - City Library", button.Caption);
+            _app.Post(() => button.PerformClick(explorer.Selection));
+            AddinFixture.WaitFor(() => _app.Requests().Any(r => r.StartsWith("POST /outlook/file/?") && r.Contains("project_id=1")), "filing to project 1");
+        }
+
+        [Fact]
+        public void ClearFilingInfoRemovesTheMailsFilingProperties()
+        {
+            var mail = _app.Mail("Old filing", "<old@example.com>");
+            _app.OnUi(() => _app.Control<ADXRibbonButton>(Clear).PerformClick(new ExplorerClass(mail).Selection));
+            Assert.True(string.IsNullOrEmpty(mail.UserProperties.Find(MessageId)?.Value as string));
+            Assert.DoesNotContain("CoreDataFiled", mail.Mileage ?? "");
+        }
+
+        [Fact]
+        public void SendAndFileSendsTheMailAndFilesItFromSentItemsAsOutgoing()
+        {
+            var draft = (MailItem)_app.Outlook.CreateItem(OlItemType.olMailItem);
+            draft.Subject = "Offer for the site works";
+            draft.Body = "Please find our offer below.";
+            draft.SenderName = "Me";
+            draft.SenderEmailAddress = "me@example.com";
+            draft.To = "Erin Client <erin@example.com>";
+            var compose = new InspectorClass(draft);
+            _app.Outlook.CurrentInspector = compose;
+            Click(SendAndFile, compose);
+            var sent = _app.Outlook.Session.GetDefaultFolder(OlDefaultFolders.olFolderSentMail);
+            AddinFixture.WaitFor(() => sent.Items.OfType<MailItem>().Any(m => m.Subject == draft.Subject), "the mail in Sent Items");
+            AddinFixture.WaitFor(() => _app.Requests().Any(r => r.StartsWith("POST /outlook/file/?") && r.Contains("type=outgoing")), "filing of the sent mail");
+        }
+
+        [Fact]
+        public void MessageInfoStripShowsTheProjectAndDocumentOfAFiledMail()
+        {
+            var mail = _app.Mail("Minutes", "<minutes@example.com>");
+            string text = null, link = null, other = null;
+            _app.OnUi(() =>
+            {
+                var strips = _app.Controls.OfType<ADXOlFormsManager>().First().Items[0];
+                var form = strips.ShowForm(new InspectorClass(mail));
+                text = form.Controls.OfType<Label>().First(c => !(c is LinkLabel)).Text;
+                link = form.Controls.OfType<LinkLabel>().SelectMany(l => l.Links.Cast<LinkLabel.Link>()).FirstOrDefault(l => l.LinkData != null)?.LinkData?.ToString();
+                other = strips.ShowForm(new InspectorClass(_app.Mail("Not filed"))).Controls.OfType<Label>().First(c => !(c is LinkLabel)).Text;
+            });
+            Assert.Equal("Message filed to CoreData project 'P0002 Harbour Bridge'", text);
+            Assert.Equal(_app.ServerUrl + "doc/12", link);
+            Assert.Equal("Not filed to CoreData", other);
+        }
+
+        [Fact]
+        public void CheckUpdatesOffersTheNewerRelease()
+        {
+            Click(CheckUpdates, _app.Outlook.CurrentExplorer);
+            Assert.Contains("upgrade is available", WaitForDialog("CoreData Outlook Addin"));
+        }
+
+        [Fact]
+        public void LogLevelButtonsSetTheLevelAndDisableTheChosenOne()
+        {
+            try
+            {
+                _app.OnUi(() => _app.Control<ADXRibbonButton>(LogDebug).PerformClick(_app.Outlook.CurrentExplorer));
+                Assert.Equal(log4net.Core.Level.Debug, Runtime.IoC.Get<ILogSender>().LogLevel);
+                Assert.False(_app.Control<ADXRibbonButton>(LogDebug).Enabled);
+                Assert.True(_app.Control<ADXRibbonButton>(LogInfo).Enabled);
+            }
+            finally
+            {
+                _app.OnUi(() => _app.Control<ADXRibbonButton>(LogInfo).PerformClick(_app.Outlook.CurrentExplorer));
+            }
+        }
+    }
+}
