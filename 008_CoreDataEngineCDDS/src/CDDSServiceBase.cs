@@ -80,7 +80,7 @@ namespace CoreData.Engine.CDDS
 		{
 			bool stopRequested = false;
 			
-			while (Active && stopRequested == false && CddsListener != null)
+			while (IsStopRequested == false && stopRequested == false && CddsListener != null)
 			{
 				try
 				{
