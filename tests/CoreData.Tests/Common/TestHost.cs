@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using CoreData.Common;
+using CoreData.Common.Config;
+using CoreData.Common.SystemInformation;
+using DryIoc;
+using Xunit;
+
+namespace CoreData.Tests.Common
+{
+    /// <summary>
+    /// Tests that write the user's settings key or drive WinForms run one at a time: Mono's registry
+    /// and WinForms driver are not safe for use from several threads at once.
+    /// </summary>
+    [CollectionDefinition("Serial")]
+    public class SerialCollection { }
+
+    /// <summary>The user's values kept in memory instead of the registry.</summary>
+    internal sealed class MemoryValues : Dictionary<string, object>, IConfigurationReader
+    {
+        public T Read<T>(string key, T defaultValue) => TryGetValue(key, out var value) ? (T)value : defaultValue;
+
+        public void Write(string key, object value)
+        {
+            if (value == null) Remove(key);
+            else this[key] = value;
+        }
+    }
+
+    /// <summary>Joins the container as the programs do; the host's appSettings are a dictionary.</summary>
+    internal sealed class TestHost : IDependencyModule, ISettingsValueProvider, IMainAssemblyInfo
+    {
+        private IDictionary<string, string> _appSettings;
+        private Action<Container> _register;
+
+        /// <summary>The user's values in memory, for services that read them from other threads.</summary>
+        public static DependencyContainer Start(MemoryValues values, Action<Container> register = null, params IDependencyModule[] modules) =>
+            Start(new Dictionary<string, string>(), c => { c.UseInstance<IConfigurationReader>(values); register?.Invoke(c); }, modules);
+
+        public static DependencyContainer Start(IDictionary<string, string> appSettings, Action<Container> register = null, params IDependencyModule[] modules)
+        {
+            var container = new DependencyContainerFactory().GetObject();
+            var all = new List<IDependencyModule> { new CoreData.Common.Module(), new TestHost { _appSettings = appSettings, _register = register } };
+            container.Initialize(all.Concat(modules).ToArray());
+            return container;
+        }
+
+        public static void WaitFor(Func<bool> condition, string what)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
+                Thread.Sleep(20);
+            }
+        }
+
+        public Assembly Assembly => typeof(TestHost).Assembly;
+        public string ExternalUserAgent { get; set; }
+        public object GetValue(string key) => _appSettings.TryGetValue(key, out var value) ? value : null;
+
+        public void Register(Container container)
+        {
+            container.UseInstance<ISettingsValueProvider>(this);
+            container.UseInstance<IMainAssemblyInfo>(this);
+            _register?.Invoke(container);
+        }
+    }
+
+    /// <summary>Serves one body (null: 404) on 127.0.0.1 at a free port.</summary>
+    internal sealed class LoopbackServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+
+        public LoopbackServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            _listener.Start();
+            Url = $"http://127.0.0.1:{port}/versions.json";
+            Task.Run(Serve);
+        }
+
+        public string Url { get; }
+        public volatile string Body;
+
+        private async Task Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                var body = Body;
+                var bytes = Encoding.UTF8.GetBytes(body ?? "not found");
+                context.Response.StatusCode = body == null ? 404 : 200;
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+}
