@@ -14,6 +14,10 @@ namespace CoreData.Common.Config
     {
         private static readonly ILog Log = LogExtensions.GetCurrentClassLogger();
 
+        // One registry access at a time: Mono's file-backed registry loses a key opened and closed
+        // on two threads at once, and the service loops read settings while the dialog saves them.
+        private static readonly object RegistryLock = new object();
+
         private readonly ISettingsValueProvider _settingsValueProvider;
         private readonly IRegistryHelper _registryHelper;
 
@@ -25,7 +29,12 @@ namespace CoreData.Common.Config
 
         public T Read<T>(string key, T defaultValue)
         {
-            var value = Log.Swallow(() => _registryHelper.GetValue(key)) ?? _settingsValueProvider.GetValue(key);
+            object value;
+            lock (RegistryLock)
+            {
+                value = Log.Swallow(() => _registryHelper.GetValue(key));
+            }
+            value = value ?? _settingsValueProvider.GetValue(key);
             if (value == null || value is string s && s.Length == 0 && typeof(T) != typeof(string))
             {
                 return defaultValue;
@@ -44,14 +53,17 @@ namespace CoreData.Common.Config
 
         public void Write(string key, object value)
         {
-            if (value == null)
+            lock (RegistryLock)
             {
-                Log.Swallow(() => _registryHelper.DeleteValue(key));
-                return;
-            }
+                if (value == null)
+                {
+                    Log.Swallow(() => _registryHelper.DeleteValue(key));
+                    return;
+                }
 
-            var text = value is TimeSpan span ? span.ToString("c") : System.Convert.ToString(value, CultureInfo.InvariantCulture);
-            _registryHelper.SetValue(key, text);
+                var text = value is TimeSpan span ? span.ToString("c") : System.Convert.ToString(value, CultureInfo.InvariantCulture);
+                _registryHelper.SetValue(key, text);
+            }
         }
 
         private static object Convert(object value, Type type)
