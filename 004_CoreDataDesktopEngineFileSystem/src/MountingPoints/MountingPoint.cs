@@ -15,7 +15,7 @@ namespace CoreData.Desktop.Engine.FileSystem.MountingPoints
 		protected MountingPoint(char drive, string name)
 		{
 			// Drive always ends with the volume separator, so 'x' becomes "x:".
-			Drive = $"{drive}{Path.VolumeSeparatorChar}";
+			Drive = $"{drive}:";
 			Name = name;
 		}
 

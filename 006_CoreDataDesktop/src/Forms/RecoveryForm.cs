@@ -63,7 +63,7 @@ namespace CoreData.Desktop.Forms
 			else
 			{
 				string path = GetDirectoryName(dirname);
-				// Stops when no backslash after index 0 remains; that path becomes a top-level
+				// Stops when no separator after index 0 remains; that path becomes a top-level
 				// node.
 				if ((path != dirname) && (path != ""))
 				{
@@ -77,11 +77,11 @@ namespace CoreData.Desktop.Forms
 		}
 
 		/// <summary>
-		/// Only a backslash after index 0 counts. "x" and "\x" are returned unchanged.
+		/// Only a directory separator after index 0 counts. "x" and "\x" are returned unchanged.
 		/// </summary>
 		private string GetFileName(string FileName)
 		{
-			int i = FileName.LastIndexOf('\\');
+			int i = FileName.LastIndexOf(Path.DirectorySeparatorChar);
 			if (i > 0)
 			{
 				return FileName.Substring(i + 1);
@@ -98,7 +98,7 @@ namespace CoreData.Desktop.Forms
 		/// </summary>
 		private string GetDirectoryName(string FileName)
 		{
-			int i = FileName.LastIndexOf('\\');
+			int i = FileName.LastIndexOf(Path.DirectorySeparatorChar);
 			if (i > 0)
 			{
 				return FileName.Substring(0, i);

@@ -39,7 +39,7 @@ namespace CoreData.Desktop.Services
 			{
 				// Logs live under the roaming AppData folder.
 				return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-					@"CoreData Solutions\CoreData Desktop");
+					"CoreData Solutions", "CoreData Desktop");
 			}
 		}
 
