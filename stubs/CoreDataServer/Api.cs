@@ -52,7 +52,7 @@ namespace CoreDataServer
                 }
                 if (r.Is("GET", "api/v2/nav")) return NodeReply(_tree.Root);
                 if (r.Is("GET", "api/v2/docs/*", out a)) return DocumentJson(_tree.Get(a[0]));
-                if (r.Is("DELETE", "api/v2/docs/*", out a)) { var n = _tree.Get(a[0]); _tree.Delete(n); return Reply.Empty(204, n.Type); }
+                if (r.Is("DELETE", "api/v2/docs/*", out a)) { var n = _tree.Get(a[0]); _tree.Delete(n); return Reply.Json(new { id = n.Id, deleted = true }, 200, n.Type); }
                 if (r.Is("GET", "api/v2/docs/*/target", out a)) return NodeReply(_tree.Get(a[0]));
                 if (r.Is("GET", "api/v2/docs/*/modifiedsince", out a)) return ModifiedSince(r, a[0]);
                 if (r.Is("PUT", "api/v2/docs/*/move", out a))

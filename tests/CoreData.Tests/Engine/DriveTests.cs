@@ -97,7 +97,7 @@ namespace CoreData.Tests.Engine
         public void AFailedUploadKeepsItsCopyInTheRecoveryStore()
         {
             Drive("GET", "ws/docs/lost.txt");
-            Assert.Equal(HttpStatusCode.NoContent, _drive.Send("DELETE", $"{_drive.ServerUrl}/api/v2/docs/{Server("/ws/docs/lost.txt")["id"]}/").Status);
+            Assert.Equal(HttpStatusCode.OK, _drive.Send("DELETE", $"{_drive.ServerUrl}/api/v2/docs/{Server("/ws/docs/lost.txt")["id"]}/").Status);
             Assert.Equal(HttpStatusCode.NoContent, Drive("PUT", "ws/docs/lost.txt", "second").Status);
             WaitForQueue();
             var store = _drive.Get<ILocalRecoveryStore>();

@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using CoreData.Common.Config;
+using CoreData.Common.WebView;
+using CoreData.Tests.Common;
+using CoreData.Tests.Rest;
+using Microsoft.Web.WebView2.WinForms;
+using Xunit;
+
+namespace CoreData.Tests.WebView
+{
+    [Collection("Serial")]
+    public class BrowserSignInTests : IClassFixture<StandInServer>
+    {
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        private readonly StandInServer _server;
+        public BrowserSignInTests(StandInServer server) => _server = server;
+
+        [Fact]
+        public void SignInWithBrowserEndsWithTheSessionCookie()
+        {
+            var appData = Environment.GetEnvironmentVariable("APPDATA");
+            Environment.SetEnvironmentVariable("APPDATA", Path.Combine(_server.Temp, "appdata"));
+            var signInPages = new List<int>();
+            CookieCollection cookies = null;
+            Exception error = null;
+            Form form = null;
+            var ui = new Thread(() =>
+            {
+                try
+                {
+                    using (var operations = new WebViewOperations(new Configuration(new MemoryValues(), null)))
+                    {
+                        operations.Initialize();
+                        form = (Form)typeof(WebViewOperations).GetField("_webBrowserForm", Private).GetValue(operations);
+                        var view = (WebView2)typeof(WebViewForm).GetField("webView", Private).GetValue(form);
+                        // The person's part: on each sign-in page, submit the form (a wrong password first), as a click would.
+                        view.NavigationCompleted += (s, e) =>
+                        {
+                            if (view.Source.AbsolutePath.StartsWith("/doc/")) return;
+                            signInPages.Add(e.HttpStatusCode);
+                            var fields = $"username={StandInServer.User}&password={(signInPages.Count == 1 ? "wrong" : StandInServer.Password)}";
+                            view.CoreWebView2.NavigateWithWebResourceRequest(view.CoreWebView2.Environment.CreateWebResourceRequest(
+                                _server.Url + "accounts/login/", "POST", new MemoryStream(Encoding.ASCII.GetBytes(fields)), "Content-Type: application/x-www-form-urlencoded"));
+                        };
+                        cookies = operations.SignInWithBrowser(_server.Url);
+                    }
+                }
+                catch (Exception e) { error = e; }
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            try
+            {
+                if (!ui.Join(120000)) form?.BeginInvoke((Action)form.Close);
+                Assert.True(ui.Join(10000), "the sign-in dialog did not close");
+            }
+            finally { Environment.SetEnvironmentVariable("APPDATA", appData); }
+
+            Assert.Null(error);
+            Assert.Equal(new[] { 200, 401 }, signInPages);
+            Assert.Contains(cookies.Cast<Cookie>(), c => c.Name == "sessionid" && c.Value.Length > 0);
+        }
+    }
+}
