@@ -21,6 +21,8 @@ using Xunit;
 using Application = System.Windows.Forms.Application;
 using Exception = System.Exception;
 
+using CoreData.Tests.Common;
+
 namespace CoreData.Tests.Addin
 {
     /// <summary>
@@ -50,7 +52,7 @@ namespace CoreData.Tests.Addin
             Directory.CreateDirectory(Path.Combine(Temp, "seed", "City Library"));
             Directory.CreateDirectory(Path.Combine(Temp, "releases"));
             File.WriteAllText(Path.Combine(Temp, "releases", "CoreData Outlook Plugin 99.0.0.0.msi"), "msi");
-            var port = FreePort();
+            var port = TestHost.FreePort();
             ServerUrl = $"http://127.0.0.1:{port}/";
             var exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(AddinFixture).Assembly.CodeBase).LocalPath), "CoreDataServer.exe");
             _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --root \"{Temp}/seed\" --user alice --password secret --releases \"{Temp}/releases\"")
@@ -171,15 +173,6 @@ namespace CoreData.Tests.Addin
 
         private static IEnumerable<System.Windows.Forms.Control> Descendants(System.Windows.Forms.Control parent) =>
             parent.Controls.Cast<System.Windows.Forms.Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
 
         public void Dispose()
         {

@@ -38,6 +38,16 @@ namespace CoreData.Tests.Common
     internal sealed class TestHost : IDependencyModule, ISettingsValueProvider, IMainAssemblyInfo
     {
         private IDictionary<string, string> _appSettings;
+
+        /// <summary>A port on 127.0.0.1 that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
         private Action<Container> _register;
 
         /// <summary>The user's values in memory, for services that read them from other threads.</summary>
@@ -81,10 +91,7 @@ namespace CoreData.Tests.Common
 
         public LoopbackServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = TestHost.FreePort();
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             _listener.Start();
             Url = $"http://127.0.0.1:{port}/versions.json";

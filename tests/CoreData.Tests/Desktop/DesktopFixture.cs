@@ -22,6 +22,8 @@ using CoreData.Rest.Contracts.Nodes;
 using DryIoc;
 using Xunit;
 
+using CoreData.Tests.Common;
+
 namespace CoreData.Tests.Desktop
 {
     /// <summary>
@@ -45,7 +47,7 @@ namespace CoreData.Tests.Desktop
             var seed = Path.Combine(Temp, "seed", "ws", "docs");
             Directory.CreateDirectory(seed);
             File.WriteAllText(Path.Combine(seed, "report.docx"), "report");
-            var port = FreePort();
+            var port = TestHost.FreePort();
             ServerUrl = $"http://127.0.0.1:{port}/";
             var exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(DesktopFixture).Assembly.CodeBase).LocalPath), "CoreDataServer.exe");
             _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --root \"{Path.GetDirectoryName(Path.GetDirectoryName(seed))}\" --user {User} --password {Password}")
@@ -54,7 +56,7 @@ namespace CoreData.Tests.Desktop
             _server.BeginErrorReadLine();
             WaitFor(() => Requests() != null, "the server stand-in");
 
-            var listenerPort = FreePort();
+            var listenerPort = TestHost.FreePort();
             CddsUrl = $"http://localhost:{listenerPort}/";
             _values["Url"] = ServerUrl;
             _values["Username"] = User;
@@ -85,7 +87,7 @@ namespace CoreData.Tests.Desktop
             var verifier = Get<IBackendVerifier>();
             Assert.Equal(BackendVerifyResultStatus.Authenticated, verifier.VerifySettings(ServerUrl, AuthenticationType.Basic, User, Password, EAuthenticationAttemptSource.Gui)?.Status);
             // The driver stand-in serves the volume on CBFS_PORT (process-wide): set just before the mount.
-            Environment.SetEnvironmentVariable("CBFS_PORT", FreePort().ToString());
+            Environment.SetEnvironmentVariable("CBFS_PORT", TestHost.FreePort().ToString());
             Get<ICDDEngine>().Start(verifier.Connection);
             Get<IVirtualNodeController>().Initialize();
             Get<INodeCache>().UpdateDocumentCache(Get<IVirtualNodeController>().Root);
@@ -143,15 +145,6 @@ namespace CoreData.Tests.Desktop
                 Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
                 Thread.Sleep(100);
             }
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         public void Dispose()

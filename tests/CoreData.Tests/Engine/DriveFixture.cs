@@ -25,6 +25,8 @@ using CoreData.Rest.Contracts.Nodes;
 using DryIoc;
 using Xunit;
 
+using CoreData.Tests.Common;
+
 namespace CoreData.Tests.Engine
 {
     /// <summary>
@@ -53,7 +55,7 @@ namespace CoreData.Tests.Engine
             File.WriteAllText(Path.Combine(seed, "ws", "docs", "travel.txt"), "to move");
             File.WriteAllText(Path.Combine(seed, "ws", "docs", "lost.txt"), "first");
 
-            ServerUrl = $"http://127.0.0.1:{FreePort()}";
+            ServerUrl = $"http://127.0.0.1:{TestHost.FreePort()}";
             var exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(DriveFixture).Assembly.CodeBase).LocalPath), "CoreDataServer.exe");
             _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {new Uri(ServerUrl).Port} --root \"{seed}\" --user {User} --password {Password}")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
@@ -63,7 +65,7 @@ namespace CoreData.Tests.Engine
             {
                 WaitFor(() => Get(ServerUrl + "/generate_204") != null, "the server stand-in");
 
-                DriveUrl = $"http://127.0.0.1:{FreePort()}/";
+                DriveUrl = $"http://127.0.0.1:{TestHost.FreePort()}/";
                 Environment.SetEnvironmentVariable("CBFS_PORT", new Uri(DriveUrl).Port.ToString());
                 _settings["TaskQueueFilename"] = Path.Combine(Temp, "queue", "TaskQueue.dat");
                 _settings["DelayedOperationInterval"] = "500";
@@ -139,15 +141,6 @@ namespace CoreData.Tests.Engine
                 Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what + " " + LastError);
                 Thread.Sleep(100);
             }
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         public void Dispose()

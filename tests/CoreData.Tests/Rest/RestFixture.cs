@@ -40,10 +40,7 @@ namespace CoreData.Tests.Rest
             }
             Directory.CreateDirectory(Path.Combine(seed, "ws", "list", "sub"));
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = TestHost.FreePort();
             Url = $"http://127.0.0.1:{port}/";
             var exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(StandInServer).Assembly.CodeBase).LocalPath), "CoreDataServer.exe");
             _process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --root \"{seed}\" --user {User} --password {Password}" + (directUpload ? " --direct-upload" : ""))
