@@ -54,11 +54,7 @@ namespace CoreData.Tests.Addin
             File.WriteAllText(Path.Combine(Temp, "releases", "CoreData Outlook Plugin 99.0.0.0.msi"), "msi");
             var port = TestHost.FreePort();
             ServerUrl = $"http://127.0.0.1:{port}/";
-            var exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(AddinFixture).Assembly.CodeBase).LocalPath), "CoreDataServer.exe");
-            _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --root \"{Temp}/seed\" --user alice --password secret --releases \"{Temp}/releases\"")
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            _server.BeginOutputReadLine();
-            _server.BeginErrorReadLine();
+            _server = TestHost.StartServer(port, $"--root \"{Temp}/seed\" --user alice --password secret --releases \"{Temp}/releases\"");
             WaitFor(() => Requests() != null, "the server stand-in");
             Assert.Equal(HttpStatusCode.OK, Send("api/v2/user/projects/favorite/1/", "POST"));
 

@@ -39,6 +39,17 @@ namespace CoreData.Tests.Common
     {
         private IDictionary<string, string> _appSettings;
 
+        /// <summary>Starts the document server stand-in, built beside the tests, on 127.0.0.1.</summary>
+        public static System.Diagnostics.Process StartServer(int port, string arguments)
+        {
+            var exe = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(new Uri(typeof(TestHost).Assembly.CodeBase).LocalPath), "CoreDataServer.exe");
+            var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" --port {port} {arguments}")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            return server;
+        }
+
         /// <summary>A port on 127.0.0.1 that nothing listens on.</summary>
         public static int FreePort()
         {

@@ -49,11 +49,7 @@ namespace CoreData.Tests.Desktop
             File.WriteAllText(Path.Combine(seed, "report.docx"), "report");
             var port = TestHost.FreePort();
             ServerUrl = $"http://127.0.0.1:{port}/";
-            var exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(DesktopFixture).Assembly.CodeBase).LocalPath), "CoreDataServer.exe");
-            _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --root \"{Path.GetDirectoryName(Path.GetDirectoryName(seed))}\" --user {User} --password {Password}")
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            _server.BeginOutputReadLine();
-            _server.BeginErrorReadLine();
+            _server = TestHost.StartServer(port, $"--root \"{Path.GetDirectoryName(Path.GetDirectoryName(seed))}\" --user {User} --password {Password}");
             WaitFor(() => Requests() != null, "the server stand-in");
 
             var listenerPort = TestHost.FreePort();

@@ -56,11 +56,7 @@ namespace CoreData.Tests.Engine
             File.WriteAllText(Path.Combine(seed, "ws", "docs", "lost.txt"), "first");
 
             ServerUrl = $"http://127.0.0.1:{TestHost.FreePort()}";
-            var exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(DriveFixture).Assembly.CodeBase).LocalPath), "CoreDataServer.exe");
-            _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {new Uri(ServerUrl).Port} --root \"{seed}\" --user {User} --password {Password}")
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            _server.BeginOutputReadLine();
-            _server.BeginErrorReadLine();
+            _server = TestHost.StartServer(new Uri(ServerUrl).Port, $"--root \"{seed}\" --user {User} --password {Password}");
             try
             {
                 WaitFor(() => Get(ServerUrl + "/generate_204") != null, "the server stand-in");

@@ -42,11 +42,7 @@ namespace CoreData.Tests.Rest
 
             var port = TestHost.FreePort();
             Url = $"http://127.0.0.1:{port}/";
-            var exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(StandInServer).Assembly.CodeBase).LocalPath), "CoreDataServer.exe");
-            _process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --root \"{seed}\" --user {User} --password {Password}" + (directUpload ? " --direct-upload" : ""))
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
+            _process = TestHost.StartServer(port, $"--root \"{seed}\" --user {User} --password {Password}" + (directUpload ? " --direct-upload" : ""));
             var deadline = DateTime.UtcNow.AddSeconds(60);
             while (Requests() == null)
             {
