@@ -17,7 +17,7 @@ namespace CoreData.Outlook.Addin
         /// <summary>
         /// Per-user roaming folder, e.g. %APPDATA%\CoreData Solutions\Outlook Addin.
         /// </summary>
-        public override string LogLocation => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"CoreData Solutions\Outlook Addin");
+        public override string LogLocation => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CoreData Solutions", "Outlook Addin");
         
         public override bool SendToCompany(object sender, SendLogInfo info)
         {
