@@ -69,20 +69,12 @@ namespace CoreData.Tests.Addin
             registry.SetValue("ConnectivityCheckUrl", ServerUrl + "generate_204");
             registry.SetValue("VersionUrl", ServerUrl + "updates/versions.json");
 
-            var ready = new ManualResetEventSlim();
-            var ui = new Thread(() =>
+            _ui = TestHost.StartUiThread(() =>
             {
-                _ui = new Control();
-                _ = _ui.Handle;
                 var look = new System.Windows.Forms.Timer { Interval = 200 };
                 look.Tick += (s, e) => AnswerDialogs();
                 look.Start();
-                ready.Set();
-                Application.Run();
-            }) { IsBackground = true };
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            ready.Wait();
+            });
             Outlook.CurrentExplorer = new ExplorerClass();
             OnUi(() =>
             {

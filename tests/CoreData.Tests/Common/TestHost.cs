@@ -50,6 +50,28 @@ namespace CoreData.Tests.Common
             return server;
         }
 
+        /// <summary>
+        /// Starts an STA thread that pumps messages, as a program's UI thread does; the returned control
+        /// marshals calls onto it. onStart runs on that thread before the loop.
+        /// </summary>
+        public static System.Windows.Forms.Control StartUiThread(Action onStart = null)
+        {
+            System.Windows.Forms.Control ui = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                ui = new System.Windows.Forms.Control();
+                _ = ui.Handle;
+                onStart?.Invoke();
+                ready.Set();
+                System.Windows.Forms.Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return ui;
+        }
+
         /// <summary>A port on 127.0.0.1 that nothing listens on.</summary>
         public static int FreePort()
         {

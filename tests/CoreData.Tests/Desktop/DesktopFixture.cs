@@ -64,17 +64,7 @@ namespace CoreData.Tests.Desktop
                 new CoreData.Desktop.Module(), this);
 
             // The program's UI thread: the tray notifier is made and pumped there, as Application.Run does.
-            var ready = new ManualResetEventSlim();
-            var ui = new Thread(() =>
-            {
-                _ui = new Control();
-                _ = _ui.Handle;
-                ready.Set();
-                Application.Run();
-            }) { IsBackground = true };
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            ready.Wait();
+            _ui = TestHost.StartUiThread();
             OnUi(() => Get<ITrayNotifier>());
 
             CBFSHandler.Register();
