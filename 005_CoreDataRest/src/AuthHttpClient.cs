@@ -137,11 +137,6 @@ namespace CoreData.Rest
                     await data.CopyToAsync(reqStream, 4096, ct, progress).ConfigureAwait(false);
                 }
             }
-            else if (method == HttpMethod.POST || method == HttpMethod.PUT)
-            {
-                // An empty POST or PUT still states its length: Mono sends none, which servers refuse (411).
-                request.ContentLength = 0;
-            }
 
             var response = await request.GetResponseAsync().ConfigureAwait(false);
 
@@ -172,11 +167,6 @@ namespace CoreData.Rest
                                 stream.Write(buffer, 0, len);
                             }
                         }
-                    }
-                    else if (method == HttpMethod.POST || method == HttpMethod.PUT)
-                    {
-                        // An empty POST or PUT still states its length: Mono sends none, which servers refuse (411).
-                        req.ContentLength = 0;
                     }
                 }, reprocessUnauthorizedException);
         }

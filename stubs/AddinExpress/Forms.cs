@@ -68,15 +68,5 @@ namespace AddinExpress.OL
             form.RaiseBeforeFormShow();
             return form;
         }
-
-        /// <summary>The inspector closes: its form is disposed.</summary>
-        public void CloseForm(object inspector)
-        {
-            foreach (var form in _instances.Where(f => f.InspectorObj == inspector).ToList())
-            {
-                _instances.Remove(form);
-                form.Dispose();
-            }
-        }
     }
 }

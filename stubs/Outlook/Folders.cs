@@ -135,8 +135,5 @@ namespace Microsoft.Office.Interop.Outlook
             if (List.Remove(item))
                 ItemRemove?.Invoke();
         }
-
-        /// <summary>Raises ItemChange for an item of this folder (a host calls it after changing one).</summary>
-        public void RaiseItemChange(object item) => ItemChange?.Invoke(item);
     }
 }

@@ -42,7 +42,6 @@ namespace Microsoft.Office.Interop.Outlook
         public PropertyAccessor PropertyAccessor { get; } = new PropertyAccessor();
         public int SaveCount { get; private set; }
         public bool Sent { get; private set; }
-        public bool Displayed { get; private set; }
 
         public string To { get => Recipients.Names(OlMailRecipientType.olTo); set => Recipients.Replace(OlMailRecipientType.olTo, value); }
         public string CC { get => Recipients.Names(OlMailRecipientType.olCC); set => Recipients.Replace(OlMailRecipientType.olCC, value); }
@@ -65,10 +64,9 @@ namespace Microsoft.Office.Interop.Outlook
             Application?.Session.GetDefaultFolder(OlDefaultFolders.olFolderSentMail).Items.Add(this);
         }
 
-        /// <summary>Shows nothing: records that the item was displayed (modal or not).</summary>
+        /// <summary>Shows nothing: adds the item to the application's displayed items (modal or not).</summary>
         public void Display(object Modal = null)
         {
-            Displayed = true;
             Application?.DisplayedItems.Add(this);
         }
 

@@ -55,7 +55,7 @@ namespace CoreData.Tests.Addin
             var port = TestHost.FreePort();
             ServerUrl = $"http://127.0.0.1:{port}/";
             _server = TestHost.StartServer(port, $"--root \"{Temp}/seed\" --user alice --password secret --releases \"{Temp}/releases\"");
-            WaitFor(() => Requests() != null, "the server stand-in");
+            TestHost.WaitFor(() => Requests() != null, "the server stand-in");
             Assert.Equal(HttpStatusCode.OK, Send("api/v2/user/projects/favorite/1/", "POST"));
 
             using (var key = Registry.CurrentUser.CreateSubKey(SettingsKey))
@@ -132,16 +132,6 @@ namespace CoreData.Tests.Addin
             request.ContentLength = 0;
             request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("alice:secret"));
             using (var response = (HttpWebResponse)request.GetResponse()) return response.StatusCode;
-        }
-
-        public static void WaitFor(Func<bool> condition, string what, int seconds = 30)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
-                Thread.Sleep(100);
-            }
         }
 
         private void AnswerDialogs()

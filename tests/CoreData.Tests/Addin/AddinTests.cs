@@ -6,6 +6,7 @@ using CoreData.Common.Logging;
 using CoreData.Common.SystemInformation;
 using Microsoft.Office.Interop.Outlook;
 using Xunit;
+using CoreData.Tests.Common;
 
 namespace CoreData.Tests.Addin
 {
@@ -32,7 +33,7 @@ namespace CoreData.Tests.Addin
         private string WaitForDialog(string part)
         {
             string found = null;
-            AddinFixture.WaitFor(() => (found = _app.Dialogs.FirstOrDefault(d => d.Contains(part))) != null, "a dialog with " + part);
+            TestHost.WaitFor(() => (found = _app.Dialogs.FirstOrDefault(d => d.Contains(part))) != null, "a dialog with " + part);
             return found;
         }
 
@@ -60,7 +61,7 @@ namespace CoreData.Tests.Addin
             _app.Outlook.CurrentExplorer = explorer;
             var posts = FilingPosts();
             Click(SendContext, explorer.Selection);
-            AddinFixture.WaitFor(() => FilingPosts() > posts, "the filing page request");
+            TestHost.WaitFor(() => FilingPosts() > posts, "the filing page request");
             Assert.Contains("Failed to upload message content", WaitForDialog("Message upload failed"));
             Assert.Null(mail.UserProperties.Find(MessageId));
         }
@@ -77,7 +78,7 @@ namespace CoreData.Tests.Addin
             Assert.Equal("id1", button.Id);
             Assert.Equal("P0001 - City Library", button.Caption);
             _app.Post(() => button.PerformClick(explorer.Selection));
-            AddinFixture.WaitFor(() => _app.Requests().Any(r => r.StartsWith("POST /outlook/file/?") && r.Contains("project_id=1")), "filing to project 1");
+            TestHost.WaitFor(() => _app.Requests().Any(r => r.StartsWith("POST /outlook/file/?") && r.Contains("project_id=1")), "filing to project 1");
         }
 
         [Fact]
@@ -102,8 +103,8 @@ namespace CoreData.Tests.Addin
             _app.Outlook.CurrentInspector = compose;
             Click(SendAndFile, compose);
             var sent = _app.Outlook.Session.GetDefaultFolder(OlDefaultFolders.olFolderSentMail);
-            AddinFixture.WaitFor(() => sent.Items.OfType<MailItem>().Any(m => m.Subject == draft.Subject), "the mail in Sent Items");
-            AddinFixture.WaitFor(() => _app.Requests().Any(r => r.StartsWith("POST /outlook/file/?") && r.Contains("type=outgoing")), "filing of the sent mail");
+            TestHost.WaitFor(() => sent.Items.OfType<MailItem>().Any(m => m.Subject == draft.Subject), "the mail in Sent Items");
+            TestHost.WaitFor(() => _app.Requests().Any(r => r.StartsWith("POST /outlook/file/?") && r.Contains("type=outgoing")), "filing of the sent mail");
         }
 
         [Fact]

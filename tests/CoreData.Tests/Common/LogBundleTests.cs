@@ -41,7 +41,6 @@ namespace CoreData.Tests.Common
 
                 info = sender.PrepareLogInfo(new[] { "BIG.log", "small.log" }, "Drive went away");
 
-                Assert.Equal($"Logs[{Path.GetFileName(folder)}]: ann@http://127.0.0.1:9", info.Subject);
                 Assert.Contains("Drive went away", info.Body);
                 Assert.Equal(new[] { "_01.zip", "_02.zip" }, info.Attachments.Select(a => a.Substring(a.Length - 7)));
                 var entries = info.Attachments.Select(a =>

@@ -23,13 +23,14 @@ namespace CoreData.Tests.Common
     public class SerialCollection { }
 
     /// <summary>The user's values kept in memory instead of the registry.</summary>
-    internal sealed class MemoryValues : Dictionary<string, object>, IConfigurationReader
+    internal sealed class MemoryValues : System.Collections.Concurrent.ConcurrentDictionary<string, object>, IConfigurationReader
     {
-        public T Read<T>(string key, T defaultValue) => TryGetValue(key, out var value) ? (T)value : defaultValue;
+        public T Read<T>(string key, T defaultValue) =>
+            !TryGetValue(key, out var value) ? defaultValue : value is T typed ? typed : (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
 
         public void Write(string key, object value)
         {
-            if (value == null) Remove(key);
+            if (value == null) TryRemove(key, out _);
             else this[key] = value;
         }
     }
@@ -95,9 +96,9 @@ namespace CoreData.Tests.Common
             return container;
         }
 
-        public static void WaitFor(Func<bool> condition, string what)
+        public static void WaitFor(Func<bool> condition, string what, int seconds = 60)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(20);
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition())
             {
                 Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);

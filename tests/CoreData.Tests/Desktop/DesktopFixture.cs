@@ -38,7 +38,7 @@ namespace CoreData.Tests.Desktop
         public readonly string Temp = Path.Combine(Path.GetTempPath(), "desktop-" + Guid.NewGuid().ToString("N"));
         public readonly string ServerUrl, CddsUrl;
         public readonly DependencyContainer Container = new DependencyContainerFactory().GetObject();
-        private readonly Values _values = new Values();
+        private readonly MemoryValues _values = new MemoryValues();
         private readonly Process _server;
         private Control _ui;
 
@@ -50,7 +50,7 @@ namespace CoreData.Tests.Desktop
             var port = TestHost.FreePort();
             ServerUrl = $"http://127.0.0.1:{port}/";
             _server = TestHost.StartServer(port, $"--root \"{Path.GetDirectoryName(Path.GetDirectoryName(seed))}\" --user {User} --password {Password}");
-            WaitFor(() => Requests() != null, "the server stand-in");
+            TestHost.WaitFor(() => Requests() != null, "the server stand-in");
 
             var listenerPort = TestHost.FreePort();
             CddsUrl = $"http://localhost:{listenerPort}/";
@@ -123,16 +123,6 @@ namespace CoreData.Tests.Desktop
             catch (WebException) { return (0, null, null); }
         }
 
-        public static void WaitFor(Func<bool> condition, string what)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
-                Thread.Sleep(100);
-            }
-        }
-
         public void Dispose()
         {
             try { Get<ICDDSService>().Stop().Wait(10000); } catch (Exception) { }
@@ -155,16 +145,5 @@ namespace CoreData.Tests.Desktop
         public void ShowConnectionState(string connectionState, ToolTipIcon icon, bool statusBar = true) { }
         public void MaybeLogin() { }
         public void NotifyConnected(bool showNotification = true) { }
-
-        private sealed class Values : ConcurrentDictionary<string, object>, IConfigurationReader
-        {
-            public T Read<T>(string key, T defaultValue) => TryGetValue(key, out var value) ? (T)value : defaultValue;
-
-            public void Write(string key, object value)
-            {
-                if (value == null) TryRemove(key, out _);
-                else this[key] = value;
-            }
-        }
     }
 }

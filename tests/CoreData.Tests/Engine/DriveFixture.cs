@@ -41,8 +41,7 @@ namespace CoreData.Tests.Engine
         public readonly string Temp = Path.Combine(Path.GetTempPath(), "drive-" + Guid.NewGuid().ToString("N"));
         public readonly string ServerUrl, DriveUrl;
         public readonly DependencyContainer Container = new DependencyContainerFactory().GetObject();
-        public static Exception LastError;
-        private readonly Settings _settings = new Settings();
+        private readonly MemoryValues _settings = new MemoryValues();
 
         public DriveFixture()
         {
@@ -59,7 +58,7 @@ namespace CoreData.Tests.Engine
             _server = TestHost.StartServer(new Uri(ServerUrl).Port, $"--root \"{seed}\" --user {User} --password {Password}");
             try
             {
-                WaitFor(() => Get(ServerUrl + "/generate_204") != null, "the server stand-in");
+                TestHost.WaitFor(() => Get(ServerUrl + "/generate_204") != null, "the server stand-in");
 
                 DriveUrl = $"http://127.0.0.1:{TestHost.FreePort()}/";
                 Environment.SetEnvironmentVariable("CBFS_PORT", new Uri(DriveUrl).Port.ToString());
@@ -86,7 +85,7 @@ namespace CoreData.Tests.Engine
                 try { Get<ILocalRecoveryStore>().Initialize(User + ":" + Password); }
                 finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
                 foreach (var task in Get<ITaskPersistor>().Load()) Get<ITaskManager>().QueueTask(task);
-                WaitFor(() => Get(DriveUrl) != null, "the mounted drive");
+                TestHost.WaitFor(() => Get(DriveUrl) != null, "the mounted drive");
             }
             catch
             {
@@ -126,17 +125,7 @@ namespace CoreData.Tests.Engine
                 var (status, body) = Send("GET", url);
                 return (int)status < 300 ? body : null;
             }
-            catch (Exception e) { LastError = e; return null; }
-        }
-
-        public static void WaitFor(Func<bool> condition, string what, int seconds = 60)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what + " " + LastError);
-                Thread.Sleep(100);
-            }
+            catch (Exception) { return null; }
         }
 
         public void Dispose()
@@ -161,17 +150,5 @@ namespace CoreData.Tests.Engine
         public void NotifyConnectionLost(bool explicitConnectionCheck, bool? isConnectionLost = null, string explanation = null) { }
         public Assembly Assembly => typeof(DriveFixture).Assembly;
         public string ExternalUserAgent { get; set; }
-
-        private sealed class Settings : ConcurrentDictionary<string, string>, IConfigurationReader
-        {
-            public T Read<T>(string key, T defaultValue) =>
-                TryGetValue(key, out var value) ? (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture) : defaultValue;
-
-            public void Write(string key, object value)
-            {
-                if (value == null) TryRemove(key, out _);
-                else this[key] = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
-            }
-        }
     }
 }

@@ -10,6 +10,7 @@ using CoreData.Desktop.Engine.Node.Cache;
 using CoreData.Rest.Contracts.Nodes;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using CoreData.Tests.Common;
 
 namespace CoreData.Tests.Engine
 {
@@ -38,9 +39,9 @@ namespace CoreData.Tests.Engine
         private string ServerContent(string path) => _drive.Get($"{_drive.ServerUrl}/api/v2/files/{Server(path)["id"]}/content/");
 
         private void WaitForServer(string path, string content) =>
-            DriveFixture.WaitFor(() => Server(path) != null && ServerContent(path) == content, $"{path} holding \"{content}\" on the server");
+            TestHost.WaitFor(() => Server(path) != null && ServerContent(path) == content, $"{path} holding \"{content}\" on the server");
 
-        private void WaitForQueue() => DriveFixture.WaitFor(() => !_drive.Get<ITaskManager>().GetTasksInfo().Any(), "an empty task queue");
+        private void WaitForQueue() => TestHost.WaitFor(() => !_drive.Get<ITaskManager>().GetTasksInfo().Any(), "an empty task queue");
 
         /// <summary>The drive's listing of a folder: name and attributes.</summary>
         private System.Collections.Generic.Dictionary<string, uint> Listing(string folder) =>
@@ -69,7 +70,7 @@ namespace CoreData.Tests.Engine
         public void CreatesAFolder()
         {
             Assert.Equal(HttpStatusCode.Created, Drive("MKCOL", "ws/docs/made").Status);
-            DriveFixture.WaitFor(() => (string)Server("/ws/docs/made")?["type"] == "Folder", "the new folder on the server");
+            TestHost.WaitFor(() => (string)Server("/ws/docs/made")?["type"] == "Folder", "the new folder on the server");
             Assert.Equal(0x10u, Listing("ws/docs")["made"] & 0x10);
         }
 
@@ -89,7 +90,7 @@ namespace CoreData.Tests.Engine
         public void DeletesAFile()
         {
             Assert.Equal(HttpStatusCode.NoContent, Drive("DELETE", "ws/docs/gone.txt").Status);
-            DriveFixture.WaitFor(() => Server("/ws/docs/gone.txt") == null, "the delete on the server");
+            TestHost.WaitFor(() => Server("/ws/docs/gone.txt") == null, "the delete on the server");
             Assert.DoesNotContain("gone.txt", Drive("GET", "ws/docs").Body);
         }
 

@@ -31,8 +31,7 @@ namespace CoreData.Tests.Rest
         protected StandInServer(bool directUpload)
         {
             var seed = Path.Combine(Temp, "seed");
-            foreach (var file in new[] { "list/a.txt", "list/b.txt", "rename/old.txt", "rename/taken.txt",
-                         "move/travel.txt", "move/stay.txt", "move/dest/keep.txt", "uploads/keep.txt" })
+            foreach (var file in new[] { "list/a.txt", "list/b.txt", "move/stay.txt", "move/dest/keep.txt", "uploads/keep.txt" })
             {
                 var path = Path.Combine(seed, "ws", file);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));

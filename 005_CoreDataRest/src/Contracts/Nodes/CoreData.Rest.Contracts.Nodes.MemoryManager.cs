@@ -48,14 +48,12 @@ namespace CoreData.Rest.Contracts.Nodes
 			}
 		}
 
-		public static long GetUsedSize() => Alive().Sum(c => c.GetSize());
-
 		/// <summary>
 		/// True when the contents and the given extra size exceed MAX_SIZE.
 		/// </summary>
 		public static bool IsFull(long size)
 		{
-			return MAX_SIZE > 0 && GetUsedSize() + size > MAX_SIZE;
+			return MAX_SIZE > 0 && Alive().Sum(c => c.GetSize()) + size > MAX_SIZE;
 		}
 
 		/// <summary>
