@@ -1,4 +1,5 @@
-// Stand-in for CoreWebView2 (Edge runtime not available under Mono): navigates with plain HTTP and answers the element scripts this program runs.
+// Stand-in for CoreWebView2 (Edge runtime not available under Mono): navigates with plain HTTP, has its control show the
+// page's forms as plain controls, and answers the element scripts this program runs.
 using System;
 using System.IO;
 using System.Linq;
@@ -50,11 +51,13 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<string> ExecuteScriptAsync(string javaScript)
         {
-            return Task.FromResult(DomScript.Evaluate(_document, javaScript));
+            string result = DomScript.Evaluate(_document, javaScript);
+            _owner.FollowElements();
+            return Task.FromResult(result);
         }
 
         // Like the browser, navigation runs in the background; a newer navigation supersedes an older one.
-        private void StartNavigation(Uri uri, string method, byte[] body, string headers)
+        internal void StartNavigation(Uri uri, string method, byte[] body, string headers)
         {
             int id = Interlocked.Increment(ref _navigationId);
             Task.Run(() => RunNavigation(id, uri, method, body, headers));
@@ -109,6 +112,7 @@ namespace Microsoft.Web.WebView2.Core
                     n.GetAttributeValue("rel", "").Split(' ').Contains("icon", StringComparer.OrdinalIgnoreCase) && n.Attributes["href"] != null);
                 FaviconUri = icon != null ? new Uri(uri, icon.Attributes["href"].DeEntitizeValue).AbsoluteUri : string.Empty;
                 _owner.SetSource(uri);
+                _owner.ShowForms(document, uri);
                 _owner.RaiseNavigationCompleted(new CoreWebView2NavigationCompletedEventArgs(status > 0 && status < 400, status, error));
                 return;
             }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using CoreData.Common.Config;
@@ -41,14 +40,15 @@ namespace CoreData.Tests.WebView
                         operations.Initialize();
                         form = (Form)typeof(WebViewOperations).GetField("_webBrowserForm", Private).GetValue(operations);
                         var view = (WebView2)typeof(WebViewForm).GetField("webView", Private).GetValue(form);
-                        // The person's part: on each sign-in page, submit the form (a wrong password first), as a click would.
+                        // The person's part: on each sign-in page, fill in the fields and click the button (a wrong password first).
                         view.NavigationCompleted += (s, e) =>
                         {
                             if (view.Source.AbsolutePath.StartsWith("/doc/")) return;
                             signInPages.Add(e.HttpStatusCode);
-                            var fields = $"username={StandInServer.User}&password={(signInPages.Count == 1 ? "wrong" : StandInServer.Password)}";
-                            view.CoreWebView2.NavigateWithWebResourceRequest(view.CoreWebView2.Environment.CreateWebResourceRequest(
-                                _server.Url + "accounts/login/", "POST", new MemoryStream(Encoding.ASCII.GetBytes(fields)), "Content-Type: application/x-www-form-urlencoded"));
+                            var boxes = view.Controls.OfType<TextBox>().ToList();
+                            boxes.Single(b => !b.UseSystemPasswordChar).Text = StandInServer.User;
+                            boxes.Single(b => b.UseSystemPasswordChar).Text = signInPages.Count == 1 ? "wrong" : StandInServer.Password;
+                            view.Controls.OfType<Button>().Single().PerformClick();
                         };
                         cookies = operations.SignInWithBrowser(_server.Url);
                     }
