@@ -1,11 +1,9 @@
 // Example host: the user at the screen. Answers each modal dialog the add-in shows (printing it) and, on the filing
-// page, picks the project and clicks Save, as a person would.
+// page, keeps the offered project and clicks Save, as a person would.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CoreData.Outlook.Addin;
@@ -79,7 +77,7 @@ namespace OutlookHost
 
         /// <summary>
         /// The filing page: once its Save button is enabled (the add-in enables it when the mails are uploaded), the
-        /// user keeps the preselected project (or takes the first) and submits the form. Other pages are printed.
+        /// user keeps the project the list offers and clicks Save. Other pages are printed.
         /// </summary>
         private async Task ReadPage(WebView2 web)
         {
@@ -90,21 +88,16 @@ namespace OutlookHost
                     Console.WriteLine("  [page] " + error);
                 if (await Get(web, "document.getElementById(\"olk_operation_done\").innerText") is string filed)
                     Console.WriteLine("  [page] " + filed);
-                var action = await Get(web, "document.getElementById(\"filing_form\").getAttribute(\"action\")");
-                if (action == null)
+                var save = web.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "Save");
+                if (save == null)
                     return;
-                var source = web.Source;
-                for (var i = 0; i < 120 && await Get(web, "document.getElementById(\"_save\").disabled") == "true"; i++)
+                for (var i = 0; i < 120 && !save.Enabled && !save.IsDisposed; i++)
                     await Task.Delay(250);
-                if (web.IsDisposed || web.Source != source)
+                if (save.IsDisposed || !save.Enabled)
                     return;
-                var project = await Get(web, "document.querySelector(\"#project option[selected]\").getAttribute(\"value\")")
-                              ?? await Get(web, "document.querySelector(\"#project option\").getAttribute(\"value\")");
-                Console.WriteLine($"  [page] {await Get(web, "document.querySelector(\"form p\").innerText")} project {project}: Save");
-                var body = new MemoryStream(Encoding.UTF8.GetBytes("project=" + Uri.EscapeDataString(project ?? string.Empty)));
-                var request = web.CoreWebView2.Environment.CreateWebResourceRequest(new Uri(source, action).AbsoluteUri, "POST", body,
-                    "Content-Type: application/x-www-form-urlencoded\r\n");
-                web.CoreWebView2.NavigateWithWebResourceRequest(request);
+                var project = web.Controls.OfType<ComboBox>().FirstOrDefault();
+                Console.WriteLine($"  [page] {await Get(web, "document.querySelector(\"form p\").innerText")} {project?.Text}: Save");
+                save.PerformClick();
             }
             finally
             {
