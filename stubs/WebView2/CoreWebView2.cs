@@ -73,7 +73,6 @@ namespace Microsoft.Web.WebView2.Core
 
                 int status = 0;
                 string html = string.Empty;
-                var error = CoreWebView2WebErrorStatus.Unknown;
                 Uri next = null;
                 try
                 {
@@ -92,13 +91,9 @@ namespace Microsoft.Web.WebView2.Core
                         }
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    var ex = e as WebException ?? new WebException(e.Message);
-                    error = ex.Status == WebExceptionStatus.NameResolutionFailure ? CoreWebView2WebErrorStatus.HostNameNotResolvable
-                        : ex.Status == WebExceptionStatus.ConnectFailure ? CoreWebView2WebErrorStatus.CannotConnect
-                        : ex.Status == WebExceptionStatus.Timeout ? CoreWebView2WebErrorStatus.Timeout
-                        : CoreWebView2WebErrorStatus.Unknown;
+                    // No answer: status 0 and an empty page.
                 }
                 if (id != _navigationId) return;
                 if (next != null) { uri = next; continue; }
@@ -113,7 +108,7 @@ namespace Microsoft.Web.WebView2.Core
                 FaviconUri = icon != null ? new Uri(uri, icon.Attributes["href"].DeEntitizeValue).AbsoluteUri : string.Empty;
                 _owner.SetSource(uri);
                 _owner.ShowForms(document, uri);
-                _owner.RaiseNavigationCompleted(new CoreWebView2NavigationCompletedEventArgs(status > 0 && status < 400, status, error));
+                _owner.RaiseNavigationCompleted(new CoreWebView2NavigationCompletedEventArgs(status));
                 return;
             }
         }
@@ -165,16 +160,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, int httpStatusCode, CoreWebView2WebErrorStatus webErrorStatus)
-        {
-            IsSuccess = isSuccess;
-            HttpStatusCode = httpStatusCode;
-            WebErrorStatus = webErrorStatus;
-        }
-        public bool IsSuccess { get; }
+        internal CoreWebView2NavigationCompletedEventArgs(int httpStatusCode) { HttpStatusCode = httpStatusCode; }
         public int HttpStatusCode { get; }
-        public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     }
-
-    public enum CoreWebView2WebErrorStatus { Unknown = 0, Timeout = 7, HostNameNotResolvable = 8, CannotConnect = 12 }
 }

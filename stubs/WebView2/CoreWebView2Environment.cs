@@ -7,14 +7,10 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2Environment
     {
-        internal CoreWebView2Environment(string userDataFolder) { UserDataFolder = userDataFolder; }
-
-        public string UserDataFolder { get; }
-
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
             if (!string.IsNullOrEmpty(userDataFolder)) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment(userDataFolder));
+            return Task.FromResult(new CoreWebView2Environment());
         }
 
         public CoreWebView2WebResourceRequest CreateWebResourceRequest(string uri, string method, Stream postData, string headers)

@@ -1,7 +1,7 @@
 // Stand-in for the WebView2 WinForms control (Edge runtime not available under Mono): only the members this program uses.
 // It shows the forms of the loaded page as plain controls and nothing else (no CSS, no layout, no script): text and
-// password inputs as TextBoxes under their label's text, selects as ComboBoxes, submit buttons as Buttons; hidden inputs
-// are kept. A button, or Enter in a text box, submits its form through the web view's own navigation.
+// password inputs as TextBoxes, selects as ComboBoxes, submit buttons as Buttons; hidden inputs are kept. A button
+// submits its form through the web view's own navigation.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -36,14 +36,14 @@ namespace Microsoft.Web.WebView2.WinForms
             get { return _source; }
             set
             {
-                if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this, new CoreWebView2Environment(null));
+                if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this, new CoreWebView2Environment());
                 CoreWebView2.Navigate(value.AbsoluteUri);
             }
         }
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null, object controllerOptions = null)
         {
-            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this, environment ?? new CoreWebView2Environment(null));
+            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this, environment ?? new CoreWebView2Environment());
             return Task.CompletedTask;
         }
 
@@ -69,7 +69,6 @@ namespace Microsoft.Web.WebView2.WinForms
                 foreach (var form in document.DocumentNode.Descendants("form"))
                 {
                     var fields = new List<KeyValuePair<string, Func<string>>>();
-                    Button first = null;
                     foreach (var node in form.Descendants().Where(n => n.Name == "input" || n.Name == "select" || n.Name == "button"))
                     {
                         string name = Attr(node, "name"), value = Attr(node, "value") ?? "";
@@ -101,20 +100,8 @@ namespace Microsoft.Web.WebView2.WinForms
                             var button = new Button { Text = node.Name == "button" ? HtmlEntity.DeEntitize(node.InnerText).Trim() : Attr(node, "value") ?? "Submit", AutoSize = true };
                             button.Click += (s, e) => Submit(form, uri, fields.Concat(new[] { new KeyValuePair<string, Func<string>>(name, () => value) }));
                             control = button;
-                            first = first ?? button;
                         }
                         else continue;
-                        string id = Attr(node, "id");
-                        var label = node.Ancestors("label").FirstOrDefault() ?? form.Descendants("label").FirstOrDefault(l => id != null && Attr(l, "for") == id);
-                        if (label != null && !(control is Button))
-                        {
-                            string text = string.Concat(label.Descendants("#text").Where(t => !t.Ancestors().Contains(node)).Select(t => t.InnerText));
-                            var caption = new Label { Text = HtmlEntity.DeEntitize(text).Trim(), AutoSize = true, Location = new Point(12, top) };
-                            Controls.Add(caption);
-                            top += caption.Height + 2;
-                        }
-                        // A browser submits a form on Enter in one of its text boxes, as its first button would.
-                        if (control is TextBox) control.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) first?.PerformClick(); };
                         control.Location = new Point(12, top);
                         control.Enabled = node.Attributes["disabled"] == null;
                         Controls.Add(control);
