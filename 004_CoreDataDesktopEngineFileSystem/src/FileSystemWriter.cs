@@ -608,7 +608,8 @@ namespace CoreData.Desktop.Engine.FileSystem
                             else
                             {
                                 Log.Debug($"Rename of commited node: {srcNode.Path} -> {suggestedName}");
-                                _delayedRenameManager.Create(srcNode, suggestedName);
+                                if (isTheSameFolder)
+                                    _delayedRenameManager.Create(srcNode, suggestedName);
                                 // The cache update relies on the node id, which a committed node
                                 // always has.
                                 _fileSystemStorages.Cache.UpdateDocumentCache(srcNode); // Here we need Id!

@@ -53,6 +53,7 @@ namespace CoreData.Tests.Engine
             File.WriteAllText(Path.Combine(seed, "ws", "docs", "old.txt"), "old name");
             File.WriteAllText(Path.Combine(seed, "ws", "docs", "gone.txt"), "to delete");
             File.WriteAllText(Path.Combine(seed, "ws", "docs", "travel.txt"), "to move");
+            File.WriteAllText(Path.Combine(seed, "ws", "docs", "trip.txt"), "to move and rename");
             File.WriteAllText(Path.Combine(seed, "ws", "docs", "lost.txt"), "first");
 
             ServerUrl = $"http://127.0.0.1:{TestHost.FreePort()}";

@@ -86,6 +86,14 @@ namespace CoreData.Tests.Engine
         }
 
         [Fact]
+        public void AMoveThatRenamesQueuesNoSecondRename()
+        {
+            Assert.Equal(HttpStatusCode.Created, Drive("MOVE", "ws/docs/trip.txt", destination: "/ws/archive/voyage.txt").Status);
+            Assert.Empty(_drive.Get<ITaskManager>().GetTasksInfo<RenameFileTask>(t => t.SrcFileName == "/ws/docs/trip.txt"));
+            WaitForServer("/ws/archive/voyage.txt", "to move and rename");
+        }
+
+        [Fact]
         public void DeletesAFile()
         {
             Assert.Equal(HttpStatusCode.NoContent, Drive("DELETE", "ws/docs/gone.txt").Status);
