@@ -112,6 +112,7 @@ namespace CoreData.Desktop.Forms
 		private void RecoveryForm_Load(object sender, EventArgs e)
 		{
 			Cursor.Current = Cursors.WaitCursor;
+			tvRecovery.Nodes.Clear();
 
 			var filesList = new List<string>();
 			_localRecoveryStore.ListFiles(_localRecoveryStore.RootDirectory, filesList);
