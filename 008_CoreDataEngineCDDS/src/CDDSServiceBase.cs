@@ -267,7 +267,7 @@ namespace CoreData.Engine.CDDS
 						Log.Debug($"CDDSServiceBase<TCDDSSubscriber>::Process: {request.Json}");
 						statusCode = request.Process(Subscriber);
 					}
-					catch (Exception ex) when (ex is FileNotFoundException || ex.InnerException is FileNotFoundException) // the processor wraps it in a CDDSException
+					catch (Exception e) when (e.GetBaseException() is FileNotFoundException ex)
 					{
 						Log.Error($"CDDSServiceBase<TCDDSSubscriber>: Request processing fails. Reason: {ex.Message}", ex);
 						var bubble = new Balloon(ServiceName, ex.Message, ToolTipIcon.Error, null, 10000);

@@ -10,6 +10,7 @@ using CoreData.Common;
 using CoreData.Common.Authentication;
 using CoreData.Common.Config;
 using CoreData.Common.Encryption;
+using CoreData.Common.Extensions;
 using CoreData.Common.Services;
 using CoreData.Desktop.Engine;
 using CoreData.Desktop.Engine.Filesystem;
@@ -30,7 +31,7 @@ namespace CoreData.Tests.Desktop
     /// The tray program's container as Program.Main joins it (its seven modules) against the server stand-in on a free
     /// loopback port, seeded from a temp folder. As CoredataForm_Load and InitializeConnectionDependencies do: signed in,
     /// engine started (drive mounted), node cache filled, recovery store opened, local request server started.
-    /// Doubles: the main form (its SafeInvoke runs the action where it is called) and the user's settings kept in memory.
+    /// Doubles: the main form (its SafeInvoke runs the action on the UI thread, as the form's does) and the user's settings kept in memory.
     /// </summary>
     public sealed class DesktopFixture : IDisposable, IDependencyModule, IMainForm
     {
@@ -151,7 +152,7 @@ namespace CoreData.Tests.Desktop
 
         // The main form double.
         public bool ConnectionDependenciesInitialized { get; set; }
-        public void SafeInvoke(Action action) => action();
+        public void SafeInvoke(Action action) => _ui.SafeInvoke(action);
         public void ShowConnectionState(string connectionState, ToolTipIcon icon, bool statusBar = true) { }
         public void MaybeLogin() { }
         public void NotifyConnected(bool showNotification = true) { }
