@@ -117,7 +117,7 @@ namespace CoreData.Desktop.Engine.Filesystem
 
         public void Initialize(string cryptoKeyText)
         {
-            var localRecoveryStorePath = Path.Combine(UserAppDataPath, "CoreData Solutions ehf\\CoreData Desktop\\LocalRecoveryStore");
+            var localRecoveryStorePath = Path.Combine(UserAppDataPath, "CoreData Solutions ehf", "CoreData Desktop", "LocalRecoveryStore");
             if (!File.Exists(localRecoveryStorePath))
             {
                 Directory.CreateDirectory(localRecoveryStorePath);

@@ -1,3 +1,4 @@
+using System.IO;
 using CoreData.Common;
 using CoreData.Common.Config;
 using CoreData.Common.Logging;
@@ -17,7 +18,7 @@ namespace CoreData.Desktop.Services
 		/// </summary>
 		protected override string SendLogsOutput
 		{
-			get { return @"CoreData Solutions\CoreData Desktop\SendLogs"; }
+			get { return Path.Combine("CoreData Solutions", "CoreData Desktop", "SendLogs"); }
 		}
 	}
 }

@@ -96,8 +96,8 @@ namespace CoreData.Common.WebView
             // The settings path uses the executing assembly's product name, while the environment
             // path uses App.Product. The shared profile therefore lives under one folder, e.g.
             // APPDATA\company\product\WebView\env, and each host app gets its own.
-            this._settingPath = Environment.GetEnvironmentVariable("APPDATA") + "\\" + company + "\\" + product;
-            this._environmentPath = Environment.GetEnvironmentVariable("APPDATA") + "\\" + company + "\\" + App.Product;
+            this._settingPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), company, product);
+            this._environmentPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), company, App.Product);
 
             // For this host every sign-in runs in a throwaway per-session profile instead of
             // reusing the app's environment folder.

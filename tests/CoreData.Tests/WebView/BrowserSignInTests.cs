@@ -26,8 +26,8 @@ namespace CoreData.Tests.WebView
         [Fact]
         public void SignInWithBrowserEndsWithTheSessionCookie()
         {
-            var appData = Environment.GetEnvironmentVariable("APPDATA");
-            Environment.SetEnvironmentVariable("APPDATA", Path.Combine(_server.Temp, "appdata"));
+            var appData = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_server.Temp, "appdata"));
             var signInPages = new List<int>();
             CookieCollection cookies = null;
             Exception error = null;
@@ -62,7 +62,7 @@ namespace CoreData.Tests.WebView
                 if (!ui.Join(120000)) form?.BeginInvoke((Action)form.Close);
                 Assert.True(ui.Join(10000), "the sign-in dialog did not close");
             }
-            finally { Environment.SetEnvironmentVariable("APPDATA", appData); }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData); }
 
             Assert.Null(error);
             Assert.Equal(new[] { 200, 401 }, signInPages);

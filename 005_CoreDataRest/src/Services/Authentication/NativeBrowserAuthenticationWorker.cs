@@ -183,7 +183,7 @@ namespace CoreData.Rest.Services.Authentication
                     break;
                 }
             }
-            _environmentPath = Environment.GetEnvironmentVariable("APPDATA") + "\\" + companyFolder + "\\" + fileVersionInfo.ProductName;
+            _environmentPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), companyFolder, fileVersionInfo.ProductName);
 
             if (!Directory.Exists(StorageDirectory))
                 Directory.CreateDirectory(StorageDirectory);
