@@ -9,6 +9,6 @@ namespace CoreData.Common
         ViaDefaultMailClientWithLogsLocation,
         ViaDefaultMailClientWithPassword,
         ViaMicrosoftOutlookClient,
-        OpenFolder
+        OpenFolder = ViaDefaultMailClientWithLogsLocation
     }
 }

@@ -175,6 +175,25 @@ namespace CoreData.Tests.Desktop
         }
 
         [Fact]
+        public void SendLogsToTheLogsLocationWritesTheMailsToThePickupFolder()
+        {
+            var values = _app.Get<CoreData.Common.Config.IConfigurationReader>();
+            _app.WithAppData(() =>
+            {
+                var sender = _app.Get<IDesktopLogSender>();
+                Directory.CreateDirectory(sender.LogLocation);
+                File.WriteAllText(Path.Combine(sender.LogLocation, "CoreData.Desktop.log"), "today");
+                values.Write("SendLogsType", CoreData.Common.SendLogsType.OpenFolder);
+                values.Write("SendLogEmailTo", "support@127.0.0.1");
+                values.Write("Url", "127.0.0.1"); // the sender is built as user@Url
+                try { sender.SendLogs(this, new[] { "CoreData.Desktop.log" }, "Drive went away"); }
+                finally { values.Write("SendLogsType", null); values.Write("Url", _app.ServerUrl); }
+                var pickup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CoreData Solutions", "CoreData Desktop", "SendLogs");
+                Assert.Contains("Logs[CoreData Desktop]: alice@127.0.0.1", File.ReadAllText(Directory.GetFiles(pickup, "*.eml").Single()));
+            });
+        }
+
+        [Fact]
         public void SystemInformationReportReachesTheServer()
         {
             var system = _app.Get<ISystemInformation>();
