@@ -43,7 +43,7 @@ namespace CoreData.Common.Settings
 
             InitializeComponent();
             cbAuthenticationType.DataSource = new[] { AuthenticationType.Basic, AuthenticationType.Sso, AuthenticationType.Browser, AuthenticationType.Native };
-            cbSendLogsType.DataSource = Enum.GetValues(typeof(SendLogsType));
+            cbSendLogsType.DataSource = Enum.GetValues(typeof(SendLogsType)).Cast<SendLogsType>().Distinct().ToArray();
         }
 
         public static CoredataSettingsBuilder Builder(IConfiguration configuration, IBackendVerifier backendVerifier, IWebViewOperations webViewOperations)
