@@ -542,7 +542,7 @@ namespace CoreData.Outlook.Addin
                         // even when MarkFiled throws.
                         if (mailItem != null)
                         {
-                            Marshal.ReleaseComObject(mailItem);
+                            AddinModule.Current.Marshal.ReleaseComObject(mailItem);
                         }
                     }
                 }

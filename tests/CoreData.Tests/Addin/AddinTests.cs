@@ -1,11 +1,17 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using AddinExpress.MSO;
 using AddinExpress.OL;
 using CoreData.Common.Logging;
 using CoreData.Common.SystemInformation;
+using CoreData.Outlook.Addin;
 using Microsoft.Office.Interop.Outlook;
+using Microsoft.Web.WebView2.WinForms;
 using Xunit;
+using Application = System.Windows.Forms.Application;
 
 namespace CoreData.Tests.Addin
 {
@@ -63,6 +69,32 @@ namespace CoreData.Tests.Addin
             AddinFixture.WaitFor(() => FilingPosts() > posts, "the filing page request");
             Assert.Contains("Failed to upload message content", WaitForDialog("Message upload failed"));
             Assert.Null(mail.UserProperties.Find(MessageId));
+        }
+
+        [Fact]
+        public void SendToCoreDataWithConvertedMailsMarksEveryMailFiledAndClosesTheWindow()
+        {
+            var mails = new[] { _app.Mail("Tender documents"), _app.Mail("Tender drawings") };
+            var explorer = new ExplorerClass(mails);
+            _app.Outlook.CurrentExplorer = explorer;
+            var folder = CoreMailExtractor.UploadFilesTempFolder;
+            var before = Directory.Exists(folder) ? Directory.GetDirectories(folder) : new string[0];
+            var uploads = _app.Requests().Count(r => r.StartsWith("POST /api/v2/files/upload/"));
+            Click(Send, explorer);
+            string[] saved = null;
+            AddinFixture.WaitFor(() => (saved = Directory.Exists(folder) ? Directory.GetDirectories(folder).Except(before).ToArray() : new string[0]).Length == 2, "the saved mails");
+            // MailBee holds no licence here: the .eml it would write beside each saved mail is written by hand.
+            foreach (var name in saved.SelectMany(dir => mails.Select(m => Path.Combine(dir, m.Subject + ".eml")))) File.WriteAllText(name, "Subject: Tender\r\n\r\nTender.");
+            AddinFixture.WaitFor(() => _app.Requests().Count(r => r.StartsWith("POST /api/v2/files/upload/")) == uploads + 2, "the uploads");
+            _app.OnUi(() =>
+            {
+                var web = (WebView2)Application.OpenForms.OfType<WebUIForm>().Single().Controls.Find("webView", true)[0];
+                var action = web.ExecuteScriptAsync("document.getElementById(\"filing_form\").getAttribute(\"action\")").Result.Trim('"');
+                web.CoreWebView2.NavigateWithWebResourceRequest(web.CoreWebView2.Environment.CreateWebResourceRequest(new Uri(web.Source, action).AbsoluteUri,
+                    "POST", new MemoryStream(Encoding.UTF8.GetBytes("project=1")), "Content-Type: application/x-www-form-urlencoded\r\n"));
+            });
+            AddinFixture.WaitFor(() => mails.All(m => m.UserProperties.Find(MessageId) != null), "every mail marked filed");
+            AddinFixture.WaitFor(() => !Application.OpenForms.OfType<WebUIForm>().Any(), "the filing window to close");
         }
 
         [Fact]
