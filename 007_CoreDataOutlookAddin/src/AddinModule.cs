@@ -627,11 +627,11 @@ namespace CoreData.Outlook.Addin
     /// </summary>
     private void SaveWindowPosition(int x, int y)
     {
+      var position = LoadWindowPosition();
+
       RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(REG_KEY, true);
       if (regKey == null)
         return;
-
-      var position = LoadWindowPosition();
 
       int w, h;
 

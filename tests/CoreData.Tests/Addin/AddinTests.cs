@@ -10,6 +10,7 @@ using CoreData.Common.SystemInformation;
 using CoreData.Outlook.Addin;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Web.WebView2.WinForms;
+using Microsoft.Win32;
 using Xunit;
 using Application = System.Windows.Forms.Application;
 
@@ -22,7 +23,8 @@ namespace CoreData.Tests.Addin
         private const string Send = "adxRibbonButton_f9c0c5a6a21d4fb985ed8b12bd7d816a", SendContext = "adxRibbonButton_0e60e06931ae492c9ed4b866949d14c1",
             Clear = "adxRibbonButton_891b95fcafc3473abd1035fb841593f4", SendAndFile = "adxRibbonButton_1f80a953cdd74ee5a61dec7476fdbd54",
             CheckUpdates = "adxRibbonButton_f9sdsda6a85d4fb985ed8b13cd7d816a", LogDebug = "adxRibbonButton_f9c0c5a4723499b985ed8b13563d816a",
-            LogInfo = "adxRibbonButton_f9c0c5a0953499b985e44413563d816a", Favorites = "adxRibbonMenu_c2da173cdfd047e5832a01d66c7324e8";
+            LogInfo = "adxRibbonButton_f9c0c5a0953499b985e44413563d816a", Favorites = "adxRibbonMenu_c2da173cdfd047e5832a01d66c7324e8",
+            ResetWindow = "adxRibbonButton_f9c0c5a6a21d4fb985ed8b12bd7d816c";
         private const string MessageId = "http://coredata.is/mailproperties/messageid";
         private readonly AddinFixture _app;
 
@@ -95,6 +97,17 @@ namespace CoreData.Tests.Addin
             });
             AddinFixture.WaitFor(() => mails.All(m => m.UserProperties.Find(MessageId) != null), "every mail marked filed");
             AddinFixture.WaitFor(() => !Application.OpenForms.OfType<WebUIForm>().Any(), "the filing window to close");
+        }
+
+        [Fact]
+        public void ResetWindowPositionStoresTheCentredPositionAndSaysDone()
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(AddinFixture.SettingsKey)) key.SetValue("PluginWindow", "10,20,700,500");
+            Click(ResetWindow, _app.Outlook.CurrentExplorer);
+            Assert.Contains("main screen center", WaitForDialog("Done"));
+            var screen = Screen.PrimaryScreen.Bounds;
+            using (var key = Registry.CurrentUser.OpenSubKey(AddinFixture.SettingsKey))
+                Assert.Equal($"{screen.Width / 2 - 350},{screen.Height / 2 - 250},700,500", key.GetValue("PluginWindow"));
         }
 
         [Fact]
