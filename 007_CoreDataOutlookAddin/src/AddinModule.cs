@@ -1413,14 +1413,12 @@ namespace CoreData.Outlook.Addin
     /// </summary>
     private void adxRibbonMenuSendToCoredataRecentProjects_OnCreate(object sender, ADXRibbonCreateMenuEventArgs e)
     {
-      CheckSession();
       var projects = CoreDataOutlookClient.GetRecentlyFiledProjects(CoreData);
       FillRecentProjectsRibbonMenu(e, projects);
     }
 
     private void adxRibbonMenuSendToCoredataRecentlyVisitedProjects_OnCreate(object sender, ADXRibbonCreateMenuEventArgs e)
     {
-      CheckSession();
       var projects = CoreDataOutlookClient.GetRecentlyVisitedProjects(CoreData);
       FillRecentProjectsRibbonMenu(e, projects);
     }
