@@ -37,7 +37,7 @@ namespace CoreData.Outlook.Addin
         public const string MailItemTypeOutgoing = "outgoing";
         public static string UploadFilesTempFolder
         {
-            get { return Path.GetTempPath() + @"\CDOutlookAddinUploads\";  }
+            get { return Path.Combine(Path.GetTempPath(), "CDOutlookAddinUploads");  }
         }
 
         private const string MailFileExtension = ".eml";
@@ -127,11 +127,11 @@ namespace CoreData.Outlook.Addin
             // Each message gets its own random subfolder, so two messages with the same subject
             // never overwrite each other. Passing null to ChangeExtension strips the dotted part
             // of the random name.
-            var tempMessageDirName = UploadFilesTempFolder + System.IO.Path.ChangeExtension(System.IO.Path.GetRandomFileName(), null) + @"\";
-            var tempMessageFileName = tempMessageDirName + System.IO.Path.GetRandomFileName();
+            var tempMessageDirName = Path.Combine(UploadFilesTempFolder, System.IO.Path.ChangeExtension(System.IO.Path.GetRandomFileName(), null));
+            var tempMessageFileName = Path.Combine(tempMessageDirName, System.IO.Path.GetRandomFileName());
             // The extra 4 reserves room for ".eml". An empty subject yields a file named just
             // ".eml".
-            var messageFileName = tempMessageDirName + TransformToValidFilename(coreMailDocument.subject, tempMessageDirName.Length + 4) + MailFileExtension;
+            var messageFileName = Path.Combine(tempMessageDirName, TransformToValidFilename(coreMailDocument.subject, tempMessageDirName.Length + 4) + MailFileExtension);
 
             try
             {
