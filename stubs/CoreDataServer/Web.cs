@@ -306,7 +306,7 @@ namespace CoreDataServer
 
             var body = new StringBuilder();
             body.Append($"<div id=\"olk_operation_done\">Filed {filed.Count} message(s) to {H(Identifier(project))} - {H(project.Name)}</div>\n");
-            body.Append($"<p>Project <span id=\"coredata_project_id\">{project.Id}</span> <span id=\"coredata_project_name\">{H(project.Name)}</span></p>\n<ul>\n");
+            body.Append($"<p>Project <span id=\"coredata_project_id\">{project.Id}</span> <span id=\"coredata_project_name\">{H(Identifier(project) + " " + project.Name)}</span></p>\n<ul>\n");
             foreach (var f in filed)
                 body.Append($"<li><a href=\"/doc/{f.Value.Id}/\">{H(f.Value.Name)}</a> <span id=\"coredata_message_id_{H(f.Key.MessageId)}\">{f.Value.Id}</span></li>\n");
             body.Append("</ul>\n<a id=\"close\" href=\"#CloseWindow\">Close</a>");
