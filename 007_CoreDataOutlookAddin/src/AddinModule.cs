@@ -627,11 +627,11 @@ namespace CoreData.Outlook.Addin
     /// </summary>
     private void SaveWindowPosition(int x, int y)
     {
+      var position = LoadWindowPosition();
+
       RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(REG_KEY, true);
       if (regKey == null)
         return;
-
-      var position = LoadWindowPosition();
 
       int w, h;
 
@@ -1413,14 +1413,12 @@ namespace CoreData.Outlook.Addin
     /// </summary>
     private void adxRibbonMenuSendToCoredataRecentProjects_OnCreate(object sender, ADXRibbonCreateMenuEventArgs e)
     {
-      CheckSession();
       var projects = CoreDataOutlookClient.GetRecentlyFiledProjects(CoreData);
       FillRecentProjectsRibbonMenu(e, projects);
     }
 
     private void adxRibbonMenuSendToCoredataRecentlyVisitedProjects_OnCreate(object sender, ADXRibbonCreateMenuEventArgs e)
     {
-      CheckSession();
       var projects = CoreDataOutlookClient.GetRecentlyVisitedProjects(CoreData);
       FillRecentProjectsRibbonMenu(e, projects);
     }

@@ -1,11 +1,16 @@
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using AddinExpress.MSO;
 using AddinExpress.OL;
 using CoreData.Common.Logging;
 using CoreData.Common.SystemInformation;
+using CoreData.Outlook.Addin;
 using Microsoft.Office.Interop.Outlook;
+using Microsoft.Web.WebView2.WinForms;
+using Microsoft.Win32;
 using Xunit;
+using Application = System.Windows.Forms.Application;
 using CoreData.Tests.Common;
 
 namespace CoreData.Tests.Addin
@@ -17,7 +22,8 @@ namespace CoreData.Tests.Addin
         private const string Send = "adxRibbonButton_f9c0c5a6a21d4fb985ed8b12bd7d816a", SendContext = "adxRibbonButton_0e60e06931ae492c9ed4b866949d14c1",
             Clear = "adxRibbonButton_891b95fcafc3473abd1035fb841593f4", SendAndFile = "adxRibbonButton_1f80a953cdd74ee5a61dec7476fdbd54",
             CheckUpdates = "adxRibbonButton_f9sdsda6a85d4fb985ed8b13cd7d816a", LogDebug = "adxRibbonButton_f9c0c5a4723499b985ed8b13563d816a",
-            LogInfo = "adxRibbonButton_f9c0c5a0953499b985e44413563d816a", Favorites = "adxRibbonMenu_c2da173cdfd047e5832a01d66c7324e8";
+            LogInfo = "adxRibbonButton_f9c0c5a0953499b985e44413563d816a", Favorites = "adxRibbonMenu_c2da173cdfd047e5832a01d66c7324e8",
+            ResetWindow = "adxRibbonButton_f9c0c5a6a21d4fb985ed8b12bd7d816c";
         private const string MessageId = "http://coredata.is/mailproperties/messageid";
         private readonly AddinFixture _app;
 
@@ -64,6 +70,40 @@ namespace CoreData.Tests.Addin
             TestHost.WaitFor(() => FilingPosts() > posts, "the filing page request");
             Assert.Contains("Failed to upload message content", WaitForDialog("Message upload failed"));
             Assert.Null(mail.UserProperties.Find(MessageId));
+        }
+
+        [Fact]
+        public void SendToCoreDataWithConvertedMailsMarksEveryMailFiledAndClosesTheWindow()
+        {
+            var mails = new[] { _app.Mail("Tender documents"), _app.Mail("Tender drawings") };
+            var explorer = new ExplorerClass(mails);
+            _app.Outlook.CurrentExplorer = explorer;
+            var folder = CoreMailExtractor.UploadFilesTempFolder;
+            var before = Directory.Exists(folder) ? Directory.GetDirectories(folder) : new string[0];
+            var uploads = _app.Requests().Count(r => r.StartsWith("POST /api/v2/files/upload/"));
+            Click(Send, explorer);
+            string[] saved = null;
+            TestHost.WaitFor(() => (saved = Directory.Exists(folder) ? Directory.GetDirectories(folder).Except(before).ToArray() : new string[0]).Length == 2, "the saved mails");
+            // MailBee holds no licence here: the .eml it would write beside each saved mail is written by hand.
+            foreach (var name in saved.SelectMany(dir => mails.Select(m => Path.Combine(dir, m.Subject + ".eml")))) File.WriteAllText(name, "Subject: Tender\r\n\r\nTender.");
+            TestHost.WaitFor(() => _app.Requests().Count(r => r.StartsWith("POST /api/v2/files/upload/")) == uploads + 2, "the uploads");
+            Button save = null;
+            TestHost.WaitFor(() => (save = Application.OpenForms.OfType<WebUIForm>().SingleOrDefault()?.Controls.Find("webView", true).OfType<WebView2>().Single()
+                .Controls.OfType<Button>().SingleOrDefault(b => b.Text == "Save"))?.Enabled == true, "the Save button");
+            _app.OnUi(save.PerformClick);
+            TestHost.WaitFor(() => mails.All(m => m.UserProperties.Find(MessageId) != null), "every mail marked filed");
+            TestHost.WaitFor(() => !Application.OpenForms.OfType<WebUIForm>().Any(), "the filing window to close");
+        }
+
+        [Fact]
+        public void ResetWindowPositionStoresTheCentredPositionAndSaysDone()
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(AddinFixture.SettingsKey)) key.SetValue("PluginWindow", "10,20,700,500");
+            Click(ResetWindow, _app.Outlook.CurrentExplorer);
+            Assert.Contains("main screen center", WaitForDialog("Done"));
+            var screen = Screen.PrimaryScreen.Bounds;
+            using (var key = Registry.CurrentUser.OpenSubKey(AddinFixture.SettingsKey))
+                Assert.Equal($"{screen.Width / 2 - 350},{screen.Height / 2 - 250},700,500", key.GetValue("PluginWindow"));
         }
 
         [Fact]
