@@ -1,12 +1,10 @@
 using System;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using System.Threading;
 using CoreData.Common;
 using CoreData.Common.Authentication;
 using CoreData.Common.Config;
