@@ -27,8 +27,8 @@ namespace CoreData.Common.Logging
 				throw new ArgumentNullException("Attachments");
 			}
 
-			// The sender address is built as username@url.
-			var emailFrom = $"{Configuration.Username}@{Configuration.Url}";
+			// The sender address is built as username@host of the server URL.
+			var emailFrom = $"{Configuration.Username}@{new Uri(Configuration.Url).Host}";
 			var emailTo = Configuration.SendLogEmailTo;
 
 			// The first eight characters of a GUID tag every message in one send, so the separate

@@ -185,11 +185,14 @@ namespace CoreData.Tests.Desktop
                 File.WriteAllText(Path.Combine(sender.LogLocation, "CoreData.Desktop.log"), "today");
                 values.Write("SendLogsType", CoreData.Common.SendLogsType.OpenFolder);
                 values.Write("SendLogEmailTo", "support@127.0.0.1");
-                values.Write("Url", "127.0.0.1"); // the sender is built as user@Url
                 try { sender.SendLogs(this, new[] { "CoreData.Desktop.log" }, "Drive went away"); }
-                finally { values.Write("SendLogsType", null); values.Write("Url", _app.ServerUrl); }
+                finally { values.Write("SendLogsType", null); }
                 var pickup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CoreData Solutions", "CoreData Desktop", "SendLogs");
-                Assert.Contains("Logs[CoreData Desktop]: alice@127.0.0.1", File.ReadAllText(Directory.GetFiles(pickup, "*.eml").Single()));
+                var mail = File.ReadAllText(Directory.GetFiles(pickup, "*.eml").Single());
+                Assert.Contains("From: \"alice\" <alice@127.0.0.1>", mail);
+                Assert.Contains("To: \"CoreData Support\" <support@127.0.0.1>", mail);
+                Assert.Contains("Logs[CoreData Desktop]: alice@" + _app.ServerUrl, mail);
+                Assert.Contains("attachment; filename=\"CoreData Desktop_01.zip\"", mail);
             });
         }
 
