@@ -290,7 +290,8 @@ namespace CoreData.Outlook.Addin
 
     /// <summary>
     /// Reads the command registered for the http protocol and returns the path of the executable.
-    /// It returns an empty string when no value could be read before an exception occurred.
+    /// It returns an empty string when no command is registered, or when no value could be read
+    /// before an exception occurred.
     /// </summary>
     private static string GetDefaultBrowser()
     {
@@ -299,6 +300,8 @@ namespace CoreData.Outlook.Addin
       try
       {
         key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"HTTP\shell\open\command", false);
+        if (key?.GetValue(null) == null)
+          return browser;
 
         // trim off quotes
         browser = key.GetValue(null).ToString().ToLower().Replace("\"", "");
@@ -551,34 +554,30 @@ namespace CoreData.Outlook.Addin
     }
 
     /// <summary>
-    /// The log package is prepared and sent on a worker thread, so Outlook stays responsive while
-    /// logs are collected. The button is disabled while the send runs.
+    /// The log package is prepared on a worker thread, so Outlook stays responsive while logs are
+    /// collected; the ribbon and Outlook are used on the calling (UI) thread only. The button is
+    /// disabled while the send runs.
     /// </summary>
-    private void SendLogsToCompany(string[] includedFiles, string issueDescription)
+    private async void SendLogsToCompany(string[] includedFiles, string issueDescription)
     {
-      // The application object is captured before the task starts, so the worker uses that same
-      // reference.
       var oApp = OutlookApp;
-      Task.Run(() =>
+      try
       {
-        try
-        {
-          adxRibbonButtonSendLogsAdvanced.Enabled = false;
+        adxRibbonButtonSendLogsAdvanced.Enabled = false;
 
-          var logInfo = _logSender.PrepareLogInfo(includedFiles, issueDescription);
+        var logInfo = await Task.Run(() => _logSender.PrepareLogInfo(includedFiles, issueDescription));
 
-          _logSender.SendToCompany(oApp, logInfo);
-        }
-        catch (Exception ex)
-        {
-          Runtime.Log.Error("Send To CoreData processing error", ex);
-          MessageBox.Show("Unable to send logs to CoreData:\n" + ex.Message, "CoreData Outlook Addin", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        }
-        finally
-        {
-          adxRibbonButtonSendLogsAdvanced.Enabled = true;
-        }
-      });
+        _logSender.SendToCompany(oApp, logInfo);
+      }
+      catch (Exception ex)
+      {
+        Runtime.Log.Error("Send To CoreData processing error", ex);
+        MessageBox.Show("Unable to send logs to CoreData:\n" + ex.Message, "CoreData Outlook Addin", MessageBoxButtons.OK, MessageBoxIcon.Error);
+      }
+      finally
+      {
+        adxRibbonButtonSendLogsAdvanced.Enabled = true;
+      }
     }
     /// <summary>
     /// The ribbon context tells whether the click came from an open mail window or from the main

@@ -61,23 +61,23 @@ namespace CoreData.Outlook.Addin.Processors
             try
             {
                 subject = mailItem.Subject ?? "Item with unknown subject";
-                // Deduplication is keyed by conversation id, so other messages of the same
-                // conversation added before the next cleanup are skipped too.
-                string conversationId = mailItem.ConversationID;
+                // Deduplication is keyed by entry id, so other messages of the same conversation
+                // are still filed.
+                string entryId = mailItem.EntryID;
 
                 bool processItem = true;
                 // Locked because the cleanup timer clears the set from a thread-pool thread.
                 lock (_processedEntryIds)
                 {
-                    if (_processedEntryIds.Contains(conversationId))
+                    if (_processedEntryIds.Contains(entryId))
                     {
-                        Log.Warn($"ProcessItemAdd(): skipped processing item with conversationId={conversationId}, since it's already in recently processed items.");
+                        Log.Warn($"ProcessItemAdd(): skipped processing item with entryId={entryId}, since it's already in recently processed items.");
                         processItem = false;
                     }
                     else
                     {
-                        Log.Info($"ProcessItemAdd(): processing item with conversationId={conversationId}");
-                        _processedEntryIds.Add(conversationId);
+                        Log.Info($"ProcessItemAdd(): processing item with entryId={entryId}");
+                        _processedEntryIds.Add(entryId);
                     }
                 }
 

@@ -23,7 +23,7 @@ namespace CoreData.Tests.Addin
             Clear = "adxRibbonButton_891b95fcafc3473abd1035fb841593f4", SendAndFile = "adxRibbonButton_1f80a953cdd74ee5a61dec7476fdbd54",
             CheckUpdates = "adxRibbonButton_f9sdsda6a85d4fb985ed8b13cd7d816a", LogDebug = "adxRibbonButton_f9c0c5a4723499b985ed8b13563d816a",
             LogInfo = "adxRibbonButton_f9c0c5a0953499b985e44413563d816a", Favorites = "adxRibbonMenu_c2da173cdfd047e5832a01d66c7324e8",
-            ResetWindow = "adxRibbonButton_f9c0c5a6a21d4fb985ed8b12bd7d816c";
+            ResetWindow = "adxRibbonButton_f9c0c5a6a21d4fb985ed8b12bd7d816c", SendLogs = "adxRibbonButton_f9c0c5889334438485255413643116a";
         private const string MessageId = "http://coredata.is/mailproperties/messageid";
         private readonly AddinFixture _app;
 
@@ -133,18 +133,46 @@ namespace CoreData.Tests.Addin
         [Fact]
         public void SendAndFileSendsTheMailAndFilesItFromSentItemsAsOutgoing()
         {
-            var draft = (MailItem)_app.Outlook.CreateItem(OlItemType.olMailItem);
-            draft.Subject = "Offer for the site works";
-            draft.Body = "Please find our offer below.";
-            draft.SenderName = "Me";
-            draft.SenderEmailAddress = "me@example.com";
-            draft.To = "Erin Client <erin@example.com>";
-            var compose = new InspectorClass(draft);
-            _app.Outlook.CurrentInspector = compose;
-            Click(SendAndFile, compose);
-            var sent = _app.Outlook.Session.GetDefaultFolder(OlDefaultFolders.olFolderSentMail);
-            TestHost.WaitFor(() => sent.Items.OfType<MailItem>().Any(m => m.Subject == draft.Subject), "the mail in Sent Items");
-            TestHost.WaitFor(() => _app.Requests().Any(r => r.StartsWith("POST /outlook/file/?") && r.Contains("type=outgoing")), "filing of the sent mail");
+            int Filed() => _app.Requests().Count(r => r.StartsWith("POST /outlook/file/?") && r.Contains("type=outgoing"));
+            MailItem SendAndFileMail(string subject, string conversationId)
+            {
+                var draft = (MailItem)_app.Outlook.CreateItem(OlItemType.olMailItem);
+                draft.Subject = subject;
+                draft.Body = "Please find our offer below.";
+                draft.SenderName = "Me";
+                draft.SenderEmailAddress = "me@example.com";
+                draft.To = "Erin Client <erin@example.com>";
+                draft.ConversationID = conversationId ?? draft.ConversationID;
+                var compose = new InspectorClass(draft);
+                _app.Outlook.CurrentInspector = compose;
+                var filed = Filed();
+                Click(SendAndFile, compose);
+                var sent = _app.Outlook.Session.GetDefaultFolder(OlDefaultFolders.olFolderSentMail);
+                TestHost.WaitFor(() => sent.Items.OfType<MailItem>().Any(m => m.Subject == draft.Subject), "the mail in Sent Items");
+                TestHost.WaitFor(() => Filed() > filed, "filing of the sent mail " + subject);
+                return draft;
+            }
+            var offer = SendAndFileMail("Offer for the site works", null);
+            // A second message of the same conversation, sent at once, is filed too.
+            SendAndFileMail("Re: Offer for the site works", offer.ConversationID);
+        }
+
+        [Fact]
+        public void SendLogsShowsTheLogsMailOnTheUiThreadAndDisablesTheButtonMeanwhile()
+        {
+            var button = _app.Control<ADXRibbonButton>(SendLogs);
+            int shown = _app.Outlook.DisplayedItems.Count, shownWhileUiBusy = -1;
+            var enabledWhileUiBusy = true;
+            _app.OnUi(() =>
+            {
+                button.PerformClick(_app.Outlook.CurrentExplorer);
+                System.Threading.Thread.Sleep(2000);
+                shownWhileUiBusy = _app.Outlook.DisplayedItems.Count;
+                enabledWhileUiBusy = button.Enabled;
+            });
+            Assert.Equal(shown, shownWhileUiBusy);
+            Assert.False(enabledWhileUiBusy);
+            TestHost.WaitFor(() => _app.Outlook.DisplayedItems.Count == shown + 1 && button.Enabled, "the logs mail shown and the button enabled");
         }
 
         [Fact]
