@@ -268,10 +268,14 @@ namespace CoreData.Outlook.Addin
         public string ExtractRegularMessageId(MailItem mail)
         {
             if (mail == null) throw new ArgumentNullException("mail");
-            var attachments = mail.Attachments.Cast<Attachment>().Select(att => new AttachmentInfo
+            Attachments mailAttachments = mail.Attachments;
+            var items = mailAttachments.Cast<Attachment>().ToList();
+            var attachments = items.Select(att => new AttachmentInfo
             {
                 Filename = att.FileName, Size = att.Size.ToString()
             }).ToArray();
+            _marshal.ReleaseComObjects(items);
+            _marshal.ReleaseComObject(mailAttachments);
 
             var properties = new IdProperties
             {

@@ -150,9 +150,10 @@ namespace CoreData.Outlook.Addin
         private string GetExchangeRecipientAddress(Recipient recipient)
         {
             // If Resolve fails or there is no address entry, the result is null.
-            if (recipient.Resolve() && recipient.AddressEntry != null)
+            AddressEntry addressEntry = recipient.Resolve() ? recipient.AddressEntry : null;
+            if (addressEntry != null)
             {
-                ExchangeUser exchangeUser = recipient.AddressEntry.GetExchangeUser();
+                ExchangeUser exchangeUser = addressEntry.GetExchangeUser();
                 try
                 {
                     return exchangeUser?.PrimarySmtpAddress;
@@ -160,6 +161,7 @@ namespace CoreData.Outlook.Addin
                 finally
                 {
                     _marshal.ReleaseComObject(exchangeUser);
+                    _marshal.ReleaseComObject(addressEntry);
                 }
             }
 

@@ -185,6 +185,7 @@ namespace CoreData.Outlook.Addin
                         MessageBox.Show($"Failed to upload message content for: {mail.subject}", "Message upload failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         Log.Error($"WebUIForm: Failed to upload message content for: {mail.subject}");
                         this.SafeInvoke(Close);
+                        return;
                     }
 
                     DeleteUploadedMail(mail);
@@ -217,11 +218,13 @@ namespace CoreData.Outlook.Addin
         }
 
         /// <summary>
-        /// Writes only when the key already exists; it is never created here. The value looks like
-        /// "100,50,800,670" for Left, Top, Width and Height.
+        /// Writes only when the key already exists; it is never created here, nor while the window is
+        /// minimized. The value looks like "100,50,800,670" for Left, Top, Width and Height.
         /// </summary>
         private void SaveWindowPosition()
         {
+            if (WindowState == FormWindowState.Minimized)
+                return;
             RegistryKey loadSetting = Registry.CurrentUser.OpenSubKey(REG_KEY, true);
             if (loadSetting == null)
                 return;
@@ -364,9 +367,9 @@ namespace CoreData.Outlook.Addin
         private void pictureBoxUpload_Paint(object sender, PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            Font drawFont = new Font("Verdana", 8, FontStyle.Bold);
-            System.Drawing.SolidBrush drawBrush = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
-            g.DrawString("Uploading mail...", drawFont, drawBrush, 50, 2);
+            using (Font drawFont = new Font("Verdana", 8, FontStyle.Bold))
+            using (System.Drawing.SolidBrush drawBrush = new System.Drawing.SolidBrush(System.Drawing.Color.Black))
+                g.DrawString("Uploading mail...", drawFont, drawBrush, 50, 2);
         }
 
         private void WebUIForm_Resize(object sender, EventArgs e)
@@ -448,8 +451,11 @@ namespace CoreData.Outlook.Addin
                     Log.Info("WebUIForm: Starting upload files thread...");
                     await saveButton.Disable();
                     pictureBoxUpload.Visible = true;
-                    uploadThread = new Thread(UploadFiles);
-                    uploadThread.Start();
+                    if (uploadThread == null)
+                    {
+                        uploadThread = new Thread(UploadFiles);
+                        uploadThread.Start();
+                    }
                     tmrUploadFiles.Enabled = true;
                 }
             }

@@ -62,6 +62,7 @@ namespace CoreData.Outlook.Addin.Processors
             catch (Exception ex)
             {
                 Log.Warn($"Failed to set message text property {propertyName} = {value}{Environment.NewLine}{ex}");
+                throw;
             }
             finally
             {
