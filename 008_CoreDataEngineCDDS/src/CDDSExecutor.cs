@@ -161,15 +161,16 @@ namespace CoreData.Engine.CDDS
 		{
 			try
 			{
-				HttpWebResponse response = _client.HttpRequestAsync(HttpMethod.GET, url, _backendVerifier.Connection.Context, r => { r.AllowAutoRedirect = true; }, CancellationToken.None, null, null, null).Result;
-
-				var stream = response?.GetResponseStream();
-				if (null == stream)
+				using (HttpWebResponse response = _client.HttpRequestAsync(HttpMethod.GET, url, _backendVerifier.Connection.Context, r => { r.AllowAutoRedirect = true; }, CancellationToken.None, null, null, null).Result)
 				{
-					Log.Error("Unable to download version file");
-					return false;
+					var stream = response?.GetResponseStream();
+					if (null == stream)
+					{
+						Log.Error("Unable to download version file");
+						return false;
+					}
+					stream.CopyToAsync(file).Wait();
 				}
-				stream.CopyToAsync(file).Wait();
 			}
 			catch (AggregateException ae)
 			{

@@ -67,7 +67,7 @@ namespace CoreData.Engine.CDDS
 			
 			Log.Info("CDDSServiceBase<TCDDSSubscriber>::StartInternal(): HttpListener starts successfully");
 
-			Task.Run(() => ProcessRequestExecutioning().ConfigureAwait(false)).ContinueWith(task =>
+			Task.Run(async () => await ProcessRequestExecutioning().ConfigureAwait(false)).ContinueWith(task =>
 			{
 				Log.Error($"CDDSServiceBase<TCDDSSubscriber>::ProcessRequestExecutioning() generates unhandled exception", task.Exception);
 			}, TaskContinuationOptions.OnlyOnFaulted);
@@ -225,7 +225,7 @@ namespace CoreData.Engine.CDDS
 			}
 
 			// check if it's the initial pre-flight Cross-origin resource sharing request (OPTIONS method)
-			bool isOptions = context.Request.HttpMethod.ToLower() == "options";
+			bool isOptions = context.Request.HttpMethod.ToLowerInvariant() == "options";
 
 			// Parse request
 			CDDSRequest request = null;
@@ -274,6 +274,12 @@ namespace CoreData.Engine.CDDS
 						BubbleProvider.ShowBalloonTip(bubble);
 						SendResponse(context, HttpStatusCode.NotFound);
 						return;
+					}
+					catch (Exception)
+					{
+						// The loop logs it; the client still gets its answer.
+						SendResponse(context, HttpStatusCode.InternalServerError);
+						throw;
 					}
 				}
 

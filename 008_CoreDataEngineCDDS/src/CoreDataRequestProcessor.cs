@@ -45,7 +45,7 @@ namespace CoreData.Engine.CDDS
 		public CDDSMessage Process(string json)
 		{
 			CDDSMessage cddsMessage = null;
-			SafeProcess(null, () =>
+			SafeProcess(() => cddsMessage, () =>
 			{
 				if (null == json)
 					throw new ArgumentNullException("json");
@@ -67,13 +67,13 @@ namespace CoreData.Engine.CDDS
 
 		public void Process(CDDSMessage cddsMessage)
 		{
-			SafeProcess(cddsMessage, () =>
+			SafeProcess(() => cddsMessage, () =>
 			{
 				ProcessMessage(cddsMessage);
 			});
 		}
 
-		private void SafeProcess(CDDSMessage cddsMessage, Action action)
+		private void SafeProcess(Func<CDDSMessage> cddsMessage, Action action)
 		{
 			try
 			{
@@ -81,7 +81,7 @@ namespace CoreData.Engine.CDDS
 			}
 			catch (Exception ex)
 			{
-				throw new CDDSException(ex.Message, ex) { CDDSMessage = cddsMessage };
+				throw new CDDSException(ex.Message, ex) { CDDSMessage = cddsMessage() };
 			}
 		}
 
@@ -99,7 +99,11 @@ namespace CoreData.Engine.CDDS
 			Log.Debug("CDDS Message Begin: " + cddsMessage.Method + ", " + parameters);
 			if (ProcessMap.ContainsKey(cddsMessage.MethodAction))
 			{
-				ProcessMap[cddsMessage.MethodAction](cddsMessage);
+				// Not waited for: the caller runs on the UI thread, which the handler's own work may need.
+				ProcessMap[cddsMessage.MethodAction](cddsMessage).ContinueWith(task =>
+				{
+					Log.Error("CDDS Message failed: " + cddsMessage.Method, task.Exception);
+				}, System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
 			}
 			else
 			{
