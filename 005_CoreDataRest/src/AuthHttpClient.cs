@@ -127,6 +127,8 @@ namespace CoreData.Rest
             if (data != null)
             {
                 request.ContentLength = data.Length;
+                // A retry after a 401 sends the whole body again.
+                data.Position = 0;
                 if (contentType != null)
                 {
                     request.ContentType = contentType;
@@ -154,6 +156,8 @@ namespace CoreData.Rest
                     if (data != null)
                     {
                         req.ContentLength = data.Length;
+                        // A retry after a 401 sends the whole body again.
+                        data.Position = 0;
                         if (contentType != null)
                         {
                             req.ContentType = contentType;
@@ -183,7 +187,7 @@ namespace CoreData.Rest
 
                     Log.Debug($"InternalSendEx(): AllowAutoRedirect={req.AllowAutoRedirect}, Method={reqContext.Method}, Uri={req.RequestUri}");
 
-                    var response = await req.GetResponseAsync().ConfigureAwait(false) as HttpWebResponse;
+                    var response = await req.GetResponseAsync().Timeout(Timeout).ConfigureAwait(false) as HttpWebResponse;
 
                     lock (reqContext.WebContext)
                     {
@@ -241,10 +245,13 @@ namespace CoreData.Rest
             string filename, Stream content, WebContext context, CancellationToken ct, IProgress<int> progress)
         {
             var context0 = new HttpRequestContext(HttpMethod.POST, uri, context);
+            var start = content.CanSeek ? content.Position : 0;
             var result =
                 await
                     TryExecuteAsync(true, context0, async (rc) =>
                     {
+                        // A retry after a 401 sends the content again from where it started.
+                        if (content.CanSeek) content.Position = start;
                         var req = CreateRequest(rc.Method, rc.Url, rc.WebContext);
                         var files = new[] {
                                 new UploadFile(content, "content", filename)

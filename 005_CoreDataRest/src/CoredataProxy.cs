@@ -312,7 +312,7 @@ namespace CoreData.Rest
 
         public bool IsModifiedSince(string docRef, string virtualPath, DateTime since)
         {
-            var resource = "api/v2/docs/" + docRef + "/modifiedsince/" + "?vpath=" + virtualPath + "&since=" + since.FormatDateForUriString();
+            var resource = "api/v2/docs/" + docRef + "/modifiedsince/" + "?vpath=" + Uri.EscapeDataString(virtualPath) + "&since=" + since.FormatDateForUriString();
             var dict = Get<Dictionary<string, bool>>(resource);
 
             // A missing or unreadable answer counts as modified, so callers err toward refreshing.
@@ -331,7 +331,7 @@ namespace CoreData.Rest
 
         public bool MoveDocument(string srcDocRef, string dstDocRef, string newName)
         {
-            var relativeUri = "api/v2/docs/" + srcDocRef + "/move/" + "?parent=" + dstDocRef + "&name=" + newName;
+            var relativeUri = "api/v2/docs/" + srcDocRef + "/move/" + "?parent=" + dstDocRef + "&name=" + Uri.EscapeDataString(newName);
             try
             {
                 using (var response = Request(HttpMethod.PUT, relativeUri))

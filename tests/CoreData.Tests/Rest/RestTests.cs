@@ -1,8 +1,10 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using CoreData.Common.Config;
 using CoreData.Rest;
 using CoreData.Rest.Backend;
 using Xunit;
@@ -48,6 +50,37 @@ namespace CoreData.Tests.Rest
         public void MoveAnswersFalseWhenTheNameIsTaken()
         {
             Assert.False(Backend.MoveDocument(_f.Node("/ws/move/stay.txt").Id, _f.Node("/ws/move/dest").Id, "keep.txt"));
+        }
+
+        [Fact]
+        public async Task MoveKeepsANameWithAmpersandHashAndSpaceAndTheCheckFindsItUnchanged()
+        {
+            var id = await _f.Upload(_f.Node("/ws/uploads").Id, "notes.txt", "notes");
+            Assert.True(Backend.MoveDocument(id, _f.Node("/ws/move/dest").Id, "Q&A #2.txt"));
+            Assert.Equal(id, _f.Node("/ws/move/dest/Q&A #2.txt")?.Id);
+            Assert.False(Backend.IsModifiedSince(id, "/ws/move/dest/Q&A #2.txt", DateTime.Now.AddSeconds(1)));
+        }
+
+        [Fact]
+        public async Task ACallWithABodySendsItAgainWhenRetriedAfterSigningInAgain()
+        {
+            var parent = _f.Node("/ws/uploads").Id;
+            // The client last signed in with an old password; the settings now hold the right one.
+            void SignedInWithAnOldPassword()
+            {
+                Assert.Equal(BackendVerifyResultStatus.AuthenticationFailed, _f.SignIn("old"));
+                _f.Container.Get<IConfiguration>().Password = StandInServer.Password;
+            }
+
+            SignedInWithAnOldPassword();
+            using (Backend.Client.HttpRequest(HttpMethod.POST, _f.Url + "api/v2/folders/", Backend.Context, RestFixture.Content("{\"Title\": \"sync\", \"Parent\": \"" + parent + "\"}"), "application/json")) { }
+            SignedInWithAnOldPassword();
+            await Backend.CreateFolderAsync(parent, "async");
+            SignedInWithAnOldPassword();
+            using (await Backend.Client.UploadFileAsync(_f.Url + "api/v2/files/", parent, null, "retried", "retried.txt", RestFixture.Content("retried"), Backend.Context, CancellationToken.None, null)) { }
+            Assert.Equal("retried", await _f.Download(_f.Node("/ws/uploads/retried.txt").Id));
+            Assert.NotNull(_f.Node("/ws/uploads/sync"));
+            Assert.NotNull(_f.Node("/ws/uploads/async"));
         }
 
         [Fact]
