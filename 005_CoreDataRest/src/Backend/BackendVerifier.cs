@@ -271,7 +271,7 @@ namespace CoreData.Rest.Backend
             if (!_disposedValue)
             {
                 _disposedValue = true;
-
+                Client.UnauthorizedExceptionOccurs -= Client_UnauthorizedExceptionOccurs;
             }
         }
         

@@ -48,10 +48,6 @@ namespace CoreData.Rest.Services.Authentication
         public AttemptResult Try(IAuthenticationWorker authWorker, WebContext context,
             EAuthenticationAttemptSource attemptSource)
         {
-            // When throttling is active, CanTry runs first and performs its own connectivity
-            // check, so an active throttler probes the network twice per attempt.
-            if (Active && !_connections.CanTry(authWorker)) return AttemptResult.Empty;
-
             if (!CheckForInternetConnection(url: _configuration.ConnectivityCheckUrl))
             {
                 // Reports the missing connection as a result rather than Empty so callers can tell
@@ -73,6 +69,11 @@ namespace CoreData.Rest.Services.Authentication
                 Log.Info("Previous auth attempt was either cancelled or ignored. User should manually authenticate to CoreData.");
                 return AttemptResult.Empty;
             }
+
+            // When throttling is active, CanTry runs only for an attempt that is made, so a
+            // refused one uses no try; it performs its own connectivity check, so an active
+            // throttler probes the network twice per attempt.
+            if (Active && !_connections.CanTry(authWorker)) return AttemptResult.Empty;
 
             authWorker.SetAuthenticationAttemptSource(attemptSource);
 
