@@ -331,7 +331,7 @@ namespace CoreData.Rest
 
         public bool MoveDocument(string srcDocRef, string dstDocRef, string newName)
         {
-            var relativeUri = "api/v2/docs/" + srcDocRef + "/move/" + "?parent=" + dstDocRef + "&name=" + Uri.EscapeDataString(newName);
+            var relativeUri = "api/v2/docs/" + srcDocRef + "/move/" + "?parent=" + dstDocRef + "&name=" + Uri.EscapeDataString(newName ?? string.Empty);
             try
             {
                 using (var response = Request(HttpMethod.PUT, relativeUri))
