@@ -14,7 +14,7 @@ namespace CoreData.Common
             StartedOn = DateTime.Now;
         }
 
-        public static long Current => Watch.ElapsedTicks;
+        public static long Current => Watch.Elapsed.Ticks;
 
         public static TimeSpan Elapsed(in long from)
         {

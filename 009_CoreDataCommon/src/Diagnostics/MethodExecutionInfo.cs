@@ -76,7 +76,7 @@ namespace CoreData.Common.Diagnostics
                     {
                         var ratio = OneSecondInterval.Ticks / avgTicks;
                         var sqrt = Math.Sqrt(ratio);
-                        var newCriticalByRatioSqrt = TimeSpan.FromTicks(Convert.ToInt64(avgTicks * sqrt /100));
+                        var newCriticalByRatioSqrt = TimeSpan.FromTicks(Convert.ToInt64(avgTicks * sqrt));
 
                         // For averages at or under one second, the larger of the two candidates is
                         // used.

@@ -262,7 +262,7 @@ namespace CoreData.Common.Logging
 				stringBuilder.AppendLine(issueDescription);
 			}
 			stringBuilder.AppendLine();
-			stringBuilder.AppendFormat("Operating System: {0}, Architecture : x{1}, Process: x{2:64;32} ", this._systemInformation.WindowsVersion, (Environment.Is64BitOperatingSystem ? 64 : 32), (Environment.Is64BitProcess ? 64 : 32));
+			stringBuilder.AppendFormat("Operating System: {0}, Architecture : x{1}, Process: x{2} ", this._systemInformation.WindowsVersion, (Environment.Is64BitOperatingSystem ? 64 : 32), (Environment.Is64BitProcess ? 64 : 32));
 			stringBuilder.AppendLine();
 			stringBuilder.AppendLine(".NET: " + this._systemInformation.DotNetVersion);
 			stringBuilder.AppendFormat("Application: {0} v.{1}", this._systemInformation.GetAssemblyTitle(base.GetType().Assembly), this._systemInformation.GetAppVersion(base.GetType().Assembly));

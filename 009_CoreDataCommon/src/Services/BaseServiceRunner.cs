@@ -39,13 +39,16 @@ namespace CoreData.Common.Services
             this._configuration = configuration;
             this._services = services;
 
-            // The key is ServiceName, the name every lookup below uses. Two services with the same
-            // key make ToDictionary throw, so names must be unique. Every service starts as not
-            // running.
+            // The key is ServiceName, or the type name when ServiceName is null. Two services with
+            // the same key make ToDictionary throw, so names must be unique. Every service starts
+            // as not running.
             this._serviceState = this._services.ToDictionary(
-                a => a.ServiceName,
+                StateKey,
                 _ => false);
         }
+
+        /// <summary>The key of a service's recorded state, the same in the constructor and every lookup.</summary>
+        private static string StateKey(IService service) => service.ServiceName ?? service.GetType().Name;
 
         /// <summary>
         /// Start a single service type witin T
@@ -64,7 +67,7 @@ namespace CoreData.Common.Services
 
             // The service is started only when it is recorded as not running, so calling this
             // twice does not start it twice.
-            if (!this._serviceState[service.ServiceName])
+            if (!this._serviceState[StateKey(service)])
             {
                 await this.StartService(service, this._configuration.MaxRetryServiceStartAttempts);
             }
@@ -85,7 +88,7 @@ namespace CoreData.Common.Services
             }
 
             // The service is stopped only when it is recorded as running.
-            if (this._serviceState[service.ServiceName])
+            if (this._serviceState[StateKey(service)])
             {
                 await this.StopService(service);
             }
@@ -176,7 +179,7 @@ namespace CoreData.Common.Services
             {
                 // The state is recorded whether the start succeeded or not, so StartSingleService
                 // can retry a service that failed.
-                this._serviceState[service.ServiceName] = running == true;
+                this._serviceState[StateKey(service)] = running == true;
             }
             catch (Exception)
             {
@@ -201,7 +204,7 @@ namespace CoreData.Common.Services
 
                 try
                 {
-                    this._serviceState[service.ServiceName] = !result;
+                    this._serviceState[StateKey(service)] = !result;
                 }
                 catch (Exception)
                 {

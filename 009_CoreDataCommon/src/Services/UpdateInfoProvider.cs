@@ -66,21 +66,21 @@ namespace CoreData.Common.Services
             SystemInformation.VersionInfo latest;
             try
             {
-                // Any network, parse or missing-key failure gives a null result instead of an
-                // exception.
+                // Any network, parse or missing-key failure, or a feed version that does not parse,
+                // gives a null result instead of an exception.
                 latest = await this.GetLatestVersion().ConfigureAwait(false);
+
+                // This is the running assembly's version, and it is passed in as the current version.
+                var latestVersion = new Version(this.SystemInformation.GetAppVersion(this.Assembly));
+                // Subclasses can rewrite the download URL through TransformUpdateUrl.
+                var updateUrl = this.TransformUpdateUrl(latest.binary);
+                return new UpdateCheckResult(latestVersion, latest, updateUrl);
             }
             catch (Exception e)
             {
                 Log.WarnFormat("Unable to retrieve latest CoreData version. {0}", e);
                 return null;
             }
-
-            // This is the running assembly's version, and it is passed in as the current version.
-            var latestVersion = new Version(this.SystemInformation.GetAppVersion(this.Assembly));
-            // Subclasses can rewrite the download URL through TransformUpdateUrl.
-            var updateUrl = this.TransformUpdateUrl(latest.binary);
-            return new UpdateCheckResult(latestVersion, latest, updateUrl);
         }
 
         /// <summary>Transforms the update URL.</summary>

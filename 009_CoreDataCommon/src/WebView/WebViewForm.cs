@@ -72,9 +72,9 @@ namespace CoreData.Common.WebView
             _shouldReCreateEnviroment = shouldReCreateEnvironment;
         }
 
-        public void InitEnvironment()
+        public Task InitEnvironment()
         {
-            EnsureEnvironment().Wait();
+            return EnsureEnvironment();
         }
 
         public void StartSession()
@@ -210,28 +210,35 @@ namespace CoreData.Common.WebView
 
         private void UpdateIcon(string url)
         {
-            // The favicon is downloaded synchronously on the UI thread; a blank URL just hides the
-            // icon.
+            // The favicon is downloaded synchronously on the UI thread; a blank URL, or a favicon
+            // that cannot be fetched or read, just hides the icon.
             if (string.IsNullOrWhiteSpace(url))
             {
                 this.ShowIcon = false;
                 return;
             }
 
-            using (WebClient wc = new WebClient())
+            try
             {
-                Uri u = new Uri(url);
-                using (System.IO.Stream s = wc.OpenRead(url))
+                using (WebClient wc = new WebClient())
                 {
-                    using (System.Drawing.Bitmap bm = new System.Drawing.Bitmap(s))
+                    Uri u = new Uri(url);
+                    using (System.IO.Stream s = wc.OpenRead(url))
                     {
-                        IntPtr ptr = bm.GetHicon();
-                        System.Drawing.Icon icon = System.Drawing.Icon.FromHandle(ptr);
-                        this.Icon = icon;
-                        this.ShowIcon = true;
-                        return;
+                        using (System.Drawing.Bitmap bm = new System.Drawing.Bitmap(s))
+                        {
+                            IntPtr ptr = bm.GetHicon();
+                            System.Drawing.Icon icon = System.Drawing.Icon.FromHandle(ptr);
+                            this.Icon = icon;
+                            this.ShowIcon = true;
+                            return;
+                        }
                     }
                 }
+            }
+            catch (Exception)
+            {
+                this.ShowIcon = false;
             }
         }
 

@@ -59,12 +59,12 @@ namespace CoreData.Common.WebView
 
         public Task<string> GetInnerHtml(bool forced = false)
         {
-            return ReadPropertyAsync("innerHtml", forced);
+            return ReadPropertyAsync("innerHTML", forced);
         }
 
         public Task<string> GetOuterHtml(bool forced = false)
         {
-            return ReadPropertyAsync("outerHtml", forced);
+            return ReadPropertyAsync("outerHTML", forced);
         }
 
         public Task<string> GetInnerText(bool forced = false)

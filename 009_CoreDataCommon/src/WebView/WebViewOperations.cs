@@ -235,6 +235,7 @@ namespace CoreData.Common.WebView
             catch (Exception ex)
             {
                 Log.Error($"exception occured when trying to access webview2", ex);
+                _isWebFormRunning = false;
                 throw ex;
             }
 

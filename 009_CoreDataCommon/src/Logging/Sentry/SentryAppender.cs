@@ -100,7 +100,7 @@ namespace CoreData.Common.Logging.Sentry
             {
                 foreach (var exception in requester.Packet.Exceptions)
                 {
-                    exception.Value = MaskSensitiveData(requester.Packet.Message);
+                    exception.Value = MaskSensitiveData(exception.Value);
                 }
             }
 
@@ -156,7 +156,7 @@ namespace CoreData.Common.Logging.Sentry
             // Every path-like run, such as a drive letter or slash up to the next period,
             // semicolon, comma or line end plus the rest of that word, becomes an MD5 token.
             message = Regex.Replace(message, @"((?:\w:)?[/\\].*?(?:[\.;,]|$)\S*)",
-                p => $"(%Path:{Md5Hash(p.Groups[0].Value)}%)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
+                p => $"(%Path:{Md5Hash(p.Groups[0].Value)}%)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Multiline);
 
             // The host and user are replaced with hashes, so equal values still group together
             // while the names stay hidden.
@@ -174,9 +174,11 @@ namespace CoreData.Common.Logging.Sentry
         /// </summary>
         public static string Md5Hash(string input)
         {
-            var md5 = new MD5CryptoServiceProvider();
-            var result = md5.ComputeHash(Encoding.UTF8.GetBytes(input));
-            return BitConverter.ToString(result).Replace("-", string.Empty);
+            using (var md5 = new MD5CryptoServiceProvider())
+            {
+                var result = md5.ComputeHash(Encoding.UTF8.GetBytes(input));
+                return BitConverter.ToString(result).Replace("-", string.Empty);
+            }
         }
 
         private object PrepareEnvironmentExtra()
