@@ -5,7 +5,10 @@ using System.Linq;
 using CoreData.Common;
 using CoreData.Common.Config;
 using CoreData.Common.Logging;
+using CoreData.Common.Logging.Sentry;
 using CoreData.Common.SystemInformation;
+using log4net;
+using log4net.Core;
 using Xunit;
 
 namespace CoreData.Tests.Common
@@ -57,6 +60,26 @@ namespace CoreData.Tests.Common
             {
                 Directory.Delete(folder, true);
                 if (info?.Attachments.Count > 0) Directory.Delete(Path.GetDirectoryName(info.Attachments[0]), true);
+            }
+        }
+
+        [Fact]
+        public void ErrorReportsSendEachExceptionWithItsOwnText()
+        {
+            using (var server = new LoopbackServer { Body = "{}" })
+            {
+                var dsn = server.Url.Replace("http://", "http://public@").Replace("versions.json", "1");
+                TestHost.Start(new MemoryValues { ["Url"] = "http://127.0.0.1:9", ["SentryEnabled"] = true, ["SentryDsn"] = dsn });
+                try
+                {
+                    var error = new IOException("Upload failed", new TimeoutException("No answer in time"));
+                    SentryAppender.Default.DoAppend(new LoggingEvent(GetType(), LogManager.GetRepository(), "test", Level.Error, "Upload failed", error));
+
+                    TestHost.WaitFor(() => server.Received != null, "the error report");
+                    Assert.Contains("\"value\":\"No answer in time\"", server.Received);
+                    Assert.Contains("\"value\":\"Upload failed\"", server.Received);
+                }
+                finally { SentryAppender.Default.Dsn = null; }
             }
         }
     }

@@ -75,5 +75,21 @@ namespace CoreData.Tests.Common
             await runner.StartSingleService<Probe>();
             Assert.Equal(new[] { 1, 2 }, new[] { ok.Stops, ok.Starts });
         }
+
+        private sealed class Unnamed : Probe
+        {
+            public Unnamed() : base(null, _ => true) { }
+        }
+
+        [Fact]
+        public async Task AServiceWithoutANameIsStartedSinglyOnceUnderItsTypeName()
+        {
+            var unnamed = new Unnamed();
+            var runner = new Runner(Configuration(), new Probe("ok", _ => true), unnamed);
+
+            await runner.StartSingleService<Unnamed>();
+            await runner.StartSingleService<Unnamed>();    // recorded as running: not started again
+            Assert.Equal(1, unnamed.Starts);
+        }
     }
 }

@@ -134,6 +134,8 @@ namespace CoreData.Tests.Common
 
         public string Url { get; }
         public volatile string Body;
+        /// <summary>The body of the last request.</summary>
+        public volatile string Received;
 
         private async Task Serve()
         {
@@ -142,6 +144,7 @@ namespace CoreData.Tests.Common
                 HttpListenerContext context;
                 try { context = await _listener.GetContextAsync(); }
                 catch (Exception) { return; }
+                using (var reader = new System.IO.StreamReader(context.Request.InputStream)) Received = reader.ReadToEnd();
                 var body = Body;
                 var bytes = Encoding.UTF8.GetBytes(body ?? "not found");
                 context.Response.StatusCode = body == null ? 404 : 200;

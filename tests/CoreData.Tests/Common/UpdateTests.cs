@@ -52,7 +52,7 @@ namespace CoreData.Tests.Common
         }
 
         [Fact]
-        public void CheckComparesTheRunningVersionWithTheFeed()
+        public async Task CheckComparesTheRunningVersionWithTheFeed()
         {
             using (var server = new LoopbackServer())
             {
@@ -71,6 +71,8 @@ namespace CoreData.Tests.Common
                 Assert.Null(provider.ForceCheckForUpdates());
                 server.Body = null;
                 Assert.Null(provider.ForceCheckForUpdates());
+                server.Body = "{\"desktop\":{\"version\":\"2.0\",\"important\":false}}";    // no minVersion: no result, as the service's loop expects
+                Assert.Null(await provider.CheckForUpdatesAsync());
             }
         }
     }
