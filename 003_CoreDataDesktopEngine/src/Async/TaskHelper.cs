@@ -66,9 +66,9 @@ namespace CoreData.Desktop.Engine.Async
 				try
 				{
 					_log.Debug("WithRetry() runs Inner Task");
-					// Dependencies are awaited while this task holds a permit, so they count
-					// against the same concurrency limit.
-					await WaitDependedTasks(task, ct, runner);
+					// The permit is given back while dependencies are awaited, so that they can
+					// take one and run.
+					await WaitDependedTasks(task, ct, runner, throttler);
 					ct.ThrowIfCancellationRequested();
 					await runner.RunTask(task, ct);
 					break;
@@ -116,7 +116,7 @@ namespace CoreData.Desktop.Engine.Async
 			_log.Info("WithRetry() ends");
 		}
 
-		private static async Task WaitDependedTasks (ICoreDataTask task, CancellationToken ct, ITaskRunner runner)
+		private static async Task WaitDependedTasks (ICoreDataTask task, CancellationToken ct, ITaskRunner runner, SemaphoreSlim throttler)
 		{
 			// The list is fetched again after each wait because more dependencies may have started
 			// in the meantime. The loop ends only when none are in process.
@@ -124,7 +124,10 @@ namespace CoreData.Desktop.Engine.Async
 			while (waitdeps.Length > 0)
 			{
 				ct.ThrowIfCancellationRequested();
-				await Task.WhenAll(waitdeps.Select(p => p.Task)).ConfigureAwait(false);
+				// Taken again whatever the outcome, since the caller's finally releases it.
+				throttler.Release();
+				try { await Task.WhenAll(waitdeps.Select(p => p.Task)).ConfigureAwait(false); }
+				finally { await throttler.WaitAsync().ConfigureAwait(false); }
 				waitdeps = runner.GetDependedTasksInProcess(task);
 			}
 		}

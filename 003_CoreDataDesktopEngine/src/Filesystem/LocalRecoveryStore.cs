@@ -24,7 +24,14 @@ namespace CoreData.Desktop.Engine.Filesystem
     public class LocalRecoveryStore : ILocalRecoveryStore
     {
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        private readonly HashSet<String> _store = new HashSet<String>();
+        /// <summary>
+        /// Ordered by file name, whose prefix is the sortable timestamp, so the oldest copy comes first.
+        /// </summary>
+        private readonly SortedSet<String> _store = new SortedSet<String>(Comparer<String>.Create((a, b) =>
+        {
+            int order = string.CompareOrdinal(Path.GetFileName(a), Path.GetFileName(b));
+            return order != 0 ? order : string.CompareOrdinal(a, b);
+        }));
         private long _storeSize = 0;
         private const long MAX_STORE_AGE_DAYS = 30;
         private const long MIN_STORE_SIZE =    104857600; // 100 MB
@@ -103,10 +110,7 @@ namespace CoreData.Desktop.Engine.Filesystem
 
             foreach (var localPath in files)
             {
-                var lPath = GetFileName(Path.GetFileNameWithoutExtension(localPath));
-                // The stored name may have been cut short, so a prefix match is used instead of
-                // equality.
-                if (Path.GetFileNameWithoutExtension(fileName).StartsWith(lPath)) // Truncate to fit
+                if (IsCopyOf(localPath, localDir, fileName))
                 {
                     return Path.Combine(localDir, localPath);
                 }
@@ -133,7 +137,7 @@ namespace CoreData.Desktop.Engine.Filesystem
             Log.Debug("Initializing recovery store at " + RootDirectory);
             ListFiles(RootDirectory, files);
 
-            // A HashSet throws nothing on duplicates, so this catch is never reached; the size is
+            // A set throws nothing on duplicates, so this catch is never reached; the size is
             // still added for every listed path.
             foreach (string _path in files)
             {
@@ -154,8 +158,7 @@ namespace CoreData.Desktop.Engine.Filesystem
 
         public void GarbageCollectFiles(long allocSize)
         {
-            // Evicts files until the new allocation fits. A HashSet has no defined order, so
-            // "First" is not guaranteed to be the oldest file.
+            // Evicts files, oldest first, until the new allocation fits.
             while (allocSize + _storeSize > MaxStoreSize && _store.Any())
             {
                 string filePath = _store.First();
@@ -177,8 +180,7 @@ namespace CoreData.Desktop.Engine.Filesystem
             if (!_store.Any()) return;
             string firstPath = _store.First();
             FileInfo firstFile = new FileInfo(firstPath);
-            // The age sweep stops at the first entry that is not expired, so expired files further
-            // back can remain.
+            // The age sweep stops at the first entry that is not expired; all later ones are newer.
             while (firstFile.CreationTime < DateTime.Now.AddDays(-MAX_STORE_AGE_DAYS))
             {
                 if (File.Exists(firstPath))
@@ -307,9 +309,17 @@ namespace CoreData.Desktop.Engine.Filesystem
             string fileDir = GetNodeDir(node);
             string fileName = Path.GetFileName(node.Path);
             fileName = GetMaxAllowedFileName(fileName);
-            // Matches by directory and trailing name, so every timestamped copy of the node goes,
-            // along with any other names that end the same way.
-            _store.Where(path => path.StartsWith(fileDir) && path.EndsWith(fileName)).ToList().ForEach(DeleteStoreFile);
+            // Matches by directory and name after the prefix, so every timestamped copy of the node goes.
+            _store.Where(path => IsCopyOf(path, fileDir, fileName)).ToList().ForEach(DeleteStoreFile);
+        }
+
+        /// <summary>
+        /// True for a timestamped copy of fileName, as cut to fit, directly in dir (not in a subfolder).
+        /// </summary>
+        private bool IsCopyOf(string storePath, string dir, string fileName)
+        {
+            return Path.GetDirectoryName(storePath) == Path.GetDirectoryName(Path.Combine(dir, fileName)) &&
+                   GetFileName(Path.GetFileName(storePath)) == GetMaxAllowedFileName(fileName);
         }
 
         private string UserAppDataPath => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -347,9 +357,8 @@ namespace CoreData.Desktop.Engine.Filesystem
                 Encryption.Encrypt(s, dstStream, CryptoKey);
             }
             _store.Add(filePath);
-            // Counts the plain length, not the encrypted file size, while DeleteStoreFile
-            // subtracts the on-disk length.
-            _storeSize += s.Length;
+            // Counts the on-disk length, as Initialize adds and DeleteStoreFile subtracts.
+            _storeSize += new FileInfo(filePath).Length;
         }
 
         private void DeleteStoreFile(string filePath)

@@ -8,8 +8,8 @@ using CoreData.Rest.Contracts.Nodes;
 namespace CoreData.Desktop.Engine.Local
 {
     /// <summary>
-    /// Two indexes: nodes by full path, and child lists by parent path. The dictionaries themselves
-    /// are not locked; only individual child lists are.
+    /// Two indexes: nodes by full path, and child lists by parent path. Changes to the dictionaries
+    /// are made under one lock; each child list is also locked on its own.
     /// </summary>
     [DebuggerDisplay("{DisplayInfo}")]
     public class LocalStore : ILocalStore, IDisplayInfo
@@ -62,19 +62,22 @@ namespace CoreData.Desktop.Engine.Local
         /// </summary>
         public bool RemoveNode(string path)
         {
-            bool nodeRemoved = _nodeStore.Remove(path);
-
-            bool childRemoved = false;
-            List<VirtualNode> nodeList = null;
-            if (_listStore.TryGetValue(GetParentPath(path), out nodeList))
+            lock (_nodeStore)
             {
-                lock (nodeList)
-                {
-                    childRemoved = nodeList.RemoveAll(node => node.Path == path) > 0;
-                }
-            }
+                bool nodeRemoved = _nodeStore.Remove(path);
 
-            return nodeRemoved || childRemoved;
+                bool childRemoved = false;
+                List<VirtualNode> nodeList = null;
+                if (_listStore.TryGetValue(GetParentPath(path), out nodeList))
+                {
+                    lock (nodeList)
+                    {
+                        childRemoved = nodeList.RemoveAll(node => node.Path == path) > 0;
+                    }
+                }
+
+                return nodeRemoved || childRemoved;
+            }
         }
 
         /// <summary>
@@ -83,30 +86,33 @@ namespace CoreData.Desktop.Engine.Local
         /// </summary>
         public void AddUpdateNode(VirtualNode node)
         {
-            if (_nodeStore.ContainsKey(node.Path))
+            lock (_nodeStore)
             {
-                _nodeStore[node.Path] = node;
-            }
-            else
-            {
-                _nodeStore.Add(node.Path, node);
-            }
-            
-            List<VirtualNode> childList = null;
-            var parentPath = GetParentPath(node.Path);
-            if (!_listStore.TryGetValue(parentPath, out childList))
-            {
-                childList = new List<VirtualNode> {node};
-                _listStore.Add(parentPath, childList);                
-            }
-            else
-            {
-                lock (childList)
+                if (_nodeStore.ContainsKey(node.Path))
                 {
-                    childList.RemoveAll(nd => nd.Path == node.Path);
-                    childList.Add(node);
+                    _nodeStore[node.Path] = node;
                 }
-                _listStore[parentPath] = childList;
+                else
+                {
+                    _nodeStore.Add(node.Path, node);
+                }
+            
+                List<VirtualNode> childList = null;
+                var parentPath = GetParentPath(node.Path);
+                if (!_listStore.TryGetValue(parentPath, out childList))
+                {
+                    childList = new List<VirtualNode> {node};
+                    _listStore.Add(parentPath, childList);                
+                }
+                else
+                {
+                    lock (childList)
+                    {
+                        childList.RemoveAll(nd => nd.Path == node.Path);
+                        childList.Add(node);
+                    }
+                    _listStore[parentPath] = childList;
+                }
             }
         }
 

@@ -55,9 +55,12 @@ namespace CoreData.Desktop.Engine.Async.Runners
             catch (AggregateException e) {
                 // Fix AggregateException to simplify our handling of exceptions up the stack.
                 task.Progress.Status = Tasks.TaskStatus.Faulted;
-                // Rethrowing loses the inner stack trace; any other exception leaves the status at
-                // Running.
+                // Rethrowing loses the inner stack trace.
                 throw e.InnerException;
+            }
+            catch (Exception) {
+                task.Progress.Status = Tasks.TaskStatus.Faulted;
+                throw;
             }
         }
 

@@ -41,9 +41,9 @@ namespace CoreData.Desktop.Engine.Async.Runners
                     new Progress<int>((bytesCopied) =>
                     {
                         task.LastNetworkActivity = DateTime.Now;
-                        // Percent of Node.Size, e.g. 512 of 2048 bytes gives 25; a Size of 0
-                        // divides to NaN or infinity, and the int cast of that is undefined.
-                        task.Progress.Progress = (int) ((double) bytesCopied / task.Node.Size * 100.0);
+                        // Percent of Node.Size, e.g. 512 of 2048 bytes gives 25; an empty file is
+                        // all there at once.
+                        task.Progress.Progress = task.Node.Size > 0 ? (int) ((double) bytesCopied / task.Node.Size * 100.0) : 100;
                         task.StreamPosition = bytesCopied;
                     })).ConfigureAwait(false);
 

@@ -53,7 +53,7 @@ namespace CoreData.Desktop.Engine.Async.Runners
         {
             Log.Info("RenameFileTaskRunner.InternalRun: " + task.DisplayInfo);
             
-            // compose final node path
+            // compose final node path: a server rename keeps the source's folder
             string dstNodePath = PathInfoHelper.GetFolderName(task.SrcFileName) + "/" +
                                  PathInfoHelper.GetFileName(task.DstFileName);
 
@@ -69,9 +69,10 @@ namespace CoreData.Desktop.Engine.Async.Runners
             if (task.Node.LocalStorage || string.IsNullOrEmpty(task.Node.Id)) {
                 Log.Debug("Local to remote rename of " + task.SrcFileName + " -> " + task.DstFileName);
 
-                var dstNode = _coreFS.GetNode(dstNodePath);
+                // The copy is made at the destination, which may lie in another folder.
+                var dstNode = _coreFS.GetNode(task.DstFileName);
                 if (dstNode == null || dstNode.LocalStorage) {
-                    dstNode = await _coreFS.CreateFileAsync(dstNodePath, task.Node.Type);
+                    dstNode = await _coreFS.CreateFileAsync(task.DstFileName, task.Node.Type);
                 }
 
                 if (dstNode == null)

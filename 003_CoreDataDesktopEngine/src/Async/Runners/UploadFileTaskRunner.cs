@@ -127,8 +127,9 @@ namespace CoreData.Desktop.Engine.Async.Runners
                 task.DataStream.Seek(0, SeekOrigin.Begin);
             }
 
-            // Progress is a percentage of Node.Size, for example 2500 of 10000 bytes gives 25.
-            var progress = new Progress<int>(bytesWritten => { task.Progress.Progress = (int)((double)bytesWritten / task.Node.Size * 100); });
+            // Progress is a percentage of Node.Size, for example 2500 of 10000 bytes gives 25; an
+            // empty file gives 100.
+            var progress = new Progress<int>(bytesWritten => { task.Progress.Progress = task.Node.Size > 0 ? (int)((double)bytesWritten / task.Node.Size * 100) : 100; });
 
             try
             {
