@@ -78,11 +78,7 @@ namespace CoreData.Tests.Engine
                 var nodes = Get<IVirtualNodeController>();
                 nodes.Initialize();
                 Get<INodeCache>().UpdateDocumentCache(nodes.Root);
-                // The recovery store lives under the user's local application data: here a temp folder, set just for its start.
-                var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "data"));
-                try { Get<ILocalRecoveryStore>().Initialize(User + ":" + Password); }
-                finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
+                WithDataHome(Path.Combine(Temp, "data"), () => Get<ILocalRecoveryStore>().Initialize(User + ":" + Password));
                 foreach (var task in Get<ITaskPersistor>().Load()) Get<ITaskManager>().QueueTask(task);
                 TestHost.WaitFor(() => Get(DriveUrl) != null, "the mounted drive");
             }
@@ -94,6 +90,15 @@ namespace CoreData.Tests.Engine
         }
 
         public T Get<T>() => Container.Get<T>();
+
+        /// <summary>The recovery store lives under the user's local application data: here a temp folder, set just for its start.</summary>
+        public void WithDataHome(string folder, Action start)
+        {
+            var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            try { start(); }
+            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
+        }
 
         /// <summary>A drive or server request; the answer's status and body.</summary>
         public (HttpStatusCode Status, string Body) Send(string method, string url, string body = null, string destination = null)

@@ -6,6 +6,7 @@ using CoreData.Desktop.Engine.Async;
 using CoreData.Desktop.Engine.Async.Persistance;
 using CoreData.Desktop.Engine.Async.Tasks;
 using CoreData.Desktop.Engine.Filesystem;
+using CoreData.Desktop.Engine.Local;
 using CoreData.Desktop.Engine.Node.Cache;
 using CoreData.Rest.Contracts.Nodes;
 using Newtonsoft.Json.Linq;
@@ -113,6 +114,100 @@ namespace CoreData.Tests.Engine
             var copy = store.LatestRecoveryStoreFilepath("/ws/docs/lost.txt");
             Assert.NotNull(copy);
             using (var reader = new StreamReader(store.RecoverFile(copy))) Assert.Equal("second", reader.ReadToEnd());
+        }
+
+        /// <summary>A new file node under /ws/docs with the given content, as the drive builds one.</summary>
+        private VirtualNode NewFile(string path, string content)
+        {
+            var node = _drive.Get<IVirtualNodeController>().Create("File", path, Path.GetFileName(path));
+            node.ParentId = (string)Server("/ws/docs")["id"];
+            node.content = new LocalContent(new MemoryStream(Encoding.UTF8.GetBytes(content)), NodeCache.LOCAL_CONTENT_TIMEOUT);
+            return node;
+        }
+
+        private static string Recovered(ILocalRecoveryStore store, string copy)
+        {
+            using (var reader = new StreamReader(store.RecoverFile(copy))) return reader.ReadToEnd();
+        }
+
+        [Fact]
+        public void RenamesWaitingOnUploadsQueuedLaterDoNotHoldEveryPermit()
+        {
+            WaitForQueue();
+            var tasks = _drive.Get<ITaskManager>();
+            var nodes = Enumerable.Range(0, 4).Select(i => NewFile($"/ws/docs/chain{i}.txt", "chained " + i)).ToArray();
+            // Each rename takes one of the four permits and waits on its upload, which starts a moment later.
+            foreach (var node in nodes) tasks.QueueDelayed(new UploadFileTask(node), 1000);
+            for (var i = 0; i < nodes.Length; i++) tasks.QueueTask(new RenameFileTask(nodes[i], nodes[i].Path, $"/ws/docs/chained{i}.txt"));
+            for (var i = 0; i < nodes.Length; i++) WaitForServer($"/ws/docs/chained{i}.txt", "chained " + i);
+        }
+
+        [Fact]
+        public void ALocalFileMovedToAnotherFolderIsCreatedThere()
+        {
+            Assert.Equal(HttpStatusCode.Created, Drive("PUT", "ws/docs/~moving.txt", "moved away").Status);
+            Drive("MOVE", "ws/docs/~moving.txt", destination: "/ws/archive/moved.txt");
+            WaitForServer("/ws/archive/moved.txt", "moved away");
+            Assert.Null(Server("/ws/docs/moved.txt"));
+        }
+
+        [Fact]
+        public void AddingNodesUnderNewParentsFromTwoThreadsKeepsBoth()
+        {
+            var store = _drive.Get<ILocalStore>();
+            var controller = _drive.Get<IVirtualNodeController>();
+            var together = new System.Threading.Barrier(2);
+            System.Exception failure = null;
+            var threads = new[] { "a", "b" }.Select(name => new System.Threading.Thread(() =>
+            {
+                for (var i = 0; i < 2000; i++)
+                {
+                    together.SignalAndWait();
+                    try { store.AddUpdateNode(controller.Create("File", $"/race/p{i}/{name}", name)); }
+                    catch (System.Exception e) { failure = e; }
+                }
+            })).ToArray();
+            foreach (var thread in threads) thread.Start();
+            foreach (var thread in threads) thread.Join();
+            Assert.Null(failure);
+            Assert.All(Enumerable.Range(0, 2000), i => Assert.Equal(2, store.GetNodeChildren($"/race/p{i}").Count));
+        }
+
+        [Fact]
+        public void TheRecoveryStoreFindsAndDeletesOnlyAFilesOwnCopies()
+        {
+            var store = _drive.Get<ILocalRecoveryStore>();
+            string Add(string path, string content) => store.AddFile(NewFile(path, content));
+            Add("/ws/keep/report.doc", "doc");
+            var own = Add("/ws/keep/report.txt", "report");
+            var suffix = Add("/ws/keep/old-report.txt", "old");
+            var sub = Add("/ws/keep/sub/report.txt", "sub");
+            var sibling = Add("/ws/keeper/report.txt", "sibling");
+
+            Assert.Equal("report", Recovered(store, store.LatestRecoveryStoreFilepath("/ws/keep/report.txt")));
+            Assert.Equal("doc", Recovered(store, store.LatestRecoveryStoreFilepath("/ws/keep/report.doc")));
+            Assert.Null(store.LatestRecoveryStoreFilepath("/ws/keep/reporting.txt"));
+
+            store.DeleteFile(NewFile("/ws/keep/report.txt", ""));
+            Assert.False(File.Exists(own));
+            Assert.True(File.Exists(suffix) && File.Exists(sub) && File.Exists(sibling));
+        }
+
+        [Fact]
+        public void AFullRecoveryStoreEvictsItsOldestCopy()
+        {
+            var store = new LocalRecoveryStore { MaxStoreSize = 2500 };
+            _drive.WithDataHome(Path.Combine(_drive.Temp, "small"), () => store.Initialize(DriveFixture.User + ":" + DriveFixture.Password));
+            var body = new string('x', 1000);
+            // Named in the order they are added, should two copies share a timestamp.
+            var copies = new[] { "copy1.txt", "copy2.txt", "copy3.txt", "copy4.txt" }.Select(name =>
+            {
+                var copy = store.AddFile(NewFile("/ws/docs/" + name, body));
+                if (name == "copy2.txt") store.DeleteFile(NewFile("/ws/docs/copy1.txt", ""));
+                return copy;
+            }).ToArray();
+            // Room for two: adding the fourth evicts the second, the oldest left.
+            Assert.Equal(new[] { false, false, true, true }, copies.Select(File.Exists));
         }
 
         [Fact]
