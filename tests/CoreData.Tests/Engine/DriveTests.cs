@@ -48,6 +48,20 @@ namespace CoreData.Tests.Engine
         private System.Collections.Generic.Dictionary<string, uint> Listing(string folder) =>
             Drive("GET", folder).Body.Split('\n').Where(l => l.Length > 0).Select(l => l.Split('\t')).ToDictionary(f => f[0], f => uint.Parse(f[2]));
 
+        /// <summary>A new file node at path with the given content (the parent id of /ws/docs), as the drive builds one.</summary>
+        private VirtualNode NewFile(string path, string content)
+        {
+            var node = _drive.Get<IVirtualNodeController>().Create("File", path, Path.GetFileName(path));
+            node.ParentId = (string)Server("/ws/docs")["id"];
+            node.content = new LocalContent(new MemoryStream(Encoding.UTF8.GetBytes(content)), NodeCache.LOCAL_CONTENT_TIMEOUT);
+            return node;
+        }
+
+        private static string Recovered(ILocalRecoveryStore store, string copy)
+        {
+            using (var reader = new StreamReader(store.RecoverFile(copy))) return reader.ReadToEnd();
+        }
+
         [Fact]
         public void ListsAFolderAndReadsAFile()
         {
@@ -113,21 +127,7 @@ namespace CoreData.Tests.Engine
             var store = _drive.Get<ILocalRecoveryStore>();
             var copy = store.LatestRecoveryStoreFilepath("/ws/docs/lost.txt");
             Assert.NotNull(copy);
-            using (var reader = new StreamReader(store.RecoverFile(copy))) Assert.Equal("second", reader.ReadToEnd());
-        }
-
-        /// <summary>A new file node under /ws/docs with the given content, as the drive builds one.</summary>
-        private VirtualNode NewFile(string path, string content)
-        {
-            var node = _drive.Get<IVirtualNodeController>().Create("File", path, Path.GetFileName(path));
-            node.ParentId = (string)Server("/ws/docs")["id"];
-            node.content = new LocalContent(new MemoryStream(Encoding.UTF8.GetBytes(content)), NodeCache.LOCAL_CONTENT_TIMEOUT);
-            return node;
-        }
-
-        private static string Recovered(ILocalRecoveryStore store, string copy)
-        {
-            using (var reader = new StreamReader(store.RecoverFile(copy))) return reader.ReadToEnd();
+            Assert.Equal("second", Recovered(store, copy));
         }
 
         [Fact]
@@ -156,11 +156,12 @@ namespace CoreData.Tests.Engine
         {
             var store = _drive.Get<ILocalStore>();
             var controller = _drive.Get<IVirtualNodeController>();
+            const int parents = 20000;
             var together = new System.Threading.Barrier(2);
             System.Exception failure = null;
             var threads = new[] { "a", "b" }.Select(name => new System.Threading.Thread(() =>
             {
-                for (var i = 0; i < 2000; i++)
+                for (var i = 0; i < parents; i++)
                 {
                     together.SignalAndWait();
                     try { store.AddUpdateNode(controller.Create("File", $"/race/p{i}/{name}", name)); }
@@ -170,7 +171,7 @@ namespace CoreData.Tests.Engine
             foreach (var thread in threads) thread.Start();
             foreach (var thread in threads) thread.Join();
             Assert.Null(failure);
-            Assert.All(Enumerable.Range(0, 2000), i => Assert.Equal(2, store.GetNodeChildren($"/race/p{i}").Count));
+            Assert.All(Enumerable.Range(0, parents), i => Assert.Equal(2, store.GetNodeChildren($"/race/p{i}").Count));
         }
 
         [Fact]
@@ -214,9 +215,7 @@ namespace CoreData.Tests.Engine
         public void TheTaskQueuePersistsAndReloads()
         {
             WaitForQueue();
-            var node = _drive.Get<IVirtualNodeController>().Create("File", "/ws/docs/queued.txt", "queued.txt");
-            node.ParentId = (string)Server("/ws/docs")["id"];
-            node.content = new LocalContent(new MemoryStream(Encoding.UTF8.GetBytes("from the queue")), NodeCache.LOCAL_CONTENT_TIMEOUT);
+            var node = NewFile("/ws/docs/queued.txt", "from the queue");
             Assert.NotNull(_drive.Get<ILocalRecoveryStore>().AddFile(node));
             var tasks = _drive.Get<ITaskManager>();
             var delayed = tasks.QueueDelayed(new UploadFileTask(node), 600000);
