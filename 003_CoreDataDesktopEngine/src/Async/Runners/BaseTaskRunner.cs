@@ -55,12 +55,9 @@ namespace CoreData.Desktop.Engine.Async.Runners
             catch (AggregateException e) {
                 // Fix AggregateException to simplify our handling of exceptions up the stack.
                 task.Progress.Status = Tasks.TaskStatus.Faulted;
-                // Rethrowing loses the inner stack trace.
+                // Rethrowing loses the inner stack trace; any other exception leaves the status at
+                // Running.
                 throw e.InnerException;
-            }
-            catch (Exception) {
-                task.Progress.Status = Tasks.TaskStatus.Faulted;
-                throw;
             }
         }
 
