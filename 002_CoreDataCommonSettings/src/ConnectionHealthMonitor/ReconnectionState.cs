@@ -109,8 +109,8 @@ namespace CoreData.Common.Settings.ConnectionHealthMonitor
                 }
                 // Проверка доступности
                 var verifyResult = VerifyConnection();
-                // Если это уже последняя попытка, отключиться
-                if (_attemptsLeft-- <= 0 || !BackendVerifier.Enabled)
+                // Если это уже последняя попытка и она не удалась, отключиться
+                if ((_attemptsLeft-- <= 0 && (verifyResult == null || !verifyResult.IsValid)) || !BackendVerifier.Enabled)
                 {
                     // Reset before leaving so the next visit starts again as a first attempt.
                     Reset();

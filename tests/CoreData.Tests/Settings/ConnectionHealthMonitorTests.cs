@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
@@ -18,7 +19,12 @@ namespace CoreData.Tests.Settings
             public readonly ConcurrentQueue<string> Heard = new ConcurrentQueue<string>();
             public void NotifyConnected(bool showNotification = true) => Heard.Enqueue("connected " + showNotification);
             public void NotifyNoConnection() => Heard.Enqueue("no connection");
-            public void NotifyReconnectionAttempt(int attemptsLeft, int total, bool showNotification = true) => Heard.Enqueue($"attempt {attemptsLeft}/{total} {showNotification}");
+            public Action<int> Attempting;
+            public void NotifyReconnectionAttempt(int attemptsLeft, int total, bool showNotification = true)
+            {
+                Heard.Enqueue($"attempt {attemptsLeft}/{total} {showNotification}");
+                Attempting?.Invoke(attemptsLeft);
+            }
             public void NotifyConnectionLost(bool explicitConnectionCheck, bool? isConnectionLost = null, string explanation = null) => Heard.Enqueue("lost " + explicitConnectionCheck);
         }
 
@@ -44,19 +50,23 @@ namespace CoreData.Tests.Settings
 
         private string[] Changes() => _states.Where((s, i) => i == 0 || s != _states.ElementAt(i - 1)).ToArray();
 
-        [Fact]
-        public async Task StatesGoFromNoneToConnectedToReconnectionAndBackToNone()
+        [Theory]
+        [InlineData(false, "NoneConnection", "lost False")]
+        [InlineData(true, "Connected", "connected True")]
+        public async Task StatesGoFromNoneToConnectedToReconnectionAndBackToNoneOrToConnectedOnTheLastAttempt(bool backOnLastAttempt, string last, string lastHeard)
         {
             var monitor = Start();
             TestHost.WaitFor(() => _states.Contains("Connected"), "the connected state");
 
+            // The server answers again just before the last attempt verifies.
+            _subscriber.Attempting = left => { if (backOnLastAttempt && left == 0) _server.Status = BackendVerifyResultStatus.Authenticated; };
             _server.Status = BackendVerifyResultStatus.NoConnection;
             _sensor.RaiseFailure();
-            TestHost.WaitFor(() => Changes().Length >= 4, "the return to the none state");
+            TestHost.WaitFor(() => Changes().Length >= 4, "the end of the reconnection");
             Assert.True(await monitor.Stop());
 
-            Assert.Equal(new[] { "NoneConnection", "Connected", "Reconnection", "NoneConnection" }, Changes().Take(4));
-            Assert.Equal(new[] { "no connection", "connected True", "attempt 2/2 True", "attempt 1/2 False", "attempt 0/2 False", "lost False" }, _subscriber.Heard.Take(6));
+            Assert.Equal(new[] { "NoneConnection", "Connected", "Reconnection", last }, Changes().Take(4));
+            Assert.Equal(new[] { "no connection", "connected True", "attempt 2/2 True", "attempt 1/2 False", "attempt 0/2 False", lastHeard }, _subscriber.Heard.Take(6));
         }
 
         [Fact]
