@@ -110,14 +110,17 @@ namespace CoreData.Desktop
 
         private bool IsAnotherProcessOfUser(Process origin, Process another)
         {
-            var nameOrigin = origin.StartInfo.EnvironmentVariables["USERNAME"];
-            var nameAnother = another.StartInfo.EnvironmentVariables["USERNAME"];
+            // Another process's StartInfo holds this process's environment, not that process's. The
+            // event name carries the current identity, so the event opens only for an instance of
+            // this user.
+            var isOfUser = EventWaitHandle.TryOpenExisting(GetProcessEventName(another), out EventWaitHandle processEventWaitHandle);
+            processEventWaitHandle?.Dispose();
 
-            Log.Debug($"origin = {{ id:{origin.Id}, session:{origin.SessionId}, name:{nameOrigin} }}; " +
-                      $"another = {{ id:{another.Id}, session:{another.SessionId}, name:{nameAnother} }}");
+            Log.Debug($"origin = {{ id:{origin.Id}, session:{origin.SessionId} }}; " +
+                      $"another = {{ id:{another.Id}, session:{another.SessionId}, of user:{isOfUser} }}");
 
             // GetProcessesByName also returns the current process, so its own id is excluded.
-            return origin.Id != another.Id && nameOrigin == nameAnother && origin.SessionId == another.SessionId;
+            return origin.Id != another.Id && isOfUser && origin.SessionId == another.SessionId;
         }
 
         private void NotifyAboutExistingInstance(Process existingProcess)
@@ -132,7 +135,10 @@ namespace CoreData.Desktop
                 return;
             }
 
-            processEventWaitHandle.Set();
+            using (processEventWaitHandle)
+            {
+                processEventWaitHandle.Set();
+            }
         }
 
         private string GetProcessEventName(Process process)

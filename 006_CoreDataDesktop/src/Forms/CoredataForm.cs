@@ -235,11 +235,11 @@ namespace CoreData.Desktop.Forms
 				        }
 			        }
 
-			        // A failure to draw the list is logged and the loop goes on, so one bad tick
-			        // does not stop later updates.
+			        // The list is drawn on the UI thread. A failure to draw it is logged and the loop
+			        // goes on, so one bad tick does not stop later updates.
 			        try
 			        {
-				        UpdateTaskList();
+				        this.SafeInvoke(UpdateTaskList);
 			        }
 			        catch (Exception e)
 			        {

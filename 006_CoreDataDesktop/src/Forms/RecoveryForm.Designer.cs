@@ -45,6 +45,7 @@ namespace CoreData.Desktop.Forms
 			this.tvRecovery.Size = new System.Drawing.Size(662, 353);
 			this.tvRecovery.TabIndex = 0;
 			this.tvRecovery.DoubleClick += new System.EventHandler(this.tvRecovery_DoubleClick);
+			this.tvRecovery.NodeMouseClick += new System.Windows.Forms.TreeNodeMouseClickEventHandler(this.tvRecovery_NodeMouseClick);
 			// 
 			// contextMenuStripRestore
 			// 

@@ -180,6 +180,7 @@ namespace CoreData.Desktop.Forms
 						{
 							filename += ext;
 						}
+						bool existed = System.IO.File.Exists(filename);
 						if (_localRecoveryStore.RecoverFile(conflict, filename))
 						{
 							MessageBox.Show(
@@ -189,8 +190,12 @@ namespace CoreData.Desktop.Forms
 						}
 						else
 						{
-							// In this case recovery file is invalid (or username/passsword is incorrect)
-							System.IO.File.Delete(filename);
+							// In this case recovery file is invalid (or username/passsword is incorrect).
+							// A file the user already had at the target is kept.
+							if (!existed)
+							{
+								System.IO.File.Delete(filename);
+							}
 							MessageBox.Show(
 								"Failed to restore file " + GetFileName(filename) + ". Please check that your username/password is correct.",
 								"File restore failure",
@@ -213,6 +218,18 @@ namespace CoreData.Desktop.Forms
 		private void restoreToolStripMenuItem_Click(object sender, EventArgs e)
 		{
 			tvRecovery_DoubleClick(sender, e);
+		}
+
+		/// <summary>
+		/// A right click opens the Restore menu of the clicked node, so that node is the one
+		/// selected for the restore.
+		/// </summary>
+		private void tvRecovery_NodeMouseClick(object sender, TreeNodeMouseClickEventArgs e)
+		{
+			if (e.Button == MouseButtons.Right)
+			{
+				tvRecovery.SelectedNode = e.Node;
+			}
 		}
 	}
 }

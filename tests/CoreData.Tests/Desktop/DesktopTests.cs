@@ -92,24 +92,32 @@ namespace CoreData.Tests.Desktop
             Assert.Equal(expected?.Contains("available") == true ? result.UpdateUrl : null, updater.UpdateUrl);
         }
 
-        [Fact]
-        public void RecoveryFormListsAStoredCopyAndRestoresIt()
+        /// <summary>A damaged copy (cut short) cannot be restored: the file the user already had at the target stays.</summary>
+        [Theory]
+        [InlineData("draft.txt", false)]
+        [InlineData("damaged.txt", true)]
+        public void RecoveryFormListsAStoredCopyAndRestoresIt(string name, bool damaged)
         {
             var store = _app.Get<ILocalRecoveryStore>();
-            var node = _app.Get<IVirtualNodeController>().Create("File", "/ws/docs/draft.txt", "draft.txt");
+            var node = _app.Get<IVirtualNodeController>().Create("File", "/ws/docs/" + name, name);
             node.content = new LocalContent(new MemoryStream(Encoding.UTF8.GetBytes("kept copy")), NodeCache.LOCAL_CONTENT_TIMEOUT);
             var copy = store.AddFile(node);
             Assert.NotNull(copy);
-            var target = Path.Combine(_app.Temp, "restored");
+            var target = Path.Combine(_app.Temp, "restored-" + name.Replace(".txt", ""));
+            if (damaged)
+            {
+                File.WriteAllText(copy, "cut");
+                File.WriteAllText(target + ".txt", "my own");
+            }
             string answer = null;
 
-            // On the UI thread, as the Diagnostics menu shows the form.
+            // On the UI thread, as the Diagnostics menu shows the form: a new one for each case, as the container makes it.
             _app.OnUi(() =>
             {
-                var form = _app.Get<RecoveryForm>();
+                var form = new RecoveryForm(store);
                 form.Show();
                 var version = Field<TreeView>(form, "tvRecovery").Nodes.Find(copy, true).Single();
-                Assert.Equal(new[] { "draft.txt", "docs", "ws" }, new[] { version.Parent, version.Parent.Parent, version.Parent.Parent.Parent }.Select(n => n.Text));
+                Assert.Equal(new[] { name, "docs", "ws" }, new[] { version.Parent, version.Parent.Parent, version.Parent.Parent.Parent }.Select(n => n.Text));
                 Assert.Null(version.Parent.Parent.Parent.Parent);
 
                 // The user picks the target in the save dialog, then reads the message box.
@@ -136,14 +144,20 @@ namespace CoreData.Tests.Desktop
                         }
                     };
                     user.Start();
-                    Field<TreeView>(form, "tvRecovery").SelectedNode = version;
+                    // Another node is selected; the user right-clicks the version and picks Restore.
+                    var tree = Field<TreeView>(form, "tvRecovery");
+                    tree.SelectedNode = version.Parent.Parent;
+                    version.EnsureVisible();
+                    var at = new MouseEventArgs(MouseButtons.Right, 1, version.Bounds.X + 2, version.Bounds.Y + 2, 0);
+                    foreach (var raise in new[] { "OnMouseDown", "OnMouseUp" })
+                        typeof(Control).GetMethod(raise, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tree, new object[] { at });
                     Field<ToolStripMenuItem>(form, "restoreToolStripMenuItem").PerformClick();
                 }
-                form.Hide();
+                form.Close();
             });
 
-            Assert.Equal("File restore completed", answer);
-            Assert.Equal("kept copy", File.ReadAllText(target + ".txt"));
+            Assert.Equal(damaged ? "File restore failure" : "File restore completed", answer);
+            Assert.Equal(damaged ? "my own" : "kept copy", File.ReadAllText(target + ".txt"));
         }
 
         private static T Field<T>(object owner, string name, Type type = null) =>
