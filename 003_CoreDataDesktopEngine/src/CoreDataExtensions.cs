@@ -23,7 +23,7 @@ namespace CoreData.Desktop.Engine
         /// Polls once a second until at least downloadedAtLeast bytes are streamed or the task
         /// leaves Running; it returns without error if the download stops short.
         /// </summary>
-        public static async Task WaitUntil(this TaskInfo<DownloadFileTask> info, int downloadedAtLeast)
+        public static async Task WaitUntil(this TaskInfo<DownloadFileTask> info, long downloadedAtLeast)
         {
             while (info.CoredataTask.Progress.Status == CoreData.Desktop.Engine.Async.Tasks.TaskStatus.Running &&
                    info.CoredataTask.StreamPosition < downloadedAtLeast)

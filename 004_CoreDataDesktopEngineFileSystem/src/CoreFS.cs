@@ -773,14 +773,17 @@ namespace CoreData.Desktop.Engine.FileSystem
 				d.DelayCts?.Cancel();
 			}
 
+			var all = Task.WhenAll(deletes.Select(info => info.Task).ToArray());
 			try
 			{
-				await Task.WhenAll(deletes.Select(info => info.Task).ToArray());
+				await all;
 			}
-			catch (AggregateException ae)
+			catch (Exception)
 			{
 				//Unwrap all coredata  exceptions, so our upstream exception handler can properly report them to the filesystem
-				foreach (var e in ae.InnerExceptions)
+				// Await rethrows only the first of them; the combined task holds them all, and none
+				// when the deletes were only cancelled.
+				foreach (var e in all.Exception?.InnerExceptions ?? Enumerable.Empty<Exception>())
 				{
 					// CoreFS errors are rethrown as ECBFSError, keeping their error code, so the
 					// filesystem sees the intended Windows error.
@@ -922,7 +925,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 		/// and other nodes from valid cache or a server download. exlusiveStream tells the caller
 		/// it received a separate stream from a partial download.
 		/// </summary>
-		public Stream EnsureNodeContent(VirtualNode node, int atLeastBytes, out bool exlusiveStream)
+		public Stream EnsureNodeContent(VirtualNode node, long atLeastBytes, out bool exlusiveStream)
 		{
 			var maycacheserver = false;
 			Stream stream = null;
@@ -1019,7 +1022,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 		}
 
 		//ensure file is downloaded, i.e. some valid atLeast of content is available immediatelly, and complete content is going to be downloaded
-		private Stream EnsureDownloaded(VirtualNode node, int atLeast, out bool exlusiveStream)
+		private Stream EnsureDownloaded(VirtualNode node, long atLeast, out bool exlusiveStream)
 		{
 			Stream ret = null;
 

@@ -66,6 +66,7 @@ namespace CoreData.Desktop.Engine.FileSystem
             Log.Debug("Manage driver - starting elevated process");
             runAs.Start();
             runAs.WaitForExit();
+            runAs.Dispose();
             Log.Debug("Manage driver - elevated process finished, finishing.");
         }
 

@@ -104,9 +104,8 @@ namespace CoreData.Desktop.Engine.FileSystem
                     var renameTasks = _taskManager.GetTasksInfo<RenameFileTask>(p => p.SrcFileName == transformed || p.DstFileName == transformed);
                     try
                     {
-                        // Task.WhenAll only builds a combined task and nothing waits on it here,
-                        // so the catch sees only errors thrown while building it.
-                        Task.WhenAll(renameTasks.Select(info => info.Task).ToArray());
+                        // The open waits for those renames; a failed one is only logged.
+                        Task.WhenAll(renameTasks.Select(info => info.Task).ToArray()).Wait();
                     }
                     catch (Exception exception)
                     {
@@ -128,9 +127,8 @@ namespace CoreData.Desktop.Engine.FileSystem
                         throw new ECBFSError("Could not open file.", 2);
                     }
 
-                    // Dereferences node before the null checks below, so a root with no node
-                    // reaches this line with null.
-                    var writeBlocked = !node.canWrite();
+                    // Only the root reaches this line without a node; it is not write blocked.
+                    var writeBlocked = node?.canWrite() == false;
 
                     // Write access means any of write data, append, write extended attributes or
                     // write attributes, for example 0x002 | 0x004 | 0x010 | 0x100 = 0x116. Folders
@@ -172,7 +170,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                         }
                     }
 
-                    if (node.IsFile)
+                    if (node?.IsFile == true)
                     {
                         Log.Debug($"OpenFile {fileName} Access: {desiredAccess}, Mode:{shareMode}, Version: {node.Version}, Content: {node.content?.GetSize().ToString() ?? "none"}");
                     }
@@ -476,8 +474,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                         catch (Exception exception)
                         {
                             // A 404 from the server is treated as an empty or gone folder and is
-                            // swallowed. enumerationContext then stays null and the Allocate below
-                            // throws, so the error reaches the catch of the whole method.
+                            // swallowed: the folder is listed with no entries.
                             bool throwFilesystemExceptionOnSwallow = true;
                             if (exception is System.Net.WebException)
                             {
@@ -500,6 +497,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                                 
                                 throw new ECBFSError("Directory listing failed (no connection)", 3);
                             }
+                            enumerationContext = new DirectoryEnumerationContext(directoryInfo.FileName, null);
                         }
                         Log.Debug($"List directory: {directoryInfo.FileName} in {DateTime.Now - dirListTime}");
                         directoryEnumerationInfo.UserContext = enumerationContext.Allocate();
@@ -658,10 +656,9 @@ namespace CoreData.Desktop.Engine.FileSystem
                         Log.Debug("ReadFile " + fileName + " (before EnsureNodeContent), Version=" + node.Version +
                                   ", Content=" + (node.content?.GetSize().ToString() ?? "none"));
                         // The content must cover at least position + bytesToRead. For example,
-                        // position 4096 and 512 bytes give 4608. The (int) cast limits this to
-                        // offsets under 2 GB. A stream marked toBeDisposed is not cached and is
-                        // closed after this read.
-                        stream = _coreFS.EnsureNodeContent(node, (int) position + bytesToRead, out toBeDisposed);
+                        // position 4096 and 512 bytes give 4608. A stream marked toBeDisposed is
+                        // not cached and is closed after this read.
+                        stream = _coreFS.EnsureNodeContent(node, position + bytesToRead, out toBeDisposed);
                         Log.Debug("ReadFile " + fileName + " (after EnsureNodeContent), Version=" + node.Version +
                                   ", Content=" + (node.content?.GetSize().ToString() ?? "none"));
                         if (!toBeDisposed)
@@ -688,7 +685,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                             {
                                 // Waits 1000 ms less than the callback timeout, so the failure is
                                 // reported before CBFS gives up on the request.
-                                if (!task.WaitUntil((int)position + bytesToRead).Wait(_configuration.CallbackEventTimeout - 1000))
+                                if (!task.WaitUntil(position + bytesToRead).Wait(_configuration.CallbackEventTimeout - 1000))
                                 {
                                     Log.Error("ReadFile: Node is downloading, WaitUntilCompletedPart timed out");
                                     throw new ECBFSError("WaitUntilCompletedPart timed out", 30);

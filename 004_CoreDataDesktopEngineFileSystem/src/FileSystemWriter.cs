@@ -249,11 +249,11 @@ namespace CoreData.Desktop.Engine.FileSystem
                             throw aex.InnerException;
                         }
                         driveInfo = new DriveInfo(_fileSystemStorages.LocalRecoveryStore.RecoveryDrive);
-                        if (driveInfo.AvailableFreeSpace > endOfFile)
+                        // Without content the length cannot be applied; that is reported as
+                        // no disk space below.
+                        if (driveInfo.AvailableFreeSpace > endOfFile && ctx.Node.content != null)
                         {
                             Log.Info("SetEndOfFile - space available after queue wait");
-                            // This path assumes content exists, because the no-content case
-                            // already threw before the wait.
                             ctx.Node.content.SetLength(endOfFile);
                             ctx.Node.content.Update(DateTime.Now.AddSeconds(NodeCache.LOCAL_CONTENT_TIMEOUT));
                             ctx.hStream = ctx.Node.content.Stream;

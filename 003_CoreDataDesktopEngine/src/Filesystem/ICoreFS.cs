@@ -91,7 +91,7 @@ namespace CoreData.Desktop.Engine.Filesystem
         /// <summary>
         /// The out flag tells whether the caller received an exclusive stream.
         /// </summary>
-        Stream EnsureNodeContent(VirtualNode node, int atLeastBytes, out bool exlusiveStream);
+        Stream EnsureNodeContent(VirtualNode node, long atLeastBytes, out bool exlusiveStream);
 	    LocalContent CreateLocalContent(VirtualNode node, long allocSize);
 
 	    /// <summary>

@@ -52,6 +52,7 @@ namespace CoreData.Tests.Engine
             File.WriteAllText(Path.Combine(seed, "ws", "docs", "travel.txt"), "to move");
             File.WriteAllText(Path.Combine(seed, "ws", "docs", "trip.txt"), "to move and rename");
             File.WriteAllText(Path.Combine(seed, "ws", "docs", "lost.txt"), "first");
+            File.WriteAllText(Path.Combine(seed, "ws", "docs", "kept.txt"), "rolled back");
 
             ServerUrl = $"http://127.0.0.1:{TestHost.FreePort()}";
             _server = TestHost.StartServer(new Uri(ServerUrl).Port, $"--root \"{seed}\" --user {User} --password {Password}");

@@ -2,6 +2,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using CoreData.Desktop.Engine.Async;
 using CoreData.Desktop.Engine.Async.Persistance;
 using CoreData.Desktop.Engine.Async.Tasks;
@@ -100,6 +102,24 @@ namespace CoreData.Tests.Engine
             Assert.Equal(HttpStatusCode.NoContent, Drive("DELETE", "ws/docs/gone.txt").Status);
             TestHost.WaitFor(() => Server("/ws/docs/gone.txt") == null, "the delete on the server");
             Assert.DoesNotContain("gone.txt", Drive("GET", "ws/docs").Body);
+        }
+
+        [Fact]
+        public void ACommitOfDeletesIgnoresADeleteRolledBackMeanwhile()
+        {
+            // The delete's continuations run on a scheduler the test holds, so the rollback lands while the commit waits.
+            var held = new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler;
+            var coreFs = _drive.Get<ICoreFS>();
+            Task.Factory.StartNew(() => _drive.Get<ITaskManager>().QueueDelayed(new DeleteFileTask(coreFs.GetNode("/ws/docs/kept.txt")), 600000),
+                CancellationToken.None, TaskCreationOptions.None, held).Wait();
+            var commit = Task.Factory.StartNew(() =>
+            {
+                var pending = coreFs.CommitDeleteAsync("/ws/docs/kept.txt");
+                coreFs.RollbackDelete("/ws/docs/kept.txt");
+                return pending;
+            }, CancellationToken.None, TaskCreationOptions.None, held).Unwrap();
+            Assert.True(commit.Wait(60000));
+            Assert.Equal("rolled back", ServerContent("/ws/docs/kept.txt"));
         }
 
         [Fact]
