@@ -1110,6 +1110,12 @@ namespace CoreData.Desktop.Engine.FileSystem
 			// A delayed rename into this path would recreate the file after the delete, so it is
 			// aborted.
 			_delayedRenameManager.AbortByDst(normpath); //abort incompleted delayed renames
+			// A save still waiting to upload this path would bring the file back after the delete,
+			// so it is cancelled.
+			foreach (var save in _taskManager.GetTasksInfo<UploadFileTask>(task => task.Node.Path == normpath))
+			{
+				save.Cts.Cancel();
+			}
 			
 			//remove from file store, ... NodeCache awaits for this operation using polling
 			var localnode = _fileSystemStorages.LocalStore.GetNode(normpath);

@@ -609,7 +609,13 @@ namespace CoreData.Desktop.Engine.FileSystem
                             {
                                 Log.Debug($"Rename of commited node: {srcNode.Path} -> {suggestedName}");
                                 if (isTheSameFolder)
+                                {
                                     _delayedRenameManager.Create(srcNode, suggestedName);
+                                    // The node takes its new name, so the cache update below
+                                    // lists it under that name.
+                                    srcNode.Name = PathInfoHelper.GetFileName(newFileName);
+                                    srcNode.Path = PathInfoHelper.TransformPath(newFileName);
+                                }
                                 // The cache update relies on the node id, which a committed node
                                 // always has.
                                 _fileSystemStorages.Cache.UpdateDocumentCache(srcNode); // Here we need Id!
@@ -633,9 +639,10 @@ namespace CoreData.Desktop.Engine.FileSystem
                         {
                             Log.Error("Destination node doesn't exist! " + newFileName);
                         }
-                        // A same-folder rename ends here; only moves to another folder continue to
-                        // MoveNode.
-                        if (isTheSameFolder)
+                        // A same-folder rename ends here, and so does a local file's rename, whose
+                        // delayed rename creates it at the new path in any folder; only other moves
+                        // to another folder continue to MoveNode.
+                        if (isTheSameFolder || srcNode.LocalStorage)
                         {
                             Log.Info($"Rename {filePrehistory} -> {newFileName} OpTime: {DateTime.Now - opTime}");
                             return;

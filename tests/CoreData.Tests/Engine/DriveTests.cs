@@ -120,6 +120,33 @@ namespace CoreData.Tests.Engine
         }
 
         [Fact]
+        public void AFileDeletedBeforeItsUploadRanStaysDeleted()
+        {
+            Assert.Equal(HttpStatusCode.Created, Drive("PUT", "ws/docs/brief.txt", "short-lived").Status);
+            Assert.Equal(HttpStatusCode.NoContent, Drive("DELETE", "ws/docs/brief.txt").Status);
+            // Creating another file commits the pending delete at once, while the upload still waits.
+            Assert.Equal(HttpStatusCode.Created, Drive("PUT", "ws/docs/after.txt", "next").Status);
+            WaitForServer("/ws/docs/after.txt", "next");
+            WaitForQueue();
+            Assert.Null(Server("/ws/docs/brief.txt"));
+        }
+
+        [Fact]
+        public void ARenamedFileStaysListedUnderItsNewName()
+        {
+            Assert.Equal(HttpStatusCode.Created, Drive("PUT", "ws/docs/named.txt", "named twice").Status);
+            WaitForServer("/ws/docs/named.txt", "named twice");
+            WaitForQueue();
+            Assert.Contains("named.txt", Listing("ws/docs").Keys);
+            Assert.Equal(HttpStatusCode.Created, Drive("MOVE", "ws/docs/named.txt", destination: "/ws/docs/named1.txt").Status);
+            Assert.Contains("named1.txt", Listing("ws/docs").Keys);
+            WaitForServer("/ws/docs/named1.txt", "named twice");
+            Assert.Equal(HttpStatusCode.Created, Drive("MOVE", "ws/docs/named1.txt", destination: "/ws/docs/named2.txt").Status);
+            Assert.Contains("named2.txt", Listing("ws/docs").Keys);
+            Assert.DoesNotContain("named1.txt", Listing("ws/docs").Keys);
+        }
+
+        [Fact]
         public void ACommitOfDeletesIgnoresADeleteRolledBackMeanwhile()
         {
             // The delete's continuations run on a scheduler the test holds, so the rollback lands while the commit waits.
@@ -166,7 +193,7 @@ namespace CoreData.Tests.Engine
         public void ALocalFileMovedToAnotherFolderIsCreatedThere()
         {
             Assert.Equal(HttpStatusCode.Created, Drive("PUT", "ws/docs/~moving.txt", "moved away").Status);
-            Drive("MOVE", "ws/docs/~moving.txt", destination: "/ws/archive/moved.txt");
+            Assert.Equal(HttpStatusCode.Created, Drive("MOVE", "ws/docs/~moving.txt", destination: "/ws/archive/moved.txt").Status);
             WaitForServer("/ws/archive/moved.txt", "moved away");
             Assert.Null(Server("/ws/docs/moved.txt"));
         }
