@@ -13,7 +13,7 @@ public class ECBFSError: System.ComponentModel.Win32Exception, IDisposable
 		mErrorCode = (int)ErrorCode;
 		// Zero is reported as -1 rather than 0, so ErrorCode never reads as success; the base
 		// exception still receives 0.
-		if (ErrorCode == (uint)0) mErrorCode = -1;
+		if (ErrorCode == 0) mErrorCode = -1;
 	}
 
 	/// <summary>
