@@ -6,7 +6,7 @@ namespace CoreData.Engine.CDDS
 {
 	/// <summary>
 	/// DryIoc registrator module. The desktop module registers the CDDS service, its subscriber,
-	/// the processor, the strategy and the Word classes; this one adds what only 008 offers.
+	/// the processor, the strategy and the Word classes; this one adds what only this project offers.
 	/// </summary>
 	public class Module : IDependencyModule
 	{
