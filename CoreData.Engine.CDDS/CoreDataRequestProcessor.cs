@@ -9,7 +9,7 @@ namespace CoreData.Engine.CDDS
 	public sealed class CoreDataRequestProcessor : ICoreDataRequestProcessor
 	{
 		private readonly CoreData.Desktop.Engine.ICDDEngine _engine;
-		private readonly ICDDSStrategy _pmStrategy;
+		private readonly ICDDSStrategy _cddsStrategy;
 		
 		public CoreDataRequestProcessor
 			(
@@ -18,7 +18,7 @@ namespace CoreData.Engine.CDDS
 			)
 		{
 			_engine = engine;
-			_pmStrategy = cddsStrategy;
+			_cddsStrategy = cddsStrategy;
 		}
 
 		private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
@@ -33,9 +33,9 @@ namespace CoreData.Engine.CDDS
 				{
 					_processMap = new Dictionary<MethodAction, Func<CDDSMessage, System.Threading.Tasks.Task>>
 					{
-						{ MethodAction.OpenDocument, _pmStrategy.OpenDocument },
-						{ MethodAction.OpenFolder, _pmStrategy.OpenFolder },
-						{ MethodAction.DownloadAndCompare, _pmStrategy.DownloadAndCompare }
+						{ MethodAction.OpenDocument, _cddsStrategy.OpenDocument },
+						{ MethodAction.OpenFolder, _cddsStrategy.OpenFolder },
+						{ MethodAction.DownloadAndCompare, _cddsStrategy.DownloadAndCompare }
 					};
 				}
 				return _processMap;
