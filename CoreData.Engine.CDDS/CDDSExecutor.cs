@@ -142,9 +142,9 @@ namespace CoreData.Engine.CDDS
 
 			// Invalidate the parent's cache since an OpenFolder will find the closest parent anyway. It lets us get
 			// rid of the node that might be stale. The parent node will be prefetched for the OpenFolder method
-			var pathInfo = filename.GetParentPath();
+			var parentPath = filename.GetParentPath();
 
-			_nodeCache.RemoveNodesRecursively(pathInfo);
+			_nodeCache.RemoveNodesRecursively(parentPath);
 		}
 
 		public string PrepareUrl(string url)
