@@ -11,12 +11,12 @@ namespace CoreData.Desktop.Engine
         public uint ErrorCode { get; set; }
 
         /// <summary>
-        /// Constructors without an error code default ErrorCode to 5.
+        /// Constructors without an error code default ErrorCode to ERROR_ACCESS_DENIED.
         /// </summary>
         public CoreFSException(string message)
             : base(message)
         {
-            ErrorCode = 5;
+            ErrorCode = WinErrors.ERROR_ACCESS_DENIED;
         }
 
         public CoreFSException(string message, uint errorCode)
@@ -28,7 +28,7 @@ namespace CoreData.Desktop.Engine
         public CoreFSException(string message, Exception inner)
             : base(message, inner)
         {
-            ErrorCode = 5;
+            ErrorCode = WinErrors.ERROR_ACCESS_DENIED;
         }
 
         public CoreFSException(string message, uint errorCode, Exception inner)
