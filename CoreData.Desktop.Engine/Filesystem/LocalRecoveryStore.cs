@@ -139,17 +139,17 @@ namespace CoreData.Desktop.Engine.Filesystem
 
             // A set throws nothing on duplicates, so this catch is never reached; the size is
             // still added for every listed path.
-            foreach (string _path in files)
+            foreach (string filePath in files)
             {
                 try
                 {
-                    _store.Add(_path);
+                    _store.Add(filePath);
                 }
                 catch (ArgumentException ae)
                 {
                     Log.Info("Failed to add entry to recovery store store manager", ae);
                 }
-                _storeSize += new FileInfo(_path).Length;
+                _storeSize += new FileInfo(filePath).Length;
             }
 
             // Runs once at startup so an over-full or stale store is trimmed before use.
@@ -286,14 +286,14 @@ namespace CoreData.Desktop.Engine.Filesystem
                 // the new file.
                 GarbageCollectFiles(allocSize);
 
-                string fileName2 = GetNodeFilePath(node, fileDir);
-                Log.Trace($"AddFile: filePath \"{fileName2}\"");
+                string filePath = GetNodeFilePath(node, fileDir);
+                Log.Trace($"AddFile: filePath \"{filePath}\"");
 
                 // Create the file
-                CreateStoreFile(node.content.Stream, fileName2);
+                CreateStoreFile(node.content.Stream, filePath);
 
                 // Store the local file path. Used to determine if we need to download the file again
-                return node.LocalFilePath = fileName2;
+                return node.LocalFilePath = filePath;
             }
             catch (Exception e)
             {
