@@ -67,12 +67,12 @@ namespace CoreData.Desktop.Engine
 
         private void CreateTaskQueueFilenameFolder()
         {
-            var fileName = Pri.LongPath.Path.GetDirectoryName(_configuration.TaskQueueFilename);
+            var directoryName = Pri.LongPath.Path.GetDirectoryName(_configuration.TaskQueueFilename);
             // This checks for a file at the directory path, so an existing directory still reaches
             // CreateDirectory, which leaves an existing directory in place.
-            if (!Pri.LongPath.File.Exists(fileName))
+            if (!Pri.LongPath.File.Exists(directoryName))
             {
-                Pri.LongPath.Directory.CreateDirectory(fileName);
+                Pri.LongPath.Directory.CreateDirectory(directoryName);
             }
         }
 
