@@ -31,7 +31,7 @@ namespace CoreData.Desktop.Engine.Async.Runners
 
             // Content starts with no stream and takes Node.Size as its length; the download writes
             // into content.Stream.
-            var content = new LocalContent((System.IO.Stream)null, NodeCache.LOCAL_CONTENT_TIMEOUT, task.Node.Size);
+            var content = new LocalContent(null, NodeCache.LOCAL_CONTENT_TIMEOUT, task.Node.Size);
 
             try {
                 await _coreDataClient.Backend.CopyFileContentAsync(task.Node.Id,

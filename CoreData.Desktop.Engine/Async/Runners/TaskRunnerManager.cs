@@ -23,7 +23,7 @@ namespace CoreData.Desktop.Engine.Async.Runners
 
         private static void RegisterRunner<T>(ITaskRunner<T> runner) where T : ICoreDataTask
         {
-            Runners[typeof (T)] = (ITaskRunner) runner;
+            Runners[typeof (T)] = runner;
         }
 
         public ITaskRunner GetRunner(ICoreDataTask task)
