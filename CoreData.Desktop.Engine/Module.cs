@@ -61,7 +61,7 @@ namespace CoreData.Desktop.Engine
             container.Register<IDeleteFileTaskRunner, DeleteFileTaskRunner>(Reuse.Singleton);
             container.Register<IRenameFileTaskRunner, RenameFileTaskRunner>(Reuse.Singleton);
 
-            // Registered after the individual runners that it presumably receives through the
+            // Registered after the individual runners, which it receives through the
             // container.
             container.Register<ITaskRunnerManager, TaskRunnerManager>(Reuse.Singleton);
 
