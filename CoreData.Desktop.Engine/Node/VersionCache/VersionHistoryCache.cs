@@ -46,16 +46,16 @@ namespace CoreData.Desktop.Engine.Node.VersionCache
 
         public CoreData.Rest.Contracts.Nodes.VirtualNode Lookup(string path, string id)
         {
-            var c = (VirtualNodeCacheItem)_versionHistoryMemoryCache.Get(path);
-            return c?.GetVirtualNode(id);
+            var cacheNode = (VirtualNodeCacheItem)_versionHistoryMemoryCache.Get(path);
+            return cacheNode?.GetVirtualNode(id);
         }
 
         public void Delete(string path, string id)
         {
-            var c = (VirtualNodeCacheItem)_versionHistoryMemoryCache.Get(path);
+            var cacheNode = (VirtualNodeCacheItem)_versionHistoryMemoryCache.Get(path);
             // The whole path entry is dropped only once the item reports no remote versions left.
             // An unknown id still removes the entry if the item already held none.
-            if (c != null && c.RemoveRemoteNodes(id))
+            if (cacheNode != null && cacheNode.RemoveRemoteNodes(id))
             {
                 _versionHistoryMemoryCache.Remove(path);
                 Log.Trace("Remove cache item: " + path);
