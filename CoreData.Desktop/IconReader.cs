@@ -56,7 +56,7 @@ namespace CoreData.Desktop
             // With SHGFI_USEFILEATTRIBUTES the shell uses the given name and attribute without
             // touching the disk. Name can therefore be a bare extension such as ".docx" or a path
             // that does not exist.
-            uint flags = (uint)(WinApi.SHGFI_ICON | WinApi.SHGFI_USEFILEATTRIBUTES);
+            uint flags = WinApi.SHGFI_ICON | WinApi.SHGFI_USEFILEATTRIBUTES;
 
             if (linkOverlay)
             {
