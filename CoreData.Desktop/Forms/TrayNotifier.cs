@@ -114,8 +114,8 @@ namespace CoreData.Desktop.Forms
 
 			if (interactive)
 			{
-				Balloon balloon1 = new Balloon("You are running the latest version CoreData Desktop", "CoreData Desktop is up to date", ToolTipIcon.Info, null, 10000);
-				ShowBalloonTip(balloon1);
+				Balloon balloon = new Balloon("You are running the latest version CoreData Desktop", "CoreData Desktop is up to date", ToolTipIcon.Info, null, 10000);
+				ShowBalloonTip(balloon);
 			}
 		}
 
