@@ -40,18 +40,18 @@ namespace CoreData.Desktop
         {
             _trayNotifier = trayNotifier;
 
-            bool isOpenedNeww;
+            bool createdNew;
 
             var ownProcess = Process.GetCurrentProcess();
 
             var eventName = GetProcessEventName(ownProcess);
 
             // AutoReset means each Set wakes the listener once, so one warning is shown per later
-            // instance. A false isOpenedNeww means the name already existed; the handle is still
+            // instance. A false createdNew means the name already existed; the handle is still
             // used and the case is only logged.
-            _processEventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, eventName, out isOpenedNeww);
+            _processEventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, eventName, out createdNew);
 
-            if (!isOpenedNeww)
+            if (!createdNew)
             {
                 Log.Error($"Couldn't create process event handle. Process:{ownProcess.Id}, Session Id:{ownProcess.SessionId}");
             }
