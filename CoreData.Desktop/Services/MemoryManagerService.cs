@@ -29,14 +29,14 @@ namespace CoreData.Desktop.Services
 
         private async Task<bool> CheckMemoryLoop()
         {
-            var updateCheckIntervalSeconds = _configuration.MemoryManagerInterval / 1000;
-            var updateCheckIntervalMilisex = _configuration.MemoryManagerInterval;
+            var checkIntervalSeconds = _configuration.MemoryManagerInterval / 1000;
+            var checkIntervalMilliseconds = _configuration.MemoryManagerInterval;
             while (Active && !_appActivityToken.Token.IsCancellationRequested)
             {
-                Log.Debug($"{ServiceName}: Interval = {updateCheckIntervalSeconds}");
+                Log.Debug($"{ServiceName}: Interval = {checkIntervalSeconds}");
                 try
                 {
-                    await Task.Delay(updateCheckIntervalMilisex, _appActivityToken.Token).ConfigureAwait(false);
+                    await Task.Delay(checkIntervalMilliseconds, _appActivityToken.Token).ConfigureAwait(false);
                     _subscriber.CheckMemoryStatus();
                 }
                 catch (OperationCanceledException oe)
