@@ -799,13 +799,13 @@ namespace CoreData.Desktop.Forms
 
         private void SetupTaskReporters()
         {
-            CoreDataFailureReporter f = new CoreDataFailureReporter(this);
-            BubbleReporter b = new BubbleReporter(_trayNotifier);
+            CoreDataFailureReporter failureReporter = new CoreDataFailureReporter(this);
+            BubbleReporter bubbleReporter = new BubbleReporter(_trayNotifier);
 
-            _reportersContainer.SetReporter<DownloadFileTask>(b);
-            _reportersContainer.SetReporter<UploadFileTask>(new CombinedReporter(b, f));
-            _reportersContainer.SetReporter<DeleteFileTask>(b);
-            _reportersContainer.SetReporter<RenameFileTask>(b);
+            _reportersContainer.SetReporter<DownloadFileTask>(bubbleReporter);
+            _reportersContainer.SetReporter<UploadFileTask>(new CombinedReporter(bubbleReporter, failureReporter));
+            _reportersContainer.SetReporter<DeleteFileTask>(bubbleReporter);
+            _reportersContainer.SetReporter<RenameFileTask>(bubbleReporter);
         }
 
         /// <summary>Only show failure message if it is known that backend should be reachable (disabled during setup/testing/debug)
