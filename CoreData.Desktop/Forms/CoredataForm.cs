@@ -195,8 +195,8 @@ namespace CoreData.Desktop.Forms
                 this.statusConnection.Text = connectionState;
             }
 
-            var m = new Balloon("Connection", connectionState, icon, ShowForm, 10000);
-            _trayNotifier.ShowBalloonTip(m);
+            var balloon = new Balloon("Connection", connectionState, icon, ShowForm, 10000);
+            _trayNotifier.ShowBalloonTip(balloon);
         }
 
         /// <summary>
@@ -508,14 +508,14 @@ namespace CoreData.Desktop.Forms
 
         private void LocalRecoveryStore_FailedToAddNoteToRecoveryStoreEvent(string nodeName)
         {
-            var m = new Balloon("File not added to local recovery store", $"File {nodeName} was not stored in recovery store due to file size limit", ToolTipIcon.Info, null, 5000);
-            _trayNotifier.ShowBalloonTip(m);
+            var balloon = new Balloon("File not added to local recovery store", $"File {nodeName} was not stored in recovery store due to file size limit", ToolTipIcon.Info, null, 5000);
+            _trayNotifier.ShowBalloonTip(balloon);
         }
 
         private void LocalRecoveryStore_FailedToAddNoteToRecoveryStoreFileErrorEvent(string nodeName, string errorMessage)
         {
-            var m = new Balloon("File not added to local recovery store", $"File {nodeName} was not stored in recovery store due to error{Environment.NewLine}{errorMessage}", ToolTipIcon.Info, null, 5000);
-            _trayNotifier.ShowBalloonTip(m);
+            var balloon = new Balloon("File not added to local recovery store", $"File {nodeName} was not stored in recovery store due to error{Environment.NewLine}{errorMessage}", ToolTipIcon.Info, null, 5000);
+            _trayNotifier.ShowBalloonTip(balloon);
         }
 
         private void CoredataForm_Load(object sender, EventArgs e)
@@ -875,8 +875,8 @@ namespace CoreData.Desktop.Forms
             catch (Exception exception)
             {
                 Log.Error(exception.Message, exception);
-                var m = new Balloon("Error", "Unable to open log folder", ToolTipIcon.Error, null, 10000);
-                _trayNotifier.ShowBalloonTip(m);
+                var balloon = new Balloon("Error", "Unable to open log folder", ToolTipIcon.Error, null, 10000);
+                _trayNotifier.ShowBalloonTip(balloon);
             }
         }
 
