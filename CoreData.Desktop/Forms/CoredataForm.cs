@@ -693,8 +693,8 @@ namespace CoreData.Desktop.Forms
             _localRecoveryStore.MaxStoreSize = (long)(_settingsForm.MaxRecoveryStoreSize * 1024 * 1024);
 
             _engine.PersistTasks = _settingsForm.SaveQueue;
-            var listingUpdated = StartEngine();
-            if (!listingUpdated)
+            var engineStarted = StartEngine();
+            if (!engineStarted)
             {
                 return;
             }
