@@ -56,8 +56,8 @@ namespace CoreData.Desktop.Services.RecoveryStorageMonitor
 
 		private void FileSystemSizeChanged(object sender, FileSystemEventArgs e)
 		{
-			var cacheDriveInfo = new DriveInfo(_localRecoveryStore.RecoveryDrive);
-			RaiseSizeChanged(cacheDriveInfo.AvailableFreeSpace);
+			var recoveryDriveInfo = new DriveInfo(_localRecoveryStore.RecoveryDrive);
+			RaiseSizeChanged(recoveryDriveInfo.AvailableFreeSpace);
 		}
 
 		#endregion
