@@ -25,7 +25,7 @@ namespace CoreData.Desktop.Forms
 		private readonly ContextMenuStrip _trayMenu;
 		private readonly ToolStripMenuItem _exitToolStripMenuItem;
 		private readonly ToolStripMenuItem _settingsToolStripMenuItem;
-		private readonly ToolStripSeparator _toolStripMenuItem1;
+		private readonly ToolStripSeparator _toolStripSeparator;
 		private readonly ToolStripMenuItem _toolStripMenuUpdate;
 		/// <summary>
 		/// Only one click action is kept. Each shown balloon replaces it, so clicking an older
@@ -42,7 +42,7 @@ namespace CoreData.Desktop.Forms
 			_trayMenu = new ContextMenuStrip();
 			_toolStripMenuUpdate = new ToolStripMenuItem();
 			_settingsToolStripMenuItem = new ToolStripMenuItem();
-			_toolStripMenuItem1 = new ToolStripSeparator();
+			_toolStripSeparator = new ToolStripSeparator();
 			_exitToolStripMenuItem = new ToolStripMenuItem();
 			Initialize();
 		}
@@ -210,7 +210,7 @@ namespace CoreData.Desktop.Forms
 			_trayMenu.Items.AddRange(new ToolStripItem[] {
 				_toolStripMenuUpdate,
 				_settingsToolStripMenuItem,
-				_toolStripMenuItem1,
+				_toolStripSeparator,
 				_exitToolStripMenuItem});
 			_trayMenu.Name = @"trayMenu";
 			_trayMenu.Size = new Size(184, 82);
@@ -225,8 +225,8 @@ namespace CoreData.Desktop.Forms
 			_settingsToolStripMenuItem.Text = @"Settings";
 			_settingsToolStripMenuItem.Click += settingsToolStripMenuItem_Click;
 
-			_toolStripMenuItem1.Name = @"toolStripMenuItem1";
-			_toolStripMenuItem1.Size = new Size(180, 6);
+			_toolStripSeparator.Name = @"toolStripMenuItem1";
+			_toolStripSeparator.Size = new Size(180, 6);
 
 			_exitToolStripMenuItem.Name = @"exitToolStripMenuItem";
 			_exitToolStripMenuItem.Size = new Size(183, 24);
