@@ -75,7 +75,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                         return;
                     }
 
-                    throw new ECBFSError("File not found", 2);
+                    throw new ECBFSError("File not found", WinErrors.ERROR_FILE_NOT_FOUND);
                 }
                 
                 // Any reopen clears the read-failure block for this path, so an explicit open is
@@ -124,7 +124,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     if (node == null && fileName != @"\")
                     {
                         Log.Warn("Could not open file " + fileName + " Not found!");
-                        throw new ECBFSError("Could not open file.", 2);
+                        throw new ECBFSError("Could not open file.", WinErrors.ERROR_FILE_NOT_FOUND);
                     }
 
                     // Only the root reaches this line without a node; it is not write blocked.
@@ -136,7 +136,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     if (node != null && writeBlocked && node.IsFile && (desiredAccess & WriteAccessMask) > 0)
                     {
                         Log.Info("OpenFile " + fileName + " Write Access denied");
-                        throw new ECBFSError("Open for write access denied", 5);
+                        throw new ECBFSError("Open for write access denied", WinErrors.ERROR_ACCESS_DENIED);
                     }
 
                     // DELETE is bit 0x10000 of the access mask. Only files are checked against
@@ -144,7 +144,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     if (node != null && node.IsFile && !node.canDelete() && (desiredAccess & DeleteAccessMask) > 0)
                     {
                         Log.Info("OpenFile " + fileName + " Delete Access denied");
-                        throw new ECBFSError("Open for delete access denied", 5);
+                        throw new ECBFSError("Open for delete access denied", WinErrors.ERROR_ACCESS_DENIED);
                     }
 
                     fileStreamContext.Node = node;
@@ -495,7 +495,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                                 _fileSystemStorages.Cache.CleanDirectoryCache();
                                 _fileSystemStorages.Cache.Clear();
                                 
-                                throw new ECBFSError("Directory listing failed (no connection)", 3);
+                                throw new ECBFSError("Directory listing failed (no connection)", WinErrors.ERROR_PATH_NOT_FOUND);
                             }
                             enumerationContext = new DirectoryEnumerationContext(directoryInfo.FileName, null);
                         }
@@ -609,7 +609,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                 // fault.
                 if (_errorReadPaths.Contains(fileName))
                 {
-                    throw new ECBFSError("Path \"" + fileName + "\" was found in prevention list and wouldn't initiate download activity", 30);
+                    throw new ECBFSError("Path \"" + fileName + "\" was found in prevention list and wouldn't initiate download activity", WinErrors.ERROR_READ_FAULT);
                 }
 
                 try
@@ -679,7 +679,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                             if (task == null)
                             {
                                 Log.Error("ReadFile: Node is downloading, Download task not found");
-                                throw new ECBFSError("Download stream not found", 30);
+                                throw new ECBFSError("Download stream not found", WinErrors.ERROR_READ_FAULT);
                             }
                             try
                             {
@@ -688,7 +688,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                                 if (!task.WaitUntil(position + bytesToRead).Wait(_configuration.CallbackEventTimeout - 1000))
                                 {
                                     Log.Error("ReadFile: Node is downloading, WaitUntilCompletedPart timed out");
-                                    throw new ECBFSError("WaitUntilCompletedPart timed out", 30);
+                                    throw new ECBFSError("WaitUntilCompletedPart timed out", WinErrors.ERROR_READ_FAULT);
                                 }
                             }
                             catch (AggregateException exception)
@@ -715,7 +715,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     else
                     {
                         Log.Error("ReadFile: Unable to read null stream");
-                        throw new ECBFSError("Underlying stream is missing", 30);
+                        throw new ECBFSError("Underlying stream is missing", WinErrors.ERROR_READ_FAULT);
                     }
 
                     return;
@@ -729,7 +729,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                         Log.Warn("Path \"" + fileName + "\" was added to prevention list by ReadFile");
                     }
                     Log.Error($"Unhandled error in ReadFile {fileName}, pos: {position}, BytesToRead: {bytesToRead}", exception);
-                    throw new ECBFSError("Unknown read error", 30);
+                    throw new ECBFSError("Unknown read error", WinErrors.ERROR_READ_FAULT);
                 }
             }
         }

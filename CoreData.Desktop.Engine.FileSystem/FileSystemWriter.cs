@@ -145,7 +145,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     Log.Error($"CreateFile: {fileName} - unhandled exception", ex);
                     // Any non-CBFS failure is reported to the driver as code 21 after the user
                     // sees a balloon with the underlying message.
-                    throw new ECBFSError("Could not create File/Directory.", 21);
+                    throw new ECBFSError("Could not create File/Directory.", WinErrors.ERROR_NOT_READY);
                 }
             }
         }
@@ -158,7 +158,7 @@ namespace CoreData.Desktop.Engine.FileSystem
         {
             // The balloon is skipped only when both hold: the name is a temp file and the code is
             // 5 (access denied), which happens when another process has the temp file locked.
-            if (!TempFileHelper.IsTempFile(fileName) || ex.ErrorCode != (long)0x5)
+            if (!TempFileHelper.IsTempFile(fileName) || ex.ErrorCode != WinErrors.ERROR_ACCESS_DENIED)
             {
                 _bubbleProvider.ShowBalloonTip(new Balloon("Could not create File/Directory.", ex.Message, ToolTipIcon.Error, null, 10000));
             }
@@ -228,7 +228,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                             Log.Error("SetEndOfFile: Unable to setEndOfFile for node " + ctx.Node.Path + " (" + ctx.Node.Id + ")");
                             // Code 29 is the same error WriteFile reports, so a resize without
                             // content fails like a write.
-                            throw new ECBFSError("Unable to set cont", 29);
+                            throw new ECBFSError("Unable to set cont", WinErrors.ERROR_WRITE_FAULT);
                         }
                         return;
                     }
@@ -263,7 +263,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     Log.Error($"SetEndOfFile Error, report as (No disk space left)");
                     // Code 112 is reported when space is still short after waiting, or when
                     // nothing was running to free it.
-                    throw new ECBFSError("Could not set length on file stream.", 112);
+                    throw new ECBFSError("Could not set length on file stream.", WinErrors.ERROR_DISK_FULL);
                 }
                 catch (ECBFSError)
                 {
@@ -362,7 +362,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                 {
                     _coreFS.RollbackDelete(fileInfo.FileName);
                     Log.Info($"DeleteFile {fileInfo.FileName} - access denied");
-                    throw new ECBFSError("Access Denied", 5); // ERROR_ACCESS_DENIED
+                    throw new ECBFSError("Access Denied", WinErrors.ERROR_ACCESS_DENIED);
                 }
                 try
                 {
@@ -653,7 +653,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     if (dstParent.Id == null)
                     {
                         Log.Info($"Not allowing move document{srcNode.Id}({(srcNode.Path)}) -> ({dstParent.Path})");
-                        throw new ECBFSError("Not allowed", 5); // ERROR_ACCESS_DENIED
+                        throw new ECBFSError("Not allowed", WinErrors.ERROR_ACCESS_DENIED);
                     }
                     // A document deleted locally at the target path is deleted on the server
                     // first, so the move does not collide with it.
@@ -752,7 +752,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     Log.Error($"WriteFile: {filename} - unhandled exception", ex);
                     // Any write failure is reported to the driver as code 29 and the detail stays
                     // only in the log.
-                    throw new ECBFSError("Write Error", 29);
+                    throw new ECBFSError("Write Error", WinErrors.ERROR_WRITE_FAULT);
                 }
             }
         }
@@ -763,7 +763,7 @@ namespace CoreData.Desktop.Engine.FileSystem
             if (srcNode == null || dstParent == null)
             {
                 Log.Error("Could not resolve source/destination nodes. " + srcFileName);
-                throw new ECBFSError("Could not resolve source/destination nodes. " + srcFileName, 2); // ERROR_FILE_NOT_FOUND
+                throw new ECBFSError("Could not resolve source/destination nodes. " + srcFileName, WinErrors.ERROR_FILE_NOT_FOUND);
             }
 
             // An uncommitted or write-pending destination is only logged; the rename still
@@ -780,7 +780,7 @@ namespace CoreData.Desktop.Engine.FileSystem
             if (!srcNode.IsFolder && !srcNode.IsFile)
             {
                 Log.Error("Not allowing to rename other document types than File/Folder: " + srcFileName);
-                throw new ECBFSError("Not allowing to rename other document types than File/Folder: " + srcFileName, 5); // ERROR_ACCESS_DENIED
+                throw new ECBFSError("Not allowing to rename other document types than File/Folder: " + srcFileName, WinErrors.ERROR_ACCESS_DENIED);
             }
 
             // Items directly under the root cannot be renamed or moved, so top-level entries stay
@@ -788,7 +788,7 @@ namespace CoreData.Desktop.Engine.FileSystem
             if (dstParent.Path == "/")
             {
                 Log.Error("Not allowing to rename first level root: " + srcFileName);
-                throw new ECBFSError("Not allowing to rename first level root: " + srcFileName, 5); // ERROR_ACCESS_DENIED
+                throw new ECBFSError("Not allowing to rename first level root: " + srcFileName, WinErrors.ERROR_ACCESS_DENIED);
             }
 
             // 3. if there is delete on the target commit it before processing the rename 
@@ -818,7 +818,7 @@ namespace CoreData.Desktop.Engine.FileSystem
             {
                 _coreFS.RollbackDeleteById(srcNode.Id);
                 Log.Info("Not allowing to move document to itself (" + srcNode.Id + ")");
-                throw new ECBFSError("Impossible to move file to itself", 183); // ERROR_ALREADY_EXISTS
+                throw new ECBFSError("Impossible to move file to itself", WinErrors.ERROR_ALREADY_EXISTS);
             }
             return suggestedName;
         }
