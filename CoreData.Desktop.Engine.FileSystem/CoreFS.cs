@@ -281,7 +281,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 					dstNode.ClearContentGraceful();
 					// No valid local stream exists, so the old server content is downloaded into
 					// fresh local content. A failed download is only logged.
-					var newContent = new LocalContent((Stream) null, NodeCache.LOCAL_CONTENT_TIMEOUT);
+					var newContent = new LocalContent(null, NodeCache.LOCAL_CONTENT_TIMEOUT);
 					localStorageNode.content = newContent;
 					try
 					{
@@ -611,7 +611,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 					node.Access = (byte)CoreDataFileAccess.ReadWrite;
 					_fileSystemStorages.Cache.UpdateDocumentCache(node);
 
-					node.content = new LocalContent((Stream) null, NodeCache.LOCAL_CONTENT_TIMEOUT);
+					node.content = new LocalContent(null, NodeCache.LOCAL_CONTENT_TIMEOUT);
 
 					Log.Debug("Creating server storage File " + node.Path);
 				}
@@ -1094,7 +1094,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 				var t0 = new LocalContent(allocSize);
 				return t0;
 			}
-			var t1 = new LocalContent((Stream) null, NodeCache.LOCAL_CONTENT_TIMEOUT, allocSize);
+			var t1 = new LocalContent(null, NodeCache.LOCAL_CONTENT_TIMEOUT, allocSize);
 			return t1;
 		}
 

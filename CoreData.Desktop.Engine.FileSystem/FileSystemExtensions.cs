@@ -16,7 +16,7 @@ namespace CoreData.Desktop.Engine.FileSystem
             {
                 pid = sender.GetOriginatorProcessId(ref originatorPid) ? originatorPid : (uint?)null;
                 // Thread id has no nullable form, so 0 stands for unknown.
-                threadId = (uint) (sender.GetOriginatorThreadId(ref threadId) ? threadId : 0);
+                threadId = sender.GetOriginatorThreadId(ref threadId) ? threadId : 0;
                 pname = sender.GetOriginatorProcessName(ref pname) ? pname : null;
             }
             return new CallbackOriginator(pid, threadId, pname);

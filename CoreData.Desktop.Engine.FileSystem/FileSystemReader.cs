@@ -704,7 +704,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                         // Each read seeks from the start, because the shared stream may have been
                         // moved by earlier reads.
                         stream.Seek(position, SeekOrigin.Begin);
-                        bytesRead = stream.Read(buffer, 0, (int) bytesToRead);
+                        bytesRead = stream.Read(buffer, 0, bytesToRead);
                         Log.Trace($"ReadFile \tVersion:{ctx.Node.Version} \tContent:{ctx.Node.content?.GetSize().ToString() ?? "none"} Pos: {position},\t ToRead: {bytesToRead},\t Read: {bytesRead},\t{fileName}");
                     
                         if (toBeDisposed)
