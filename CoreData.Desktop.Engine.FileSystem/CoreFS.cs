@@ -130,11 +130,9 @@ namespace CoreData.Desktop.Engine.FileSystem
 		/// </summary>
 		public string HistoryRestore(string virtualPath)
 		{
-			var d = _fileSystemStorages.VersionHistoryCache.Lookup(virtualPath, null);
-			if (d != null)
+			var node = _fileSystemStorages.VersionHistoryCache.Lookup(virtualPath, null);
+			if (node != null)
 			{
-				var node = d;
-
 				if (node.deleted)
 				{
 					var parentOfNode = GetNode(PathInfoHelper.GetParentPath(node.Path), false, null);
@@ -621,8 +619,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 			}
 			else if (docType == "Folder")
 			{
-				var result = await _coreDataClient.Backend.CreateFolderAsync(target.Id, fname).ConfigureAwait(false);
-				id = result;
+				id = await _coreDataClient.Backend.CreateFolderAsync(target.Id, fname).ConfigureAwait(false);
 				// A null id from the backend means the folder was not created.
 				if (id == null)
 				{
@@ -653,8 +650,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 			if (localNode != null) return localNode;
 
 			//get node from cache, could be cached deleted file
-			var cachedNode = _fileSystemStorages.Cache.GetNode(normpath);
-			return cachedNode;
+			return _fileSystemStorages.Cache.GetNode(normpath);
 		}
 
 		//get node without silent operation
@@ -806,8 +802,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 
 		public IEnumerable<TaskInfo<UploadFileTask>> FindAsyncSaveTasks(VirtualNode node)
 		{
-			var save = _taskManager.GetTasksInfo<UploadFileTask>(task => task.Node.Path == node.Path);
-			return save;
+			return _taskManager.GetTasksInfo<UploadFileTask>(task => task.Node.Path == node.Path);
 		}
 
 		public bool CommitSave(VirtualNode node, out bool anySaveTask)
@@ -1091,11 +1086,9 @@ namespace CoreData.Desktop.Engine.FileSystem
 			// Local-only content has no timeout. Server-backed content uses LOCAL_CONTENT_TIMEOUT.
 			if (node.LocalStorage)
 			{
-				var t0 = new LocalContent(allocSize);
-				return t0;
+				return new LocalContent(allocSize);
 			}
-			var t1 = new LocalContent(null, NodeCache.LOCAL_CONTENT_TIMEOUT, allocSize);
-			return t1;
+			return new LocalContent(null, NodeCache.LOCAL_CONTENT_TIMEOUT, allocSize);
 		}
 
 		/// <summary>
@@ -1219,8 +1212,7 @@ namespace CoreData.Desktop.Engine.FileSystem
 			_fileSystemStorages.LocalRecoveryStore.AddFile(node);
 
 			// local recovery will check the server version in enqueue time to decide what to do
-			var taskInfo = _taskManager.QueueDelayed(new UploadFileTask(node), _configuration.DelayedOperationInterval);
-			return taskInfo;
+			return _taskManager.QueueDelayed(new UploadFileTask(node), _configuration.DelayedOperationInterval);
 		}
 	}
 }
