@@ -58,8 +58,8 @@ namespace CoreData.Desktop.Engine.FileSystem
                 {
                     // "Folder"/"File" is passed on as the node type to CreateFileAsync, and the
                     // same string decides the folder-only return after the attributes are set.
-                    var nodeFolder = ((fileAttributes & (uint) FileAttributes.Directory) != 0) ? "Folder" : "File";
-                    var vNode = _coreFS.GetNode(fileName, false, nodeFolder == "Folder");
+                    var nodeType = ((fileAttributes & (uint) FileAttributes.Directory) != 0) ? "Folder" : "File";
+                    var vNode = _coreFS.GetNode(fileName, false, nodeType == "Folder");
                     // An existing node means the create overwrites it: size goes to zero and
                     // cached content is cleared, but the node keeps its identity instead of being
                     // recreated.
@@ -72,17 +72,17 @@ namespace CoreData.Desktop.Engine.FileSystem
                     else
                     {
                         var trimmedFilename = fileName.TrimFilename();
-                        // Despite its name, isSame is true when trimming changed the name, meaning
-                        // the caller's name differs from the one actually created.
-                        var isSame = !fileName.Equals(trimmedFilename);
-                        if (isSame)
+                        // isTrimmed is true when trimming changed the name, meaning the caller's
+                        // name differs from the one actually created.
+                        var isTrimmed = !fileName.Equals(trimmedFilename);
+                        if (isTrimmed)
                         {
                             Log.Info($"Trim CreatedFile (Folder) name: \"{fileName}\" to \"{trimmedFilename}\"");
                             fileName = trimmedFilename;
                         }
                         try
                         {
-                            vNode = _coreFS.CreateFileAsync(fileName, nodeFolder).Result;
+                            vNode = _coreFS.CreateFileAsync(fileName, nodeType).Result;
                         }
                         catch (AggregateException ae)
                         {
@@ -92,17 +92,17 @@ namespace CoreData.Desktop.Engine.FileSystem
                         }
                         if (vNode == null)
                         {
-                            var message = $"Failed to create file: {fileName} ({nodeFolder})";
+                            var message = $"Failed to create file: {fileName} ({nodeType})";
                             Log.Error(message);
                             throw new IOException(message);
                         }
                         // The created name differs from what Windows asked for, so the shell is
                         // told about the trimmed entry itself (folder) or its parent directory
                         // (file) to show the real name.
-                        if (isSame)
+                        if (isTrimmed)
                         {
-                            var trimmedAction = nodeFolder == "Folder" ? CbFsNotifyFileAction.fanAdded : CbFsNotifyFileAction.fanModified;
-                            var trimmedPath = nodeFolder == "Folder" ? fileName : Path.GetDirectoryName(fileName);
+                            var trimmedAction = nodeType == "Folder" ? CbFsNotifyFileAction.fanAdded : CbFsNotifyFileAction.fanModified;
+                            var trimmedPath = nodeType == "Folder" ? fileName : Path.GetDirectoryName(fileName);
                             notifyDirectoryChange.Invoke(trimmedPath, trimmedAction);
                         }
                     }
@@ -110,7 +110,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     // marked Normal alongside other attributes and is seen as changed since the
                     // last backup.
                     vNode.Attributes = (fileAttributes & ~Convert.ToUInt32(FileAttributes.Normal)) | Convert.ToUInt32(FileAttributes.Archive);
-                    if (nodeFolder == "Folder")
+                    if (nodeType == "Folder")
                     {
                         Log.Info($"CreateFile (Folder) {fileName}, Access: {desiredAccess}, Attrs: {fileAttributes}, ShareMode: {shareMode}, OpTime: {DateTime.Now-opTime}");
                         return;
@@ -288,19 +288,19 @@ namespace CoreData.Desktop.Engine.FileSystem
                 {
                     // The Directory bit in the new attributes decides whether the lookup by name
                     // targets a folder or a file.
-                    var nodeFolder = ((attributes & (uint) FileAttributes.Directory) != 0) ? "Folder" : "File";
+                    var nodeType = ((attributes & (uint) FileAttributes.Directory) != 0) ? "Folder" : "File";
                     VirtualNode vNode;
                     if (fileInfo.UserContext == IntPtr.Zero)
                     {
                         Log.Warn($"SetFileAttributes {filename}, att: {attributes}, Context = NULL");
-                        vNode = _coreFS.GetNode(filename, false, nodeFolder == "Folder");
+                        vNode = _coreFS.GetNode(filename, false, nodeType == "Folder");
                     }
                     else
                     {
                         Log.Debug($"SetFileAttributes {filename}, att: {attributes}, created: {creationTime}, modified: {lastWriteTime}, accessed:{lastAccessTime}");
                         // The context node is preferred; the name lookup is used only when the
                         // handle has no node.
-                        vNode = (fileInfo.UserContext.To<FileStreamContext>().Node ?? _coreFS.GetNode(filename, false, nodeFolder == "Folder"));
+                        vNode = (fileInfo.UserContext.To<FileStreamContext>().Node ?? _coreFS.GetNode(filename, false, nodeType == "Folder"));
                     }
                     if (vNode != null)
                     {
