@@ -91,8 +91,8 @@ namespace CoreData.Desktop.Engine.FileSystem
 
             // Only the installed flag is used here; the service state read inside is only logged,
             // and running is checked separately below.
-            bool driverRunning = IsDriverInstalled(DriverGuid);
-            if (!uninstall && driverRunning == false)
+            bool wasInstalled = IsDriverInstalled(DriverGuid);
+            if (!uninstall && wasInstalled == false)
             {
                 driverInstalled = InstallDriver(DriverGuid, out reboot);
             }
@@ -118,9 +118,9 @@ namespace CoreData.Desktop.Engine.FileSystem
 
             if (uninstall)
             {
-                // Here driverRunning means only that the driver is installed, as returned by
-                // IsDriverInstalled, so an installed but stopped driver is still uninstalled.
-                if (driverRunning)
+                // wasInstalled comes from IsDriverInstalled, so an installed but stopped driver is
+                // still uninstalled.
+                if (wasInstalled)
                 {
                     UnInstallDriver(DriverGuid, out reboot);
                     if (reboot)
