@@ -405,21 +405,21 @@ namespace CoreData.Desktop.Engine.FileSystem
         {
             using (ExecutionScope.Begin(typeof(FileSystemWriter), nameof(RenameOrMoveFile)))
             {
-                var filePrehistory = fileInfo.FileName;
-                Log.InfoFormat("RenameOrMoveFile {0} -> {1}", filePrehistory, newFileName);
+                var srcFileName = fileInfo.FileName;
+                Log.InfoFormat("RenameOrMoveFile {0} -> {1}", srcFileName, newFileName);
                 var opTime = DateTime.Now;
                 newFileName = newFileName.TrimFilename();
-                var oldFileName = PathInfoHelper.GetFileName(filePrehistory);
+                var oldFileName = PathInfoHelper.GetFileName(srcFileName);
                 try
                 {
-                    var srcNode = _coreFS.GetNode(filePrehistory);
+                    var srcNode = _coreFS.GetNode(srcFileName);
                     var dstParent = _coreFS.GetNode(PathInfoHelper.GetFolderName(newFileName));
-                    var suggestedName = ValidateRenameOrMoveFile(filePrehistory, newFileName, oldFileName, srcNode, dstParent);
+                    var suggestedName = ValidateRenameOrMoveFile(srcFileName, newFileName, oldFileName, srcNode, dstParent);
                     // A rename whose target name is a temp file is handled locally; in the save
                     // patterns this supports, the original document is renamed aside before the
                     // new version replaces it.
                     var isTempRename = TempFileHelper.IsTempFile(suggestedName) && srcNode.IsFile;
-                    var isTheSameFolder = PathInfoHelper.GetFolderName(newFileName) == PathInfoHelper.GetFolderName(filePrehistory);
+                    var isTheSameFolder = PathInfoHelper.GetFolderName(newFileName) == PathInfoHelper.GetFolderName(srcFileName);
                     if (!string.IsNullOrEmpty(suggestedName))
                     {
                         // A same-folder rename of a regular file may be the back half of such a
@@ -429,7 +429,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                         {
                             if (_coreFS.HistoryWorkaround(srcNode, dstParent, suggestedName, oldFileName))
                             {
-                                Log.InfoFormat("RenameOrMoveFile (VersionHistory) {0} -> {1} OpTime: {2}", filePrehistory, newFileName, DateTime.Now - opTime);
+                                Log.InfoFormat("RenameOrMoveFile (VersionHistory) {0} -> {1} OpTime: {2}", srcFileName, newFileName, DateTime.Now - opTime);
                                 return;
                             }
                             // Any delayed rename that targets the source path is aborted so an
@@ -629,7 +629,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                         }
                         // The old path is always dropped from the cache, so lookups of the old
                         // name no longer find the renamed node.
-                        _fileSystemStorages.Cache.RemoveNode(PathInfoHelper.TransformPath(filePrehistory));
+                        _fileSystemStorages.Cache.RemoveNode(PathInfoHelper.TransformPath(srcFileName));
                         var dstNode = _coreFS.GetNode(PathInfoHelper.TransformPath(newFileName));
                         if (dstNode != null)
                         {
@@ -644,7 +644,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                         // to another folder continue to MoveNode.
                         if (isTheSameFolder || srcNode.LocalStorage)
                         {
-                            Log.Info($"Rename {filePrehistory} -> {newFileName} OpTime: {DateTime.Now - opTime}");
+                            Log.Info($"Rename {srcFileName} -> {newFileName} OpTime: {DateTime.Now - opTime}");
                             return;
                         }
                     }
@@ -673,7 +673,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     // suggestedName is null for a pure move, which keeps the name; it is set when
                     // the move also renames.
                     _coreFS.MoveNode(srcNode, dstParent, suggestedName);
-                    Log.Info($"Move {filePrehistory} -> {suggestedName} OpTime: {DateTime.Now - opTime}");
+                    Log.Info($"Move {srcFileName} -> {suggestedName} OpTime: {DateTime.Now - opTime}");
                 }
                 catch (ECBFSError)
                 {
@@ -681,7 +681,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                 }
                 catch (Exception ex)
                 {
-                    Log.Error($"RenameOrMoveFile {filePrehistory} -> {newFileName} - unhandled exception", ex);
+                    Log.Error($"RenameOrMoveFile {srcFileName} -> {newFileName} - unhandled exception", ex);
                     throw;
                 }
             }
