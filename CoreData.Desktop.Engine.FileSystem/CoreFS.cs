@@ -140,10 +140,10 @@ namespace CoreData.Desktop.Engine.FileSystem
 					// parent path. That folder was recreated locally.
 					if (node.ParentId != parentOfNode.Id)
 					{
-						var t = parentOfNode.Created;
+						var parentCreated = parentOfNode.Created;
 						// The check only applies if that folder was created within the last 30
 						// seconds.
-						if (t.AddSeconds(30) > DateTime.Now)
+						if (parentCreated.AddSeconds(30) > DateTime.Now)
 						{
 							var pChildren = _fileSystemStorages.Cache.GetNodeChildrenEx(parentOfNode.Path);
 							if (pChildren != null)
