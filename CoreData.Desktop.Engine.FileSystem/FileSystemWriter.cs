@@ -58,8 +58,8 @@ namespace CoreData.Desktop.Engine.FileSystem
                 {
                     // "Folder"/"File" is passed on as the node type to CreateFileAsync, and the
                     // same string decides the folder-only return after the attributes are set.
-                    var nodeFolder = ((fileAttributes & (uint) FileAttributes.Directory) != 0) ? "Folder" : "File";
-                    var vNode = _coreFS.GetNode(fileName, false, nodeFolder == "Folder");
+                    var nodeType = ((fileAttributes & (uint) FileAttributes.Directory) != 0) ? "Folder" : "File";
+                    var vNode = _coreFS.GetNode(fileName, false, nodeType == "Folder");
                     // An existing node means the create overwrites it: size goes to zero and
                     // cached content is cleared, but the node keeps its identity instead of being
                     // recreated.
@@ -72,17 +72,17 @@ namespace CoreData.Desktop.Engine.FileSystem
                     else
                     {
                         var trimmedFilename = fileName.TrimFilename();
-                        // Despite its name, isSame is true when trimming changed the name, meaning
-                        // the caller's name differs from the one actually created.
-                        var isSame = !fileName.Equals(trimmedFilename);
-                        if (isSame)
+                        // isTrimmed is true when trimming changed the name, meaning the caller's
+                        // name differs from the one actually created.
+                        var isTrimmed = !fileName.Equals(trimmedFilename);
+                        if (isTrimmed)
                         {
                             Log.Info($"Trim CreatedFile (Folder) name: \"{fileName}\" to \"{trimmedFilename}\"");
                             fileName = trimmedFilename;
                         }
                         try
                         {
-                            vNode = _coreFS.CreateFileAsync(fileName, nodeFolder).Result;
+                            vNode = _coreFS.CreateFileAsync(fileName, nodeType).Result;
                         }
                         catch (AggregateException ae)
                         {
@@ -92,17 +92,17 @@ namespace CoreData.Desktop.Engine.FileSystem
                         }
                         if (vNode == null)
                         {
-                            var message = $"Failed to create file: {fileName} ({nodeFolder})";
+                            var message = $"Failed to create file: {fileName} ({nodeType})";
                             Log.Error(message);
                             throw new IOException(message);
                         }
                         // The created name differs from what Windows asked for, so the shell is
                         // told about the trimmed entry itself (folder) or its parent directory
                         // (file) to show the real name.
-                        if (isSame)
+                        if (isTrimmed)
                         {
-                            var trimmedAction = nodeFolder == "Folder" ? CbFsNotifyFileAction.fanAdded : CbFsNotifyFileAction.fanModified;
-                            var trimmedPath = nodeFolder == "Folder" ? fileName : Path.GetDirectoryName(fileName);
+                            var trimmedAction = nodeType == "Folder" ? CbFsNotifyFileAction.fanAdded : CbFsNotifyFileAction.fanModified;
+                            var trimmedPath = nodeType == "Folder" ? fileName : Path.GetDirectoryName(fileName);
                             notifyDirectoryChange.Invoke(trimmedPath, trimmedAction);
                         }
                     }
@@ -110,7 +110,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     // marked Normal alongside other attributes and is seen as changed since the
                     // last backup.
                     vNode.Attributes = (fileAttributes & ~Convert.ToUInt32(FileAttributes.Normal)) | Convert.ToUInt32(FileAttributes.Archive);
-                    if (nodeFolder == "Folder")
+                    if (nodeType == "Folder")
                     {
                         Log.Info($"CreateFile (Folder) {fileName}, Access: {desiredAccess}, Attrs: {fileAttributes}, ShareMode: {shareMode}, OpTime: {DateTime.Now-opTime}");
                         return;
@@ -145,7 +145,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     Log.Error($"CreateFile: {fileName} - unhandled exception", ex);
                     // Any non-CBFS failure is reported to the driver as code 21 after the user
                     // sees a balloon with the underlying message.
-                    throw new ECBFSError("Could not create File/Directory.", 21);
+                    throw new ECBFSError("Could not create File/Directory.", WinErrors.ERROR_NOT_READY);
                 }
             }
         }
@@ -158,7 +158,7 @@ namespace CoreData.Desktop.Engine.FileSystem
         {
             // The balloon is skipped only when both hold: the name is a temp file and the code is
             // 5 (access denied), which happens when another process has the temp file locked.
-            if (!TempFileHelper.IsTempFile(fileName) || ex.ErrorCode != (long)0x5)
+            if (!TempFileHelper.IsTempFile(fileName) || ex.ErrorCode != WinErrors.ERROR_ACCESS_DENIED)
             {
                 _bubbleProvider.ShowBalloonTip(new Balloon("Could not create File/Directory.", ex.Message, ToolTipIcon.Error, null, 10000));
             }
@@ -228,7 +228,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                             Log.Error("SetEndOfFile: Unable to setEndOfFile for node " + ctx.Node.Path + " (" + ctx.Node.Id + ")");
                             // Code 29 is the same error WriteFile reports, so a resize without
                             // content fails like a write.
-                            throw new ECBFSError("Unable to set cont", 29);
+                            throw new ECBFSError("Unable to set cont", WinErrors.ERROR_WRITE_FAULT);
                         }
                         return;
                     }
@@ -263,7 +263,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     Log.Error($"SetEndOfFile Error, report as (No disk space left)");
                     // Code 112 is reported when space is still short after waiting, or when
                     // nothing was running to free it.
-                    throw new ECBFSError("Could not set length on file stream.", 112);
+                    throw new ECBFSError("Could not set length on file stream.", WinErrors.ERROR_DISK_FULL);
                 }
                 catch (ECBFSError)
                 {
@@ -288,19 +288,19 @@ namespace CoreData.Desktop.Engine.FileSystem
                 {
                     // The Directory bit in the new attributes decides whether the lookup by name
                     // targets a folder or a file.
-                    var nodeFolder = ((attributes & (uint) FileAttributes.Directory) != 0) ? "Folder" : "File";
+                    var nodeType = ((attributes & (uint) FileAttributes.Directory) != 0) ? "Folder" : "File";
                     VirtualNode vNode;
                     if (fileInfo.UserContext == IntPtr.Zero)
                     {
                         Log.Warn($"SetFileAttributes {filename}, att: {attributes}, Context = NULL");
-                        vNode = _coreFS.GetNode(filename, false, nodeFolder == "Folder");
+                        vNode = _coreFS.GetNode(filename, false, nodeType == "Folder");
                     }
                     else
                     {
                         Log.Debug($"SetFileAttributes {filename}, att: {attributes}, created: {creationTime}, modified: {lastWriteTime}, accessed:{lastAccessTime}");
                         // The context node is preferred; the name lookup is used only when the
                         // handle has no node.
-                        vNode = (fileInfo.UserContext.To<FileStreamContext>().Node ?? _coreFS.GetNode(filename, false, nodeFolder == "Folder"));
+                        vNode = (fileInfo.UserContext.To<FileStreamContext>().Node ?? _coreFS.GetNode(filename, false, nodeType == "Folder"));
                     }
                     if (vNode != null)
                     {
@@ -362,7 +362,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                 {
                     _coreFS.RollbackDelete(fileInfo.FileName);
                     Log.Info($"DeleteFile {fileInfo.FileName} - access denied");
-                    throw new ECBFSError("Access Denied", 5); // ERROR_ACCESS_DENIED
+                    throw new ECBFSError("Access Denied", WinErrors.ERROR_ACCESS_DENIED);
                 }
                 try
                 {
@@ -405,21 +405,21 @@ namespace CoreData.Desktop.Engine.FileSystem
         {
             using (ExecutionScope.Begin(typeof(FileSystemWriter), nameof(RenameOrMoveFile)))
             {
-                var filePrehistory = fileInfo.FileName;
-                Log.InfoFormat("RenameOrMoveFile {0} -> {1}", filePrehistory, newFileName);
+                var srcFileName = fileInfo.FileName;
+                Log.InfoFormat("RenameOrMoveFile {0} -> {1}", srcFileName, newFileName);
                 var opTime = DateTime.Now;
                 newFileName = newFileName.TrimFilename();
-                var oldFileName = PathInfoHelper.GetFileName(filePrehistory);
+                var oldFileName = PathInfoHelper.GetFileName(srcFileName);
                 try
                 {
-                    var srcNode = _coreFS.GetNode(filePrehistory);
+                    var srcNode = _coreFS.GetNode(srcFileName);
                     var dstParent = _coreFS.GetNode(PathInfoHelper.GetFolderName(newFileName));
-                    var suggestedName = ValidateRenameOrMoveFile(filePrehistory, newFileName, oldFileName, srcNode, dstParent);
+                    var suggestedName = ValidateRenameOrMoveFile(srcFileName, newFileName, oldFileName, srcNode, dstParent);
                     // A rename whose target name is a temp file is handled locally; in the save
                     // patterns this supports, the original document is renamed aside before the
                     // new version replaces it.
                     var isTempRename = TempFileHelper.IsTempFile(suggestedName) && srcNode.IsFile;
-                    var isTheSameFolder = PathInfoHelper.GetFolderName(newFileName) == PathInfoHelper.GetFolderName(filePrehistory);
+                    var isTheSameFolder = PathInfoHelper.GetFolderName(newFileName) == PathInfoHelper.GetFolderName(srcFileName);
                     if (!string.IsNullOrEmpty(suggestedName))
                     {
                         // A same-folder rename of a regular file may be the back half of such a
@@ -429,7 +429,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                         {
                             if (_coreFS.HistoryWorkaround(srcNode, dstParent, suggestedName, oldFileName))
                             {
-                                Log.InfoFormat("RenameOrMoveFile (VersionHistory) {0} -> {1} OpTime: {2}", filePrehistory, newFileName, DateTime.Now - opTime);
+                                Log.InfoFormat("RenameOrMoveFile (VersionHistory) {0} -> {1} OpTime: {2}", srcFileName, newFileName, DateTime.Now - opTime);
                                 return;
                             }
                             // Any delayed rename that targets the source path is aborted so an
@@ -629,7 +629,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                         }
                         // The old path is always dropped from the cache, so lookups of the old
                         // name no longer find the renamed node.
-                        _fileSystemStorages.Cache.RemoveNode(PathInfoHelper.TransformPath(filePrehistory));
+                        _fileSystemStorages.Cache.RemoveNode(PathInfoHelper.TransformPath(srcFileName));
                         var dstNode = _coreFS.GetNode(PathInfoHelper.TransformPath(newFileName));
                         if (dstNode != null)
                         {
@@ -644,7 +644,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                         // to another folder continue to MoveNode.
                         if (isTheSameFolder || srcNode.LocalStorage)
                         {
-                            Log.Info($"Rename {filePrehistory} -> {newFileName} OpTime: {DateTime.Now - opTime}");
+                            Log.Info($"Rename {srcFileName} -> {newFileName} OpTime: {DateTime.Now - opTime}");
                             return;
                         }
                     }
@@ -653,7 +653,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     if (dstParent.Id == null)
                     {
                         Log.Info($"Not allowing move document{srcNode.Id}({(srcNode.Path)}) -> ({dstParent.Path})");
-                        throw new ECBFSError("Not allowed", 5); // ERROR_ACCESS_DENIED
+                        throw new ECBFSError("Not allowed", WinErrors.ERROR_ACCESS_DENIED);
                     }
                     // A document deleted locally at the target path is deleted on the server
                     // first, so the move does not collide with it.
@@ -673,7 +673,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     // suggestedName is null for a pure move, which keeps the name; it is set when
                     // the move also renames.
                     _coreFS.MoveNode(srcNode, dstParent, suggestedName);
-                    Log.Info($"Move {filePrehistory} -> {suggestedName} OpTime: {DateTime.Now - opTime}");
+                    Log.Info($"Move {srcFileName} -> {suggestedName} OpTime: {DateTime.Now - opTime}");
                 }
                 catch (ECBFSError)
                 {
@@ -681,7 +681,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                 }
                 catch (Exception ex)
                 {
-                    Log.Error($"RenameOrMoveFile {filePrehistory} -> {newFileName} - unhandled exception", ex);
+                    Log.Error($"RenameOrMoveFile {srcFileName} -> {newFileName} - unhandled exception", ex);
                     throw;
                 }
             }
@@ -752,7 +752,7 @@ namespace CoreData.Desktop.Engine.FileSystem
                     Log.Error($"WriteFile: {filename} - unhandled exception", ex);
                     // Any write failure is reported to the driver as code 29 and the detail stays
                     // only in the log.
-                    throw new ECBFSError("Write Error", 29);
+                    throw new ECBFSError("Write Error", WinErrors.ERROR_WRITE_FAULT);
                 }
             }
         }
@@ -763,7 +763,7 @@ namespace CoreData.Desktop.Engine.FileSystem
             if (srcNode == null || dstParent == null)
             {
                 Log.Error("Could not resolve source/destination nodes. " + srcFileName);
-                throw new ECBFSError("Could not resolve source/destination nodes. " + srcFileName, 2); // ERROR_FILE_NOT_FOUND
+                throw new ECBFSError("Could not resolve source/destination nodes. " + srcFileName, WinErrors.ERROR_FILE_NOT_FOUND);
             }
 
             // An uncommitted or write-pending destination is only logged; the rename still
@@ -780,7 +780,7 @@ namespace CoreData.Desktop.Engine.FileSystem
             if (!srcNode.IsFolder && !srcNode.IsFile)
             {
                 Log.Error("Not allowing to rename other document types than File/Folder: " + srcFileName);
-                throw new ECBFSError("Not allowing to rename other document types than File/Folder: " + srcFileName, 5); // ERROR_ACCESS_DENIED
+                throw new ECBFSError("Not allowing to rename other document types than File/Folder: " + srcFileName, WinErrors.ERROR_ACCESS_DENIED);
             }
 
             // Items directly under the root cannot be renamed or moved, so top-level entries stay
@@ -788,7 +788,7 @@ namespace CoreData.Desktop.Engine.FileSystem
             if (dstParent.Path == "/")
             {
                 Log.Error("Not allowing to rename first level root: " + srcFileName);
-                throw new ECBFSError("Not allowing to rename first level root: " + srcFileName, 5); // ERROR_ACCESS_DENIED
+                throw new ECBFSError("Not allowing to rename first level root: " + srcFileName, WinErrors.ERROR_ACCESS_DENIED);
             }
 
             // 3. if there is delete on the target commit it before processing the rename 
@@ -818,7 +818,7 @@ namespace CoreData.Desktop.Engine.FileSystem
             {
                 _coreFS.RollbackDeleteById(srcNode.Id);
                 Log.Info("Not allowing to move document to itself (" + srcNode.Id + ")");
-                throw new ECBFSError("Impossible to move file to itself", 183); // ERROR_ALREADY_EXISTS
+                throw new ECBFSError("Impossible to move file to itself", WinErrors.ERROR_ALREADY_EXISTS);
             }
             return suggestedName;
         }
