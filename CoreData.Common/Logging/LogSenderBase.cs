@@ -105,7 +105,7 @@ namespace CoreData.Common.Logging
 					LogSenderBase.AddFileToArchive(archiveName, fileInfo);
 					// The size is checked after each file is added, so one archive can pass the
 					// limit by one file. The next file then starts a new archive.
-					if ((new FileInfo(archiveName)).Length > 10485760)
+					if ((new FileInfo(archiveName)).Length > ArchiveLimitSize)
 					{
 						attatchmentNumber++;
 						archiveName = null;
