@@ -23,7 +23,7 @@ namespace CoreData.Common.Diagnostics
             _stopwatch = Stopwatch.StartNew();
             // A fresh marker per scope lets log lines written in this logical call flow be
             // correlated.
-            LogicalThreadContext.Properties["exectracemarker"] = Guid.NewGuid();
+            LogicalThreadContext.Properties[Constants.Settings.ExecTraceMarkerPropertyName] = Guid.NewGuid();
         }
 
         public static ExecutionScope Begin(Type declaringType, [CallerMemberName]string memberName = null)

@@ -43,7 +43,7 @@ namespace CoreData.Common.Logging.Sentry
         {
             _configuration = configuration;
 
-            Name = "SentryClientAppender";
+            Name = Constants.Settings.SentryClientAppender;
             // Must run before the client is first used, since the lazy client reads the DSN and
             // logger values.
             UpdateSentryDsn(configuration, _configuration.Username);

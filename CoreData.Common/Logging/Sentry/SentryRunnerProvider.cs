@@ -28,7 +28,7 @@ namespace CoreData.Common.Logging.Sentry
             // connect log4net file with sentry client
             var fileAppender = (AppenderSkeleton)LogManager.GetRepository()
                 .GetAppenders()
-                .FirstOrDefault(p => p.Name.Equals("SentryFileAppender"));
+                .FirstOrDefault(p => p.Name.Equals(Constants.Settings.SentryFileAppender));
 
             var filter = fileAppender?.FilterHead;
 
