@@ -111,9 +111,8 @@ namespace CoreData.Common.Logging
 						archiveName = null;
 					}
 				}
-				catch (Exception ex)
+				catch (Exception e)
 				{
-					Exception e = ex;
 					Log.Error("PrepareLogInfo() adding file " + fileInfo.Name + " to archive failed with error " + e.Message + ". " + e.StackTrace);
 					// A file that fails to archive aborts the whole preparation.
 					throw e;
@@ -208,9 +207,8 @@ namespace CoreData.Common.Logging
 					Directory.Delete(directoryName, true);
 				}
 			}
-			catch (Exception ex)
+			catch (Exception e)
 			{
-				Exception e = ex;
 				Log.Error("PrepareTempFolder() throws an exception: " + e.Message, e);
 			}
 

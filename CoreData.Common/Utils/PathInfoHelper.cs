@@ -13,8 +13,7 @@ namespace CoreData.Common.Utils
         /// </summary>
         public static string TransformPath(string path)
         {
-            var result = "/" + (path ?? string.Empty).Replace('\\', '/').Trim('/');
-            return result;
+            return "/" + (path ?? string.Empty).Replace('\\', '/').Trim('/');
         }
 
         /// <summary>

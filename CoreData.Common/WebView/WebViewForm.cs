@@ -117,9 +117,7 @@ namespace CoreData.Common.WebView
         {
             _coredataUrl = coreDataUrl;
 
-            var state = this.ShowDialog();
-
-            return state;
+            return this.ShowDialog();
         }
 
         public void ClearCookies()

@@ -91,8 +91,6 @@ namespace CoreData.Common.WebView
             var product = versionInfo.ProductName;
 
             // shared environment
-            string today = DateTime.Today.ToString("yyyy-MM-dd");
-
             // The settings path uses the executing assembly's product name, while the environment
             // path uses App.Product. The shared profile therefore lives under one folder, e.g.
             // APPDATA\company\product\WebView\env, and each host app gets its own.
