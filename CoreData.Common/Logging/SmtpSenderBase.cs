@@ -119,17 +119,17 @@ namespace CoreData.Common.Logging
                 throw new NullReferenceException(nameof(_configuration.Smtp));
             }
 
-            var smtpClient = _configuration.Smtp;
+            var smtpConfig = _configuration.Smtp;
             // Falls back to port 25 when no port is configured.
-            var smtpCoreDataClient = new SmtpClient(smtpClient.Address, smtpClient.Port ?? 25)
+            var smtpCoreDataClient = new SmtpClient(smtpConfig.Address, smtpConfig.Port ?? 25)
             {
-                EnableSsl = smtpClient.EnableSsl,
+                EnableSsl = smtpConfig.EnableSsl,
             };
             // Credentials are set only when a user name is given; otherwise the client sends
             // without them.
-            if (!string.IsNullOrEmpty(smtpClient.User))
+            if (!string.IsNullOrEmpty(smtpConfig.User))
             {
-                smtpCoreDataClient.Credentials = new NetworkCredential(smtpClient.User, smtpClient.Password);
+                smtpCoreDataClient.Credentials = new NetworkCredential(smtpConfig.User, smtpConfig.Password);
             }
 
             return smtpCoreDataClient;

@@ -161,14 +161,14 @@ namespace CoreData.Common.Registry
         {
             try
             {
-                using (var newRegistryKey = _registryVault.CurrentUser.OpenSubKey(string.Format(REG_SOFTWARE_KEY, REG_OLD_COMPANY_NAME), writable: false))
+                using (var oldRegistryKey = _registryVault.CurrentUser.OpenSubKey(string.Format(REG_SOFTWARE_KEY, REG_OLD_COMPANY_NAME), writable: false))
                 {
                     // The old key is copied only when it exists and its migratesetting flag is
                     // still 0, so migration runs at most once per user.
-                    if (newRegistryKey != null && !Convert.ToBoolean(GetValue<int>("migratesetting", 0, REG_OLD_COMPANY_NAME)))
+                    if (oldRegistryKey != null && !Convert.ToBoolean(GetValue<int>("migratesetting", 0, REG_OLD_COMPANY_NAME)))
                     {
                         Log.Info("---- Start migration Welneren to Dorberio registry keys ----");
-                        foreach (var key in newRegistryKey.GetValueNames())
+                        foreach (var key in oldRegistryKey.GetValueNames())
                         {
                             // The flag itself is not copied to the new key.
                             if (key == "migratesetting")

@@ -14,11 +14,11 @@ namespace CoreData.Common.Services
         public UpdateCheckResult(System.Version currentVersion, SystemInformation.VersionInfo latest, string updateUrl)
         {
             // Both strings must parse as System.Version, otherwise the constructor throws.
-            var system = new System.Version(latest.version);
+            var latestVersion = new System.Version(latest.version);
             var minVersion = new System.Version(latest.minVersion);
             // This is true when the feed version is not newer than the current one. For example,
             // feed 2.1 with current 2.1 gives true.
-            this.IsRunningLatestVersion = system <= currentVersion;
+            this.IsRunningLatestVersion = latestVersion <= currentVersion;
             this.IsLatestImportant = latest.important;
             // This is true when the current version is below the feed's minimum. For example,
             // current 1.9 with minimum 2.0 gives true.

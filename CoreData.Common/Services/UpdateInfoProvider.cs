@@ -71,10 +71,10 @@ namespace CoreData.Common.Services
                 latest = await this.GetLatestVersion().ConfigureAwait(false);
 
                 // This is the running assembly's version, and it is passed in as the current version.
-                var latestVersion = new Version(this.SystemInformation.GetAppVersion(this.Assembly));
+                var currentVersion = new Version(this.SystemInformation.GetAppVersion(this.Assembly));
                 // Subclasses can rewrite the download URL through TransformUpdateUrl.
                 var updateUrl = this.TransformUpdateUrl(latest.binary);
-                return new UpdateCheckResult(latestVersion, latest, updateUrl);
+                return new UpdateCheckResult(currentVersion, latest, updateUrl);
             }
             catch (Exception e)
             {
