@@ -22,7 +22,7 @@ namespace CoreData.Common
         /// Позволяет потокам синхронизировать с помощью сигнализации друг друга посредством начального состояния: 
         /// в сигнальном или без сигнала.
         /// </summary>
-        private readonly AutoResetEvent _autoReserEvent;
+        private readonly AutoResetEvent _autoResetEvent;
 
         /// <summary>
         /// Представляет API-интерфейс, поддерживающий событийную регистрацию.
@@ -53,7 +53,7 @@ namespace CoreData.Common
         /// </param>
         public AutoResetEventWrapper(bool initialState, ILog log, string name)
         {
-            _autoReserEvent = new AutoResetEvent(initialState);
+            _autoResetEvent = new AutoResetEvent(initialState);
             // Every method writes to the log without checking it, so a null log is rejected here
             // rather than on first use.
             _log = log ?? throw new ArgumentNullException("log");
@@ -79,7 +79,7 @@ namespace CoreData.Common
             _log.Info(string.Concat(nameof(IAutoResetEvent), "::", nameof(Reset), "(\"", _name, "\")"));
             // After Dispose, the event throws ObjectDisposedException here, but the Info entry
             // line has already been written.
-            var result = _autoReserEvent.Reset();
+            var result = _autoResetEvent.Reset();
             _log.Debug($"{nameof(IAutoResetEvent)}::{nameof(Reset)}(\"{_name}\") returns {result}");
 
             return result;
@@ -98,7 +98,7 @@ namespace CoreData.Common
             // Set releases exactly one waiting thread, and the event then resets itself. If no
             // thread is waiting, the event stays signalled until the next wait consumes it.
             // Several Sets before any wait therefore release only one thread.
-            var result = _autoReserEvent.Set();
+            var result = _autoResetEvent.Set();
             _log.Debug($"{nameof(IAutoResetEvent)}::{nameof(Set)}(\"{_name}\") returns {result}");
 
             return result;
@@ -136,7 +136,7 @@ namespace CoreData.Common
                 millisecondsTimeout, ", ", exitContext, ")"));
             // A true result consumes the signal, so only one of several waiting threads gets it.
             // False means the timeout elapsed. A timeout of 0 tests the state without blocking.
-            var result = _autoReserEvent.WaitOne(millisecondsTimeout, exitContext);
+            var result = _autoResetEvent.WaitOne(millisecondsTimeout, exitContext);
             _log.Debug(string.Concat(nameof(IAutoResetEvent), "::", nameof(WaitOne), "(\"", _name, "\", ",
                 millisecondsTimeout, ", ", exitContext, ") returns ", result));
 
@@ -180,7 +180,7 @@ namespace CoreData.Common
             // 2000 ms and is logged as 00:00:02. A value of -1 ms waits forever. Any other
             // negative value, or one above int.MaxValue ms (about 24.8 days), throws
             // ArgumentOutOfRangeException after the entry line has already been written.
-            var result = _autoReserEvent.WaitOne(timeout);
+            var result = _autoResetEvent.WaitOne(timeout);
             _log.Debug($"{nameof(IAutoResetEvent)}::{nameof(WaitOne)}(\"{_name}\", {timeout}) returns {result}");
 
             return result;
@@ -207,7 +207,7 @@ namespace CoreData.Common
         public bool WaitOne(int millisecondsTimeout)
         {
             _log.Debug($"{nameof(IAutoResetEvent)}::{nameof(WaitOne)}(\"{_name}\", {millisecondsTimeout})");
-            var result = _autoReserEvent.WaitOne(millisecondsTimeout);
+            var result = _autoResetEvent.WaitOne(millisecondsTimeout);
             // The timeout is logged as the raw millisecond count. With -1 (Timeout.Infinite) the
             // "returns" line appears only once the event is signalled.
             _log.Debug(
@@ -249,7 +249,7 @@ namespace CoreData.Common
             _log.Debug($"{nameof(IAutoResetEvent)}::{nameof(WaitOne)}(\"{_name}\", {timeout}, {exitContext})");
             // The exitContext value is logged along with the timeout, so both overloads can be
             // told apart in the log.
-            var result = _autoReserEvent.WaitOne(timeout, exitContext);
+            var result = _autoResetEvent.WaitOne(timeout, exitContext);
             _log.Debug(
                 $"{nameof(IAutoResetEvent)}::{nameof(WaitOne)}(\"{_name}\", {timeout}, {exitContext}) returns {result}");
 
@@ -271,7 +271,7 @@ namespace CoreData.Common
             _log.Debug($"{nameof(IAutoResetEvent)}::{nameof(WaitOne)}(\"{_name}\")");
             // This wait has no timeout. It only ever returns true, so its "returns" line never
             // appears if the event is never set.
-            var result = _autoReserEvent.WaitOne();
+            var result = _autoResetEvent.WaitOne();
             _log.Debug($"{nameof(IAutoResetEvent)}::{nameof(WaitOne)}(\"{_name}\") returns {result}");
 
             return result;
@@ -298,12 +298,12 @@ namespace CoreData.Common
 
             // The event is released only when disposing is true. When disposing is false, the
             // event is left to its own finalization.
-            if (disposing && _autoReserEvent != null)
+            if (disposing && _autoResetEvent != null)
             {
                 // Close and Dispose both release the same handle, and the second call has no
                 // further effect.
-                _autoReserEvent.Close();
-                _autoReserEvent.Dispose();
+                _autoResetEvent.Close();
+                _autoResetEvent.Dispose();
             }
 
             // The flag is set even when disposing is false. After that, a later Dispose(true)

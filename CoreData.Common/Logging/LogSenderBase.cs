@@ -79,7 +79,7 @@ namespace CoreData.Common.Logging
 			// newest first, so the most recent logs go into the first archive.
 			var logFiles = logDirectory.GetFiles().Where((FileInfo p) => p != null && (includedFiles == null || includedFiles.Contains(p.Name, StringComparer.InvariantCultureIgnoreCase))).OrderByDescending((FileInfo p) => p.LastWriteTime).ToList();
 			HashSet<string> archives = new HashSet<string>();
-			int attatchmentNumber = 1;
+			int attachmentNumber = 1;
 			string archiveName = null;
 
 			Log.Info(string.Format("PrepareLogInfo() detected {0} files to add to archive.", logFiles.Count));
@@ -96,7 +96,7 @@ namespace CoreData.Common.Logging
 					{
 						// Names are numbered with two digits. For example, a folder named Logs
 						// gives Logs_01.zip, then Logs_02.zip.
-						archiveName = Path.Combine(tempFolder, Path.ChangeExtension(string.Format("{0}_{1:D2}", logDirectory.Name, attatchmentNumber), "zip"));
+						archiveName = Path.Combine(tempFolder, Path.ChangeExtension(string.Format("{0}_{1:D2}", logDirectory.Name, attachmentNumber), "zip"));
 						archives.Add(archiveName);
 
 						Log.Debug("PrepareLogInfo() create archive=\"" + archiveName + "\"");
@@ -107,7 +107,7 @@ namespace CoreData.Common.Logging
 					// limit by one file. The next file then starts a new archive.
 					if ((new FileInfo(archiveName)).Length > ArchiveLimitSize)
 					{
-						attatchmentNumber++;
+						attachmentNumber++;
 						archiveName = null;
 					}
 				}

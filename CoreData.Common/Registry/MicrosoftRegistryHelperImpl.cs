@@ -64,9 +64,9 @@ namespace CoreData.Common.Registry
                     // Picks the first MountPoints2 subkey whose name contains the label text; if
                     // none matches, First throws and the catch below only logs a warning.
                     var guidName = mountingPointKey.GetSubKeyNames().First(name => name.Contains(value));
-                    using (var guildKey = mountingPointKey.OpenSubKey(guidName, writable: true))
+                    using (var guidKey = mountingPointKey.OpenSubKey(guidName, writable: true))
                     {
-                        guildKey.SetValue(MountingPointLabel, value);
+                        guidKey.SetValue(MountingPointLabel, value);
                     }
                 }
             }

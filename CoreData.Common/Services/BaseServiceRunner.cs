@@ -100,10 +100,10 @@ namespace CoreData.Common.Services
             Log.Debug("BaseServiceRunner::StartInternal() starts");
 
             // Every service gets the same retry budget from configuration.
-            var numberOfAtemptsLeft = this._configuration.MaxRetryServiceStartAttempts;
+            var numberOfAttemptsLeft = this._configuration.MaxRetryServiceStartAttempts;
             // All services start concurrently. One service's retries and delays do not hold up the
             // others.
-            bool[] results = await Task.WhenAll(this._services.Select((IService service) => this.StartService(service, numberOfAtemptsLeft))).ConfigureAwait(true);
+            bool[] results = await Task.WhenAll(this._services.Select((IService service) => this.StartService(service, numberOfAttemptsLeft))).ConfigureAwait(true);
             // This gives a comma-separated list in service order, for example "True, False, True".
             var result = results.Select((x) => x.ToString()).Aggregate((x, y) => x + ", " + y);
             Log.Info("BaseServiceRunner::StartInternal() ends, results=(" + result + ")");
@@ -129,18 +129,18 @@ namespace CoreData.Common.Services
         /// Start a single service with specific restart attempts counter
         /// </summary>
         /// <param name="service">Service object to be executed</param>
-        /// <param name="numberOfAtemptsLeft">Attempts counter representing the available restarts before the service fails</param>
+        /// <param name="numberOfAttemptsLeft">Attempts counter representing the available restarts before the service fails</param>
         /// <returns>Returns True or False, based on status of execution. True indicates successful execution</returns>
-        private async Task<bool> StartService(IService service, int numberOfAtemptsLeft)
+        private async Task<bool> StartService(IService service, int numberOfAttemptsLeft)
         {
-            Log.Info($"Starting service {service.ServiceName}, {numberOfAtemptsLeft} attempts...");
+            Log.Info($"Starting service {service.ServiceName}, {numberOfAttemptsLeft} attempts...");
 
             // Null marks an attempt that threw, and false marks one that returned a non-true
             // result. Only true counts as running.
             bool? running = false;
             // The configured value counts restarts, so the first try is added. For example, 3
             // gives 4 attempts, and 0 or a negative value gives exactly 1.
-            int maxAttempts = 1 + Math.Max(0, numberOfAtemptsLeft);
+            int maxAttempts = 1 + Math.Max(0, numberOfAttemptsLeft);
             for (int attempt = 0; attempt < maxAttempts; attempt++)
             {
                 try

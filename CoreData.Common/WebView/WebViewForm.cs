@@ -20,7 +20,7 @@ namespace CoreData.Common.WebView
 
         private readonly IWebViewOperations _webViewOperations;
         private readonly Action<List<CoreWebView2Cookie>> _onAuthComplete;
-        private bool _shouldReCreateEnviroment;
+        private bool _shouldReCreateEnvironment;
 
         private Guid? _sessionId;
         private string EnvFolderPath
@@ -29,7 +29,7 @@ namespace CoreData.Common.WebView
             {
                 // A per-session subfolder is used only when re-creation is on and StartSession has
                 // run. Otherwise the app's environment folder is used directly.
-                return _sessionId == null || !_shouldReCreateEnviroment ? _webViewOperations.WebViewEnvironmentPath
+                return _sessionId == null || !_shouldReCreateEnvironment ? _webViewOperations.WebViewEnvironmentPath
                     : Path.Combine(_webViewOperations.WebViewEnvironmentPath, _sessionId.Value.ToString());
             }
         }
@@ -51,7 +51,7 @@ namespace CoreData.Common.WebView
         {
             _webViewOperations = webViewOperations;
             _onAuthComplete = onAuthComplete;
-            _shouldReCreateEnviroment = false;
+            _shouldReCreateEnvironment = false;
 
             // Read once at construction. ClearCookies clears it, and a form built before
             // Initialize gets no cached cookies.
@@ -69,7 +69,7 @@ namespace CoreData.Common.WebView
 
         public void SetEnvironmentReCreationFlag(bool shouldReCreateEnvironment)
         {
-            _shouldReCreateEnviroment = shouldReCreateEnvironment;
+            _shouldReCreateEnvironment = shouldReCreateEnvironment;
         }
 
         public Task InitEnvironment()
@@ -81,7 +81,7 @@ namespace CoreData.Common.WebView
         {
             // Deletes the previous session's folder before switching to a new GUID. Resetting
             // _environmentSet forces EnsureEnvironment to create a fresh environment there.
-            if (_shouldReCreateEnviroment)
+            if (_shouldReCreateEnvironment)
             {
                 if (_sessionId != null) {
                     try
@@ -183,7 +183,7 @@ namespace CoreData.Common.WebView
 
             // Sign-in counts only when the signed-in page loads with HTTP 200, not on redirects or
             // errors.
-            if (IsHomePagrUrl(this.webView.Source) && e.HttpStatusCode == 200)
+            if (IsHomePageUrl(this.webView.Source) && e.HttpStatusCode == 200)
             {
                 await OnAuthCompleted();
             }
@@ -247,7 +247,7 @@ namespace CoreData.Common.WebView
 
             // Navigations onto the signed-in page refresh cookies only after a completed sign-in;
             // ClearCookies resets this flag.
-            if (IsHomePagrUrl(nextUrl) && this._authCompleted)
+            if (IsHomePageUrl(nextUrl) && this._authCompleted)
             {
                 await OnAuthCompleted();
             }
@@ -265,7 +265,7 @@ namespace CoreData.Common.WebView
             DialogResult = DialogResult.OK;
         }
 
-        private bool IsHomePagrUrl(Uri uri)
+        private bool IsHomePageUrl(Uri uri)
         {
             // Matches paths starting with /doc/ or /external_login_success, and only on the same
             // hostname as the URL passed to Browse.
