@@ -76,9 +76,9 @@ namespace CoreData.Common.Logging
 			}
 		}
 
-		protected bool SendViaDefaultMailClient(SendLogInfo info, ILog _log)
+		protected bool SendViaDefaultMailClient(SendLogInfo info, ILog log)
 		{
-			_log.Info("SendViaDefaultMailClient() starts (" + info?.Subject + ")");
+			log.Info("SendViaDefaultMailClient() starts (" + info?.Subject + ")");
 
 			bool result = false;
 			if (info == null)
@@ -94,7 +94,7 @@ namespace CoreData.Common.Logging
 
 			var messageId = Guid.NewGuid().ToString().Substring(0, 8);
 
-			SystemMailApiClient _client = new SystemMailApiClient();
+			SystemMailApiClient client = new SystemMailApiClient();
 			try
 			{
 				// add attachments and recipient
@@ -102,25 +102,25 @@ namespace CoreData.Common.Logging
 				{
 					if (!string.IsNullOrEmpty(attachment))
 					{
-						_client.AddAttachment(attachment);
+						client.AddAttachment(attachment);
 					}
 				}
-				_client.AddRecipientTo(Configuration.SendLogEmailTo);
+				client.AddRecipientTo(Configuration.SendLogEmailTo);
 
 				// send mail message
-				var code = _client.SendMailPopup("[" + messageId + "-1] " + info.Subject, info.Body, message =>
+				var code = client.SendMailPopup("[" + messageId + "-1] " + info.Subject, info.Body, message =>
 				{
-					_log.Info("SendViaDefaultMailClient() - MAPI client returned an error result: (" + message + ")");
+					log.Info("SendViaDefaultMailClient() - MAPI client returned an error result: (" + message + ")");
 					throw new Exception(message);
 				});
 
 				// Only MApiResult.Success counts as sent.
 				result = code == MApiResult.Success;
-				_log.Info("SendViaDefaultMailClient() result is ('" + code.ToString() + "')");
+				log.Info("SendViaDefaultMailClient() result is ('" + code.ToString() + "')");
 			}
 			catch (Exception ex)
 			{
-				_log.Info("SendViaDefaultMailClient() throws an error (" + ex.Message + ")");
+				log.Info("SendViaDefaultMailClient() throws an error (" + ex.Message + ")");
 				throw;
 			}
 
