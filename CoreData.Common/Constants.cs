@@ -109,7 +109,7 @@ namespace CoreData.Common
             public const string SentryFileAppender = nameof(SentryFileAppender);
             public const string SentryClientAppender = nameof(SentryClientAppender);
             public const string CoreDataSupport = "CoreData Support";
-            public const string StmpEntropy = "Smtp Entropy";
+            public const string SmtpEntropy = "Smtp Entropy";
             public const string DesktopLogLocation = @"CoreData Solutions\CoreData Desktop";
             public const string SyncLogLocation = @"CoreData Solutions\CoreData Desktop Sync";
             public const string OutlookLogLocation = @"CoreData Solutions\Outlook Addin";
