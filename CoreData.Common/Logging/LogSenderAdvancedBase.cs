@@ -47,7 +47,7 @@ namespace CoreData.Common.Logging
 					{
 						// There is one message per archive, each with a subject such as
 						// "[ab12cd34-2] subject".
-						var message = new MailMessage(new MailAddress(emailFrom, Configuration.Username), new MailAddress(emailTo, "CoreData Support"))
+						var message = new MailMessage(new MailAddress(emailFrom, Configuration.Username), new MailAddress(emailTo, Constants.Settings.CoreDataSupport))
 						{
 							Subject = $"[{messageId}-{index}] {info.Subject}",
 							Body = info.Body
