@@ -64,9 +64,9 @@ namespace CoreData.Common.Registry
                     // Picks the first MountPoints2 subkey whose name contains the label text; if
                     // none matches, First throws and the catch below only logs a warning.
                     var guidName = mountingPointKey.GetSubKeyNames().First(name => name.Contains(value));
-                    using (var guildKey = mountingPointKey.OpenSubKey(guidName, writable: true))
+                    using (var guidKey = mountingPointKey.OpenSubKey(guidName, writable: true))
                     {
-                        guildKey.SetValue(MountingPointLabel, value);
+                        guidKey.SetValue(MountingPointLabel, value);
                     }
                 }
             }
@@ -161,14 +161,14 @@ namespace CoreData.Common.Registry
         {
             try
             {
-                using (var newRegistryKey = _registryVault.CurrentUser.OpenSubKey(string.Format(REG_SOFTWARE_KEY, REG_OLD_COMPANY_NAME), writable: false))
+                using (var oldRegistryKey = _registryVault.CurrentUser.OpenSubKey(string.Format(REG_SOFTWARE_KEY, REG_OLD_COMPANY_NAME), writable: false))
                 {
                     // The old key is copied only when it exists and its migratesetting flag is
                     // still 0, so migration runs at most once per user.
-                    if (newRegistryKey != null && !Convert.ToBoolean(GetValue<int>("migratesetting", 0, REG_OLD_COMPANY_NAME)))
+                    if (oldRegistryKey != null && !Convert.ToBoolean(GetValue<int>("migratesetting", 0, REG_OLD_COMPANY_NAME)))
                     {
                         Log.Info("---- Start migration Welneren to Dorberio registry keys ----");
-                        foreach (var key in newRegistryKey.GetValueNames())
+                        foreach (var key in oldRegistryKey.GetValueNames())
                         {
                             // The flag itself is not copied to the new key.
                             if (key == "migratesetting")
