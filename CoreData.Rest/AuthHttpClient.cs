@@ -103,10 +103,10 @@ namespace CoreData.Rest
 
         public async Task<HttpWebResponse> HttpRequestAsync(HttpMethod method, string uri, WebContext context, Action<HttpWebRequest> prepareRequest, CancellationToken ct, Stream data, string contentType, IProgress<int> progress, bool reprocessUnauthorizedException = true)
         {
-            var context0 = new HttpRequestContext(method, uri, context);
+            var requestContext = new HttpRequestContext(method, uri, context);
             var result =
                 await
-                    TryExecuteAsync(reprocessUnauthorizedException, context0, async (rc) =>
+                    TryExecuteAsync(reprocessUnauthorizedException, requestContext, async (rc) =>
                     {
                         // Timeout is read when the call starts, so SetTimeout affects only later
                         // calls.
@@ -178,9 +178,9 @@ namespace CoreData.Rest
         [PerformanceAspect]
         private HttpWebResponse InternalSendEx(HttpMethod method, string uri, WebContext context, Action<WebRequest> prepareRequest, bool reprocessUnauthorizedException)
         {
-            var context0 = new HttpRequestContext(method, uri, context);
+            var requestContext = new HttpRequestContext(method, uri, context);
             var result =
-                TryExecuteAsync(reprocessUnauthorizedException, context0, async (reqContext) =>
+                TryExecuteAsync(reprocessUnauthorizedException, requestContext, async (reqContext) =>
                 {
                     var req = CreateRequest(reqContext.Method, reqContext.Url, reqContext.WebContext);
                     prepareRequest?.Invoke(req);
@@ -207,8 +207,8 @@ namespace CoreData.Rest
 
         public bool UploadFile(string uri, string filename, string contentType, WebContext context)
         {
-            var context0 = new HttpRequestContext(HttpMethod.POST, uri, context);
-            var result = TryExecuteAsync(true, context0, async (rc) =>
+            var requestContext = new HttpRequestContext(HttpMethod.POST, uri, context);
+            var result = TryExecuteAsync(true, requestContext, async (rc) =>
             {
                 var req = CreateRequest(rc.Method, rc.Url, rc.WebContext);
                 var files =
@@ -244,11 +244,11 @@ namespace CoreData.Rest
         public async Task<HttpWebResponse> UploadFileAsync(string uri, string parentRef, string docType, string title,
             string filename, Stream content, WebContext context, CancellationToken ct, IProgress<int> progress)
         {
-            var context0 = new HttpRequestContext(HttpMethod.POST, uri, context);
+            var requestContext = new HttpRequestContext(HttpMethod.POST, uri, context);
             var start = content.CanSeek ? content.Position : 0;
             var result =
                 await
-                    TryExecuteAsync(true, context0, async (rc) =>
+                    TryExecuteAsync(true, requestContext, async (rc) =>
                     {
                         // A retry after a 401 sends the content again from where it started.
                         if (content.CanSeek) content.Position = start;
@@ -272,8 +272,8 @@ namespace CoreData.Rest
 
         public Task<HttpWebResponse> SaveUploadedInfoAsync(HttpMethod method, string uri, WebContext context, NameValueCollection formData, CancellationToken ct, IProgress<int> progress)
         {
-            var context0 = new HttpRequestContext(method, uri, context);
-            var result = TryExecuteAsync(true, context0, (rc) =>
+            var requestContext = new HttpRequestContext(method, uri, context);
+            var result = TryExecuteAsync(true, requestContext, (rc) =>
             {
                 var req = CreateRequest(rc.Method, rc.Url, rc.WebContext);
 
