@@ -198,7 +198,7 @@ namespace CoreData.Rest.Services.Authentication
         {
             var date = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffffffK");
 
-            var mydtobj = new
+            var sessionCookie = new
             {
                 comment = "",
                 comment_url = (string)null,
@@ -216,7 +216,7 @@ namespace CoreData.Rest.Services.Authentication
                 port = port.HasValue ? port.ToString() : string.Empty
             };
 
-            var mydtobj2 = new
+            var auditCookie = new
             {
                 comment = "",
                 comment_url = (string)null,
@@ -235,7 +235,7 @@ namespace CoreData.Rest.Services.Authentication
             };
 
 
-            var json = "[" + Newtonsoft.Json.JsonConvert.SerializeObject(mydtobj) + ", " + Newtonsoft.Json.JsonConvert.SerializeObject(mydtobj2) + "]";
+            var json = "[" + Newtonsoft.Json.JsonConvert.SerializeObject(sessionCookie) + ", " + Newtonsoft.Json.JsonConvert.SerializeObject(auditCookie) + "]";
 
             return Newtonsoft.Json.JsonConvert.DeserializeObject<List<Cookie>>(json);
         }
