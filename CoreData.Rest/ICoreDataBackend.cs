@@ -22,7 +22,7 @@ namespace CoreData.Rest
 		/// <summary>
 		/// Timeout is in milliseconds; the default of 45000 waits 45 seconds.
 		/// </summary>
-		T Get<T>(string resource, int timeout = 45000);
+		T Get<T>(string resource, int timeout = ProxyBase.TIMEOUT_MS);
 
 		/// <summary>
 		/// Fetches upload details for a blob of the given length before DirectUploadToBlobStorage
