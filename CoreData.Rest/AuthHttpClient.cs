@@ -104,18 +104,14 @@ namespace CoreData.Rest
         public async Task<HttpWebResponse> HttpRequestAsync(HttpMethod method, string uri, WebContext context, Action<HttpWebRequest> prepareRequest, CancellationToken ct, Stream data, string contentType, IProgress<int> progress, bool reprocessUnauthorizedException = true)
         {
             var requestContext = new HttpRequestContext(method, uri, context);
-            var result =
+            return
                 await
                     TryExecuteAsync(reprocessUnauthorizedException, requestContext, async (rc) =>
                     {
                         // Timeout is read when the call starts, so SetTimeout affects only later
                         // calls.
-                        var response = await HttpRequestAsyncInternal(rc.Method, rc.Url, rc.WebContext, prepareRequest, ct, data, contentType, progress).Timeout(Timeout).ConfigureAwait(false);
-
-                        return response;
+                        return await HttpRequestAsyncInternal(rc.Method, rc.Url, rc.WebContext, prepareRequest, ct, data, contentType, progress).Timeout(Timeout).ConfigureAwait(false);
                     }).ConfigureAwait(false);
-
-            return result;
         }
 
         [PerformanceAspect(ApplyToStateMachine = false)]
@@ -179,7 +175,7 @@ namespace CoreData.Rest
         private HttpWebResponse InternalSendEx(HttpMethod method, string uri, WebContext context, Action<WebRequest> prepareRequest, bool reprocessUnauthorizedException)
         {
             var requestContext = new HttpRequestContext(method, uri, context);
-            var result =
+            return
                 TryExecuteAsync(reprocessUnauthorizedException, requestContext, async (reqContext) =>
                 {
                     var req = CreateRequest(reqContext.Method, reqContext.Url, reqContext.WebContext);
@@ -202,13 +198,12 @@ namespace CoreData.Rest
                     return response;
 
                 }).Result;
-            return result;
         }
 
         public bool UploadFile(string uri, string filename, string contentType, WebContext context)
         {
             var requestContext = new HttpRequestContext(HttpMethod.POST, uri, context);
-            var result = TryExecuteAsync(true, requestContext, async (rc) =>
+            return TryExecuteAsync(true, requestContext, async (rc) =>
             {
                 var req = CreateRequest(rc.Method, rc.Url, rc.WebContext);
                 var files =
@@ -236,8 +231,6 @@ namespace CoreData.Rest
                 return true;
 
             }).Result;
-
-            return result;
         }
 
         [PerformanceAspect(ApplyToStateMachine = false)]
@@ -246,7 +239,7 @@ namespace CoreData.Rest
         {
             var requestContext = new HttpRequestContext(HttpMethod.POST, uri, context);
             var start = content.CanSeek ? content.Position : 0;
-            var result =
+            return
                 await
                     TryExecuteAsync(true, requestContext, async (rc) =>
                     {
@@ -262,26 +255,20 @@ namespace CoreData.Rest
                             ["filename"] = filename,
                             ["title"] = title
                         };
-                        var response = await HttpUploadHelper.UploadAsync(req, files, formData, progress, ct).ConfigureAwait(false);
-
-                        return response;
+                        return await HttpUploadHelper.UploadAsync(req, files, formData, progress, ct).ConfigureAwait(false);
                     }).ConfigureAwait(false);
-
-            return result;
         }
 
         public Task<HttpWebResponse> SaveUploadedInfoAsync(HttpMethod method, string uri, WebContext context, NameValueCollection formData, CancellationToken ct, IProgress<int> progress)
         {
             var requestContext = new HttpRequestContext(method, uri, context);
-            var result = TryExecuteAsync(true, requestContext, (rc) =>
+            return TryExecuteAsync(true, requestContext, (rc) =>
             {
                 var req = CreateRequest(rc.Method, rc.Url, rc.WebContext);
 
                 // get server call
                 return HttpUploadHelper.UploadAsync(req, EmptyUploadFiles, formData, progress, ct);
             });
-
-            return result;
         }
 
         /// <param name="reprocessUnauthorizedException">True if http request should be replayed in the event of an unauthorized exception</param>
@@ -370,9 +357,7 @@ namespace CoreData.Rest
                         requestContext.Attempt += 1;
                         // The retried result is returned directly; a failure on the retry goes
                         // through its own catch and is rethrown from there.
-                        var result2 = await TryExecuteAsync(false, requestContext, call).ConfigureAwait(false);
-
-                        return result2;
+                        return await TryExecuteAsync(false, requestContext, call).ConfigureAwait(false);
                     }
 
                     // When the handler leaves any status other than Authenticated or
@@ -573,8 +558,7 @@ namespace CoreData.Rest
 
             public static string FormatCallAttempt(HttpRequestContext requestContext)
             {
-                var attempt = requestContext.Attempt;
-                return string.Format($"#{attempt}");
+                return $"#{requestContext.Attempt}";
             }
         }
 
