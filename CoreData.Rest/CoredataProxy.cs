@@ -187,16 +187,14 @@ namespace CoreData.Rest
             // read.
             var uploadInfo = await GetDirectUploadInfo(content.Length, ct, progress).ConfigureAwait(false);
             var digest = await DirectUploadToBlobStorage(uploadInfo, content, ct, progress).ConfigureAwait(false);
-            var result = await SaveFileWithPreuploadedContent(uploadInfo, digest, parentRef, title, filename, ct, progress).ConfigureAwait(false);
-            return result;
+            return await SaveFileWithPreuploadedContent(uploadInfo, digest, parentRef, title, filename, ct, progress).ConfigureAwait(false);
         }
 
         private async Task<string> DirectPutFileContentAsync(string docRef, string snapshotId, Stream content, CancellationToken ct, IProgress<int> progress)
         {
             NodeUploadInfo uploadInfo = await GetDirectUploadInfo(content.Length, ct, progress).ConfigureAwait(false);
             var digest = await DirectUploadToBlobStorage(uploadInfo, content, ct, progress).ConfigureAwait(false);
-            var result = await CreateFileWithPreuploadedContent(uploadInfo, digest, docRef, snapshotId, ct, progress).ConfigureAwait(false);
-            return result;
+            return await CreateFileWithPreuploadedContent(uploadInfo, digest, docRef, snapshotId, ct, progress).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -219,8 +217,7 @@ namespace CoreData.Rest
                 using (var stream = response.GetResponseStream())
                 {
                     var content = stream.ReadToEnd();
-                    var uploadInfo = Deserialize<NodeUploadInfo>(content);
-                    return uploadInfo;
+                    return Deserialize<NodeUploadInfo>(content);
                 }
             }
         }

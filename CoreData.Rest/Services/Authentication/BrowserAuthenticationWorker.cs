@@ -59,8 +59,7 @@ namespace CoreData.Rest.Services.Authentication
             {
                 context.Cookies.Add(_webViewOperations.LoadCachedCookies());
                 status = ValidateSession(context);
-                BackendVerifyResultStatus result = status == BackendVerifyResultStatus.Authenticated ? BackendVerifyResultStatus.Authenticated : BackendVerifyResultStatus.NoAuthenticatedData;
-                return result;
+                return status == BackendVerifyResultStatus.Authenticated ? BackendVerifyResultStatus.Authenticated : BackendVerifyResultStatus.NoAuthenticatedData;
             }
             else
             {

@@ -130,7 +130,7 @@ namespace CoreData.Rest.Services.Authentication
         /// </summary>
         public override bool TryRestoreSession(WebContext context)
         {
-            var token = RefreshToken(context, Details.Url);
+            RefreshToken(context, Details.Url);
 
             var result = ValidateSession(context);
             return result == BackendVerifyResultStatus.Authenticated;
