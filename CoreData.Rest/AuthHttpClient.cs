@@ -333,9 +333,9 @@ namespace CoreData.Rest
             }
             catch (WebException webex)
             {
-                var webResponse = ((HttpWebResponse) webex.Response);
-                Backend.HttpLog.Error(Backend.FormatHttpStatus((webResponse)?.StatusCode, webex) + " | Async " + Backend.FormatCallAttempt(requestContext) + Backend.FormatElapsedTime(Watch.ElapsedMilliseconds - before) + " | " + requestContext.Method + " " + requestContext.Url + " " + Backend.FormatFailedMessage(webex));
-                Log.Error($"Call async execution failed (web): {requestContext.Url}, Status={webex.Status}, Http Status={(webResponse)?.StatusCode}", webex);
+                var webResponse = (HttpWebResponse) webex.Response;
+                Backend.HttpLog.Error(Backend.FormatHttpStatus(webResponse?.StatusCode, webex) + " | Async " + Backend.FormatCallAttempt(requestContext) + Backend.FormatElapsedTime(Watch.ElapsedMilliseconds - before) + " | " + requestContext.Method + " " + requestContext.Url + " " + Backend.FormatFailedMessage(webex));
+                Log.Error($"Call async execution failed (web): {requestContext.Url}, Status={webex.Status}, Http Status={webResponse?.StatusCode}", webex);
 
                 // Check if we can find an unauthorized http status and thus raise the exception + process the authentication
                 if (reprocessUnauthorizedException && webex.Status == WebExceptionStatus.ProtocolError && webResponse != null && webResponse.StatusCode == HttpStatusCode.Unauthorized)
@@ -385,7 +385,7 @@ namespace CoreData.Rest
             }
             catch (OperationCanceledException ocEx)
             {
-                Log.Warn((Backend.FormatFailedMessage(ocEx) ?? ""));
+                Log.Warn(Backend.FormatFailedMessage(ocEx) ?? "");
                 throw;
             }
             catch (Exception ex)

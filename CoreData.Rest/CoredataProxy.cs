@@ -613,7 +613,7 @@ namespace CoreData.Rest
             {
                 HttpWebResponse webResponse = webException.Response as HttpWebResponse;
                 // A protocol error with no HTTP response is reported with status 0.
-                HttpStatusCode statusCode = (HttpStatusCode)(webResponse != null ? (int)webResponse.StatusCode : 0);
+                HttpStatusCode statusCode = webResponse != null ? webResponse.StatusCode : 0;
                 message = $"Unable to delete document ({statusCode})";
                 if (webResponse != null)
                 {

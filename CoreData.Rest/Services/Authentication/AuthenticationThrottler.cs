@@ -116,7 +116,7 @@ namespace CoreData.Rest.Services.Authentication
                 var request = (System.Net.HttpWebRequest)WebRequest.Create(url);
                 request.KeepAlive = false;
                 request.Timeout = timeoutMs;
-                using (((System.Net.HttpWebResponse)request.GetResponse()))
+                using (request.GetResponse())
                     return true;
             }
             catch
