@@ -452,12 +452,12 @@ namespace CoreData.Rest
             return false;
         }
 
-        private async Task<string> SetFileContentAsync(string docRef, string snapshotId, Stream Content, CancellationToken ct, IProgress<int> progress)
+        private async Task<string> SetFileContentAsync(string docRef, string snapshotId, Stream content, CancellationToken ct, IProgress<int> progress)
         {
             var resource = "api/v2/files/" + UrlHelper.EscapeVirtualPath(docRef) + "/content/";
             resource = PropagateSnapshotIdToUri(resource, snapshotId);
             Client.SetTimeout(UPLOAD_TIMEOUT_MS);
-            using (var response = await RequestAsync(HttpMethod.PUT, resource, ct: ct, data: Content, contentType: "application/octet-stream", progress: progress).ConfigureAwait(false))
+            using (var response = await RequestAsync(HttpMethod.PUT, resource, ct: ct, data: content, contentType: "application/octet-stream", progress: progress).ConfigureAwait(false))
             {
                 return response.Headers.Get(COREDATA_DIGEST_HEADER);
             }
