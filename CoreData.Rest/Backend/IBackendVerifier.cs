@@ -34,7 +34,7 @@ namespace CoreData.Rest.Backend
 		/// <summary>
 		/// The callback runs after the authentication attempt completes.
 		/// </summary>
-		void OnAuthComplete(global::System.Action callbackAction);
+		void OnAuthComplete(System.Action callbackAction);
 		void CancelAuthAttempt();
 		bool IsAuthAttemptInProgress { get; }
 		void SignOut(string baseUri);
