@@ -103,19 +103,15 @@ namespace CoreData.Rest
 
         public async Task<HttpWebResponse> HttpRequestAsync(HttpMethod method, string uri, WebContext context, Action<HttpWebRequest> prepareRequest, CancellationToken ct, Stream data, string contentType, IProgress<int> progress, bool reprocessUnauthorizedException = true)
         {
-            var context0 = new HttpRequestContext(method, uri, context);
-            var result =
+            var requestContext = new HttpRequestContext(method, uri, context);
+            return
                 await
-                    TryExecuteAsync(reprocessUnauthorizedException, context0, async (rc) =>
+                    TryExecuteAsync(reprocessUnauthorizedException, requestContext, async (rc) =>
                     {
                         // Timeout is read when the call starts, so SetTimeout affects only later
                         // calls.
-                        var response = await HttpRequestAsyncInternal(rc.Method, rc.Url, rc.WebContext, prepareRequest, ct, data, contentType, progress).Timeout(Timeout).ConfigureAwait(false);
-
-                        return response;
+                        return await HttpRequestAsyncInternal(rc.Method, rc.Url, rc.WebContext, prepareRequest, ct, data, contentType, progress).Timeout(Timeout).ConfigureAwait(false);
                     }).ConfigureAwait(false);
-
-            return result;
         }
 
         [PerformanceAspect(ApplyToStateMachine = false)]
@@ -178,9 +174,9 @@ namespace CoreData.Rest
         [PerformanceAspect]
         private HttpWebResponse InternalSendEx(HttpMethod method, string uri, WebContext context, Action<WebRequest> prepareRequest, bool reprocessUnauthorizedException)
         {
-            var context0 = new HttpRequestContext(method, uri, context);
-            var result =
-                TryExecuteAsync(reprocessUnauthorizedException, context0, async (reqContext) =>
+            var requestContext = new HttpRequestContext(method, uri, context);
+            return
+                TryExecuteAsync(reprocessUnauthorizedException, requestContext, async (reqContext) =>
                 {
                     var req = CreateRequest(reqContext.Method, reqContext.Url, reqContext.WebContext);
                     prepareRequest?.Invoke(req);
@@ -202,13 +198,12 @@ namespace CoreData.Rest
                     return response;
 
                 }).Result;
-            return result;
         }
 
         public bool UploadFile(string uri, string filename, string contentType, WebContext context)
         {
-            var context0 = new HttpRequestContext(HttpMethod.POST, uri, context);
-            var result = TryExecuteAsync(true, context0, async (rc) =>
+            var requestContext = new HttpRequestContext(HttpMethod.POST, uri, context);
+            return TryExecuteAsync(true, requestContext, async (rc) =>
             {
                 var req = CreateRequest(rc.Method, rc.Url, rc.WebContext);
                 var files =
@@ -236,19 +231,17 @@ namespace CoreData.Rest
                 return true;
 
             }).Result;
-
-            return result;
         }
 
         [PerformanceAspect(ApplyToStateMachine = false)]
         public async Task<HttpWebResponse> UploadFileAsync(string uri, string parentRef, string docType, string title,
             string filename, Stream content, WebContext context, CancellationToken ct, IProgress<int> progress)
         {
-            var context0 = new HttpRequestContext(HttpMethod.POST, uri, context);
+            var requestContext = new HttpRequestContext(HttpMethod.POST, uri, context);
             var start = content.CanSeek ? content.Position : 0;
-            var result =
+            return
                 await
-                    TryExecuteAsync(true, context0, async (rc) =>
+                    TryExecuteAsync(true, requestContext, async (rc) =>
                     {
                         // A retry after a 401 sends the content again from where it started.
                         if (content.CanSeek) content.Position = start;
@@ -262,26 +255,20 @@ namespace CoreData.Rest
                             ["filename"] = filename,
                             ["title"] = title
                         };
-                        var response = await HttpUploadHelper.UploadAsync(req, files, formData, progress, ct).ConfigureAwait(false);
-
-                        return response;
+                        return await HttpUploadHelper.UploadAsync(req, files, formData, progress, ct).ConfigureAwait(false);
                     }).ConfigureAwait(false);
-
-            return result;
         }
 
         public Task<HttpWebResponse> SaveUploadedInfoAsync(HttpMethod method, string uri, WebContext context, NameValueCollection formData, CancellationToken ct, IProgress<int> progress)
         {
-            var context0 = new HttpRequestContext(method, uri, context);
-            var result = TryExecuteAsync(true, context0, (rc) =>
+            var requestContext = new HttpRequestContext(method, uri, context);
+            return TryExecuteAsync(true, requestContext, (rc) =>
             {
                 var req = CreateRequest(rc.Method, rc.Url, rc.WebContext);
 
                 // get server call
                 return HttpUploadHelper.UploadAsync(req, EmptyUploadFiles, formData, progress, ct);
             });
-
-            return result;
         }
 
         /// <param name="reprocessUnauthorizedException">True if http request should be replayed in the event of an unauthorized exception</param>
@@ -346,9 +333,9 @@ namespace CoreData.Rest
             }
             catch (WebException webex)
             {
-                var webResponse = ((HttpWebResponse) webex.Response);
-                Backend.HttpLog.Error(Backend.FormatHttpStatus((webResponse)?.StatusCode, webex) + " | Async " + Backend.FormatCallAttempt(requestContext) + Backend.FormatElapsedTime(Watch.ElapsedMilliseconds - before) + " | " + requestContext.Method + " " + requestContext.Url + " " + Backend.FormatFailedMessage(webex));
-                Log.Error($"Call async execution failed (web): {requestContext.Url}, Status={webex.Status}, Http Status={(webResponse)?.StatusCode}", webex);
+                var webResponse = (HttpWebResponse) webex.Response;
+                Backend.HttpLog.Error(Backend.FormatHttpStatus(webResponse?.StatusCode, webex) + " | Async " + Backend.FormatCallAttempt(requestContext) + Backend.FormatElapsedTime(Watch.ElapsedMilliseconds - before) + " | " + requestContext.Method + " " + requestContext.Url + " " + Backend.FormatFailedMessage(webex));
+                Log.Error($"Call async execution failed (web): {requestContext.Url}, Status={webex.Status}, Http Status={webResponse?.StatusCode}", webex);
 
                 // Check if we can find an unauthorized http status and thus raise the exception + process the authentication
                 if (reprocessUnauthorizedException && webex.Status == WebExceptionStatus.ProtocolError && webResponse != null && webResponse.StatusCode == HttpStatusCode.Unauthorized)
@@ -370,9 +357,7 @@ namespace CoreData.Rest
                         requestContext.Attempt += 1;
                         // The retried result is returned directly; a failure on the retry goes
                         // through its own catch and is rethrown from there.
-                        var result2 = await TryExecuteAsync(false, requestContext, call).ConfigureAwait(false);
-
-                        return result2;
+                        return await TryExecuteAsync(false, requestContext, call).ConfigureAwait(false);
                     }
 
                     // When the handler leaves any status other than Authenticated or
@@ -400,7 +385,7 @@ namespace CoreData.Rest
             }
             catch (OperationCanceledException ocEx)
             {
-                Log.Warn((Backend.FormatFailedMessage(ocEx) ?? ""));
+                Log.Warn(Backend.FormatFailedMessage(ocEx) ?? "");
                 throw;
             }
             catch (Exception ex)
@@ -573,8 +558,7 @@ namespace CoreData.Rest
 
             public static string FormatCallAttempt(HttpRequestContext requestContext)
             {
-                var attempt = requestContext.Attempt;
-                return string.Format($"#{attempt}");
+                return $"#{requestContext.Attempt}";
             }
         }
 

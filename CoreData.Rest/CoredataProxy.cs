@@ -187,16 +187,14 @@ namespace CoreData.Rest
             // read.
             var uploadInfo = await GetDirectUploadInfo(content.Length, ct, progress).ConfigureAwait(false);
             var digest = await DirectUploadToBlobStorage(uploadInfo, content, ct, progress).ConfigureAwait(false);
-            var result = await SaveFileWithPreuploadedContent(uploadInfo, digest, parentRef, title, filename, ct, progress).ConfigureAwait(false);
-            return result;
+            return await SaveFileWithPreuploadedContent(uploadInfo, digest, parentRef, title, filename, ct, progress).ConfigureAwait(false);
         }
 
         private async Task<string> DirectPutFileContentAsync(string docRef, string snapshotId, Stream content, CancellationToken ct, IProgress<int> progress)
         {
             NodeUploadInfo uploadInfo = await GetDirectUploadInfo(content.Length, ct, progress).ConfigureAwait(false);
             var digest = await DirectUploadToBlobStorage(uploadInfo, content, ct, progress).ConfigureAwait(false);
-            var result = await CreateFileWithPreuploadedContent(uploadInfo, digest, docRef, snapshotId, ct, progress).ConfigureAwait(false);
-            return result;
+            return await CreateFileWithPreuploadedContent(uploadInfo, digest, docRef, snapshotId, ct, progress).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -219,8 +217,7 @@ namespace CoreData.Rest
                 using (var stream = response.GetResponseStream())
                 {
                     var content = stream.ReadToEnd();
-                    var uploadInfo = Deserialize<NodeUploadInfo>(content);
-                    return uploadInfo;
+                    return Deserialize<NodeUploadInfo>(content);
                 }
             }
         }
@@ -455,12 +452,12 @@ namespace CoreData.Rest
             return false;
         }
 
-        private async Task<string> SetFileContentAsync(string docRef, string snapshotId, Stream Content, CancellationToken ct, IProgress<int> progress)
+        private async Task<string> SetFileContentAsync(string docRef, string snapshotId, Stream content, CancellationToken ct, IProgress<int> progress)
         {
             var resource = "api/v2/files/" + UrlHelper.EscapeVirtualPath(docRef) + "/content/";
             resource = PropagateSnapshotIdToUri(resource, snapshotId);
             Client.SetTimeout(UPLOAD_TIMEOUT_MS);
-            using (var response = await RequestAsync(HttpMethod.PUT, resource, ct: ct, data: Content, contentType: "application/octet-stream", progress: progress).ConfigureAwait(false))
+            using (var response = await RequestAsync(HttpMethod.PUT, resource, ct: ct, data: content, contentType: "application/octet-stream", progress: progress).ConfigureAwait(false))
             {
                 return response.Headers.Get(COREDATA_DIGEST_HEADER);
             }
@@ -616,7 +613,7 @@ namespace CoreData.Rest
             {
                 HttpWebResponse webResponse = webException.Response as HttpWebResponse;
                 // A protocol error with no HTTP response is reported with status 0.
-                HttpStatusCode statusCode = (HttpStatusCode)(webResponse != null ? (int)webResponse.StatusCode : 0);
+                HttpStatusCode statusCode = webResponse != null ? webResponse.StatusCode : 0;
                 message = $"Unable to delete document ({statusCode})";
                 if (webResponse != null)
                 {
