@@ -1,4 +1,4 @@
-// Example host: plays Outlook, Add-in Express and the user for the CoreData Outlook add-in (007), then reports what
+// Example host: plays Outlook, Add-in Express and the user for the CoreData Outlook add-in (CoreData.Outlook.Addin), then reports what
 // came of one ribbon command. The Outlook it gives the add-in is the stand-in of stubs/Outlook.
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 // Stand-in for the kernel file-system driver's .NET types (a device driver, not to be had here): the information
 // objects the callbacks receive, the change-notification kinds, the service status and the callback shapes.
-// Written from the callers in 004 (FileSystemReader/Writer, DriverHelper, FileSystemExtensions).
+// Written from the callers in CoreData.Desktop.Engine.FileSystem (FileSystemReader/Writer, DriverHelper, FileSystemExtensions).
 using System;
 
 namespace CallbackFS

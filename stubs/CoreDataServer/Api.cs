@@ -102,7 +102,7 @@ namespace CoreDataServer
 
         // ---- documents --------------------------------------------------------------------------------------------
 
-        /// <summary>A node as 005's VirtualNodeSerializer reads it (access 3 = read and write; no attribute bits kept).</summary>
+        /// <summary>A node as CoreData.Rest's VirtualNodeSerializer reads it (access 3 = read and write; no attribute bits kept).</summary>
         private Dictionary<string, object> NodeJson(Node node)
         {
             var version = node.Current;

@@ -29,8 +29,8 @@ namespace CoreData.Tests.Engine
 {
     /// <summary>
     /// The drive as the tray program composes it: the server stand-in on a free loopback port seeded from a temp
-    /// folder, the real modules of 009/005/003/004, sign-in through BackendVerifier, engine started and the volume
-    /// mounted (the driver stand-in serves it on CBFS_PORT). Only what 006 supplies is replaced by the doubles below.
+    /// folder, the real modules of CoreData.Common, CoreData.Rest and the two engine projects, sign-in through BackendVerifier, engine started and the volume
+    /// mounted (the driver stand-in serves it on CBFS_PORT). Only what CoreData.Desktop supplies is replaced by the doubles below.
     /// </summary>
     public sealed class DriveFixture : IDisposable, IDependencyModule, IBubbleProvider, IConnectionLoseSubscriber, IMainAssemblyInfo
     {
@@ -141,7 +141,7 @@ namespace CoreData.Tests.Engine
             try { Directory.Delete(Temp, true); } catch (Exception) { }
         }
 
-        // What 006 registers: the tray's balloons, the connection health subscriber, the main assembly info; and the
+        // What CoreData.Desktop registers: the tray's balloons, the connection health subscriber, the main assembly info; and the
         // user's settings kept in memory instead of the registry.
         public void Register(Container container)
         {

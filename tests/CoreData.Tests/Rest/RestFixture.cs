@@ -65,7 +65,7 @@ namespace CoreData.Tests.Rest
     }
 
     /// <summary>
-    /// The REST client as the programs join it: 009's and 005's modules, the user's settings in memory (Url, Username
+    /// The REST client as the programs join it: CoreData.Common's and CoreData.Rest's modules, the user's settings in memory (Url, Username
     /// and the connectivity check pointed at the stand-in), signed in with Basic through BackendVerifier.
     /// </summary>
     public class RestFixture : StandInServer
