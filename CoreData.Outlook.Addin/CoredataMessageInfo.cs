@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.Outlook;
 using CoreData.Outlook.Addin.Processors;
 using CoreData.Common.SystemInformation;
+using static CoreData.Common.Constants.Outlook;
 using AddinExpress.OL;
 
 namespace CoreData.Outlook.Addin
@@ -55,8 +56,8 @@ namespace CoreData.Outlook.Addin
             // marker; a null Mileage is treated as not filed.
             if (mi.Mileage != null && mi.Mileage.Contains("CoreDataFiled"))
             {
-                var projectName = MailItemProcessor.GetProperty(mi, "http://coredata.is/mailproperties/projectname");
-                var documentId = MailItemProcessor.GetProperty(mi, "http://coredata.is/mailproperties/documentid");
+                var projectName = MailItemProcessor.GetProperty(mi, MailProperties.ProjectName);
+                var documentId = MailItemProcessor.GetProperty(mi, MailProperties.DocumentId);
                 // An empty project name adds nothing, because concatenating null leaves the text
                 // unchanged.
                 labelCoredataInfo.Text = @"Message filed to CoreData project" + (string.IsNullOrEmpty(projectName) ? null : " '" + projectName + "'");

@@ -53,7 +53,7 @@ namespace CoreData.Outlook.Addin.Processors
 
             // A stored id comes from an earlier MarkFiled and is looked up directly; GetProperty
             // returns an empty string, not null, when the property is absent.
-            messageId = _mailItemProcessor.GetProperty(mailItem, "http://coredata.is/mailproperties/messageid");
+            messageId = _mailItemProcessor.GetProperty(mailItem, MailProperties.MessageId);
             if (!string.IsNullOrEmpty(messageId))
             {
                 Log.Debug($"Reuse stored messageId: {messageId} from MailProperties for mail: '{mailItem.Subject}'");
@@ -105,10 +105,10 @@ namespace CoreData.Outlook.Addin.Processors
         /// </summary>
         public void MarkFiled(MailItem mailItem, string messageId, CoreDocumentInfo coreDocumentInfo)
         {
-            _mailItemProcessor.SetProperty(mailItem, "http://coredata.is/mailproperties/messageid", messageId);
-            _mailItemProcessor.SetProperty(mailItem, "http://coredata.is/mailproperties/documentid", coreDocumentInfo.DocId);
-            _mailItemProcessor.SetProperty(mailItem, "http://coredata.is/mailproperties/projectid", coreDocumentInfo.ProjectId);
-            _mailItemProcessor.SetProperty(mailItem, "http://coredata.is/mailproperties/projectname", coreDocumentInfo.ProjectName);
+            _mailItemProcessor.SetProperty(mailItem, MailProperties.MessageId, messageId);
+            _mailItemProcessor.SetProperty(mailItem, MailProperties.DocumentId, coreDocumentInfo.DocId);
+            _mailItemProcessor.SetProperty(mailItem, MailProperties.ProjectId, coreDocumentInfo.ProjectId);
+            _mailItemProcessor.SetProperty(mailItem, MailProperties.ProjectName, coreDocumentInfo.ProjectName);
             mailItem.Mileage = Processor.FiledMailMileage;
 
             // The configuration setting picks which message class, and so which icon, marks filed
@@ -158,9 +158,9 @@ namespace CoreData.Outlook.Addin.Processors
                 return null;
             }
 
-            string docId = _mailItemProcessor.GetProperty(mail, "http://coredata.is/mailproperties/documentid");
-            string projId = _mailItemProcessor.GetProperty(mail, "http://coredata.is/mailproperties/projectid");
-            string projName = _mailItemProcessor.GetProperty(mail, "http://coredata.is/mailproperties/projectname");
+            string docId = _mailItemProcessor.GetProperty(mail, MailProperties.DocumentId);
+            string projId = _mailItemProcessor.GetProperty(mail, MailProperties.ProjectId);
+            string projName = _mailItemProcessor.GetProperty(mail, MailProperties.ProjectName);
             string[] parts = { docId, projId, projName };
             // GetProperty yields an empty string, not null, for a missing property, so an empty
             // part counts as not set.
