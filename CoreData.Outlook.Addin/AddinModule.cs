@@ -31,6 +31,7 @@ using CoreData.Common.WebView;
 using CoreData.Outlook.Addin.Models;
 using CoreData.Outlook.Addin.Processors;
 using Office = Microsoft.Office.Core;
+using static CoreData.Common.Constants.Outlook;
 
 namespace CoreData.Outlook.Addin
 {
@@ -895,9 +896,9 @@ namespace CoreData.Outlook.Addin
 
       // The batch limit is 20 mails; a larger selection is refused as a whole, and no mail from it
       // is filed.
-      if (mailItems.Length > 20)
+      if (mailItems.Length > MaxMessageCount)
       {
-        var msg = string.Format("Too many messages. Only {0} messages may be filed at once", 20);
+        var msg = string.Format("Too many messages. Only {0} messages may be filed at once", MaxMessageCount);
         Runtime.Log.Debug(msg);
         MessageBox.Show(msg, "CoreData Outlook Addin", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         return;
@@ -1581,7 +1582,7 @@ namespace CoreData.Outlook.Addin
     private void adxOutlookEvents_OnGetFormRegionIcon(object sender, ADXOlGetFormRegionIconEventArgs e)
     {
       // The CoreData icon replaces the default form region icon for the CoreData region only.
-      if (e.FormRegionName == "CoreData.Region" && e.Icon == (ADXOlFormRegionIcon)Microsoft.Office.Interop.Outlook.OlFormRegionIcon.olFormRegionIconDefault)
+      if (e.FormRegionName == FormRegionName && e.Icon == (ADXOlFormRegionIcon)Microsoft.Office.Interop.Outlook.OlFormRegionIcon.olFormRegionIconDefault)
       {
         e.IconObj = PictureDispConverter.ToIPictureDisp(Properties.Resources.coredata);
       }
@@ -1589,7 +1590,7 @@ namespace CoreData.Outlook.Addin
 
     private void adxOutlookEvents_OnGetFormRegionManifest(object sender, ADXOlGetFormRegionManifestEventArgs e)
     {
-      if (e.FormRegionName == "CoreData.Region")
+      if (e.FormRegionName == FormRegionName)
       {
         e.Manifest = Properties.Resources.Manifest;
       }
@@ -1600,7 +1601,7 @@ namespace CoreData.Outlook.Addin
     /// </summary>
     private void adxOutlookEvents_OnGetFormRegionStorage(object sender, ADXOlGetFormRegionStorageEventArgs e)
     {
-      if (e.FormRegionName == "CoreData.Region")
+      if (e.FormRegionName == FormRegionName)
       {
         var region = Properties.Resources.BodyFormRegion;
         e.Region = region;

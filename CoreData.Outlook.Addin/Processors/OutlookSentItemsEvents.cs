@@ -100,7 +100,7 @@ namespace CoreData.Outlook.Addin.Processors
                     // Compared ignoring case against the value from GetMileageValue.
                     if (string.Equals(mileage, expectedMileage, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        _moduleAdapter.FileMailItem(new[] { mailItem }, null, "outgoing");
+                        _moduleAdapter.FileMailItem(new[] { mailItem }, null, CoreMailExtractor.MailItemTypeOutgoing);
                     }
                 }
             }
