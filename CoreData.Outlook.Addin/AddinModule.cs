@@ -135,7 +135,7 @@ namespace CoreData.Outlook.Addin
       // SecurityProtocolType name or number; a missing or unparsable value falls back to TLS 1.2.
       ServicePointManager.SecurityProtocol =
         Enum.TryParse(AddinSettingsProvider.Current.GetValue("SecurityProtocol")?.ToString(), out SecurityProtocolType protocol)
-          ? (SecurityProtocolType)protocol
+          ? protocol
           : SecurityProtocolType.Tls12;
     }
 
@@ -994,7 +994,7 @@ namespace CoreData.Outlook.Addin
       // The wait cursor stays on while the filing UI is built and browsed, and is reset once
       // Browse returns.
       Cursor.Current = Cursors.WaitCursor;
-      object filingInfo = new MailFilingDetails(mailDocuments, type, projectId);
+      var filingInfo = new MailFilingDetails(mailDocuments, type, projectId);
       var webUI = new WebUIForm(_configuration, _mailDocumentProcessor, _webViewOperations);
       // The full call stack is logged whenever the filing UI opens, so the log shows which command
       // started it.
@@ -1006,7 +1006,7 @@ namespace CoreData.Outlook.Addin
         Runtime.Log.Info("Stack trace: " + stackTrace);
       }
 
-      webUI.Browse((MailFilingDetails)filingInfo);
+      webUI.Browse(filingInfo);
       Cursor.Current = Cursors.Default;
     }
     #endregion

@@ -37,7 +37,7 @@ namespace CoreData.Outlook.Addin.Processors
 
         public OutlookSentItemsEvents(ISystemInformation systemInformation, IMailHelpers mailHelpers, IMarshal marshal,
                                         IAddinModuleAdapter moduleAdapter)
-            : base((ADXAddinModule) moduleAdapter.Module)
+            : base(moduleAdapter.Module)
         {
             _systemInformation = systemInformation;
             _mailHelpers = mailHelpers;
