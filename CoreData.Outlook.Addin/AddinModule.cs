@@ -1603,8 +1603,7 @@ namespace CoreData.Outlook.Addin
     {
       if (e.FormRegionName == FormRegionName)
       {
-        var region = Properties.Resources.BodyFormRegion;
-        e.Region = region;
+        e.Region = Properties.Resources.BodyFormRegion;
       }
       else
         e.Region = null;

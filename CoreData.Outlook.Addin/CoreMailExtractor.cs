@@ -324,8 +324,7 @@ namespace CoreData.Outlook.Addin
         {
             if (mi == null)
                 return null;
-            var header = propertyAccessor.GetProperty(PR_TRANSPORT_MESSAGE_HEADERS) as string;
-            return header;
+            return propertyAccessor.GetProperty(PR_TRANSPORT_MESSAGE_HEADERS) as string;
         }
 
         private string GetMessageDigest(MailItem mi, PropertyAccessor propertyAccessor)
@@ -357,8 +356,7 @@ namespace CoreData.Outlook.Addin
             }
             // Null headers or bodies add nothing to the concatenation, so the digest still covers
             // whatever parts exist.
-            string digest = DigestHelper.CalculateDigest(Encoding.UTF8.GetBytes(headers + content + attachmentNames));
-            return digest;
+            return DigestHelper.CalculateDigest(Encoding.UTF8.GetBytes(headers + content + attachmentNames));
         }
 
         private List<CoreMailAttachment> GetMailAttachments(MailItem mailItem)

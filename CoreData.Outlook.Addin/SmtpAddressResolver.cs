@@ -133,8 +133,7 @@ namespace CoreData.Outlook.Addin
             PropertyAccessor accessor = recipient.PropertyAccessor;
             try
             {
-                string smtpAddress = accessor.GetProperty(MapiAddressProperty) as string;
-                return smtpAddress;
+                return accessor.GetProperty(MapiAddressProperty) as string;
             }
             catch (Exception exc)
             {
