@@ -361,20 +361,20 @@ namespace CoreData.Outlook.Addin
 
         private List<CoreMailAttachment> GetMailAttachments(MailItem mailItem)
         {
-            var fLAttachments = new List<CoreMailAttachment>();
+            var coreAttachments = new List<CoreMailAttachment>();
 
             Microsoft.Office.Interop.Outlook.Attachments attachments = mailItem.Attachments;
             try
             {
                 for (int i = 1; i <= attachments.Count; i++)
                 {
-                    var fLAttachment = new CoreMailAttachment();
+                    var coreAttachment = new CoreMailAttachment();
                     Attachment attachment = attachments[i];
                     try
                     {
-                        fLAttachment.filename = attachment.FileName;
-                        fLAttachment.size = attachment.Size > 0 ? attachment.Size : GetAttachmentSize(attachment);
-                        fLAttachments.Add(fLAttachment);
+                        coreAttachment.filename = attachment.FileName;
+                        coreAttachment.size = attachment.Size > 0 ? attachment.Size : GetAttachmentSize(attachment);
+                        coreAttachments.Add(coreAttachment);
                     }
                     finally
                     {
@@ -386,24 +386,24 @@ namespace CoreData.Outlook.Addin
             {
                 _marshal.ReleaseComObject(attachments);
             }
-            return fLAttachments;
+            return coreAttachments;
         }
 
         private Recievers GetMailRecipients(MailItem mailItem)
         {
             var recipients = new Recievers();
-            Recipients mbRecipients = mailItem.Recipients;
+            Recipients outlookRecipients = mailItem.Recipients;
             try
             {
-                for (int i = 1; i <= mbRecipients.Count; i++)
+                for (int i = 1; i <= outlookRecipients.Count; i++)
                 {
-                    Recipient mbRecipient = mbRecipients[i];
+                    Recipient outlookRecipient = outlookRecipients[i];
                     try
                     {
-                        var address = _smtpAddressResolver.GetRecipientAddress(mbRecipient);
+                        var address = _smtpAddressResolver.GetRecipientAddress(outlookRecipient);
                         if (string.IsNullOrEmpty(address))
                         {
-                            var message = "Recipient resolution failed. Name: " + mbRecipient.Name;
+                            var message = "Recipient resolution failed. Name: " + outlookRecipient.Name;
                             Log.Warn(message);
                             // When a recipient cannot be resolved, the user decides. Yes skips
                             // just that recipient, while No aborts the whole extraction with an
@@ -417,10 +417,10 @@ namespace CoreData.Outlook.Addin
                             }
                             continue;
                         }
-                        var email = new Core2Email(address, mbRecipient.Name);
+                        var email = new Core2Email(address, outlookRecipient.Name);
                         // Only To and CC recipients are kept. BCC and any other recipient type are
                         // dropped.
-                        switch (mbRecipient.Type)
+                        switch (outlookRecipient.Type)
                         {
                             case (int)OlMailRecipientType.olTo:
                                 recipients.To.Add(email);
@@ -432,13 +432,13 @@ namespace CoreData.Outlook.Addin
                     }
                     finally
                     {
-                        _marshal.ReleaseComObject(mbRecipient);
+                        _marshal.ReleaseComObject(outlookRecipient);
                     }
                 }
             }
             finally
             {
-                _marshal.ReleaseComObject(mbRecipients);
+                _marshal.ReleaseComObject(outlookRecipients);
             }
             return recipients;
         }
