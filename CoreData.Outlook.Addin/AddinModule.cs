@@ -613,7 +613,7 @@ namespace CoreData.Outlook.Addin
     /// The window is centred on the primary screen. The stored value is applied only the next time
     /// the window is opened.
     /// </summary>
-    private void adxRibbonButtonResetWindowPosition_OnClick(object sender, IRibbonControl control, bool presset)
+    private void adxRibbonButtonResetWindowPosition_OnClick(object sender, IRibbonControl control, bool pressed)
     {
       SaveWindowPosition(Screen.PrimaryScreen.Bounds.Width / 2, Screen.PrimaryScreen.Bounds.Height / 2);
 

@@ -15,9 +15,9 @@ namespace CoreData.Outlook.Addin
             set => _module = value ?? throw new System.ArgumentNullException("Module");
         }
 
-        public void FileMailItem(MailItem[] mi, string projectId, string type)
+        public void FileMailItem(MailItem[] mailItems, string projectId, string type)
         {
-            Module.FileMailItem(mi, projectId, type);
+            Module.FileMailItem(mailItems, projectId, type);
         }
         public NameSpace GetSession()
         {

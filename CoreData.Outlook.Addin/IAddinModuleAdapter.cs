@@ -9,7 +9,7 @@ namespace CoreData.Outlook.Addin
     {
         AddinModule Module { get; set; }
 
-        void FileMailItem(MailItem[] mi, string projectId, string type);
+        void FileMailItem(MailItem[] mailItems, string projectId, string type);
 
         NameSpace GetSession();
 

@@ -113,12 +113,12 @@ namespace CoreData.Outlook.Addin
             string urlString = _filingDetails.GetUrl(_configuration.Url);
             string jsonDataString = JsonConvert.SerializeObject(_filingDetails.Mails, new IsoDateTimeConverter());
 
-            byte[] b = System.Text.Encoding.UTF8.GetBytes(jsonDataString);
+            byte[] postData = System.Text.Encoding.UTF8.GetBytes(jsonDataString);
             List<Cookie> sessionCookies = AddinModule.Current.GetSessionCookies();
             CookieContainer sessionCookieContainer = new CookieContainer();
             
             System.IO.MemoryStream postDataStream = new System.IO.MemoryStream(jsonDataString.Length);
-            postDataStream.Write(b, 0, b.Length);
+            postDataStream.Write(postData, 0, postData.Length);
             postDataStream.Seek(0, SeekOrigin.Begin);
 
             // The filing form is requested by POST with the mail list as a JSON body.
