@@ -225,8 +225,8 @@ namespace CoreData.Outlook.Addin
         {
             if (WindowState == FormWindowState.Minimized)
                 return;
-            RegistryKey loadSetting = Registry.CurrentUser.OpenSubKey(REG_KEY, true);
-            if (loadSetting == null)
+            RegistryKey regKey = Registry.CurrentUser.OpenSubKey(REG_KEY, true);
+            if (regKey == null)
                 return;
             string value = string.Format(
                 "{0},{1},{2},{3}",
@@ -236,9 +236,9 @@ namespace CoreData.Outlook.Addin
                 Height
             );
 
-            loadSetting.SetValue("PluginWindow", value);
+            regKey.SetValue("PluginWindow", value);
 
-            loadSetting.Close();
+            regKey.Close();
         }
 
         private void LoadWindowPosition()
@@ -462,23 +462,23 @@ namespace CoreData.Outlook.Addin
 
             // Project and per-message results are read only once the page shows the
             // olk_operation_done element; earlier navigations skip this block.
-            WebViewHtmlElementWrapper operationDoneDiv = await webView.GetElementById("olk_operation_done");
+            WebViewHtmlElementWrapper pageElement = await webView.GetElementById("olk_operation_done");
             string CoreDataProjectId = null;
             string CoreDataProjectName = null;
 
-            if (operationDoneDiv.ElementExists)
+            if (pageElement.ElementExists)
             {
                 int FiledMessages = 0;
-                operationDoneDiv = await webView.GetElementById("coredata_project_id");
-                if (operationDoneDiv.ElementExists)
+                pageElement = await webView.GetElementById("coredata_project_id");
+                if (pageElement.ElementExists)
                 {
-                    CoreDataProjectId = await operationDoneDiv.GetInnerText();
+                    CoreDataProjectId = await pageElement.GetInnerText();
                 }
 
-                operationDoneDiv = await webView.GetElementById("coredata_project_name");
-                if (operationDoneDiv.ElementExists)
+                pageElement = await webView.GetElementById("coredata_project_name");
+                if (pageElement.ElementExists)
                 {
-                    CoreDataProjectName = await operationDoneDiv.GetInnerText();
+                    CoreDataProjectName = await pageElement.GetInnerText();
                 }
 
 
@@ -489,11 +489,11 @@ namespace CoreData.Outlook.Addin
                     // text.
                     string messageIdElementId = $"coredata_message_id_{mailDoc.message_id}";
 
-                    operationDoneDiv = await webView.GetElementById(messageIdElementId);
+                    pageElement = await webView.GetElementById(messageIdElementId);
                     string CoreDataDocumentId = null;
-                    if (operationDoneDiv.ElementExists)
+                    if (pageElement.ElementExists)
                     {
-                        CoreDataDocumentId = await operationDoneDiv.GetInnerText();
+                        CoreDataDocumentId = await pageElement.GetInnerText();
                         FiledMessages++;
                     }
                     else
