@@ -31,6 +31,7 @@ using CoreData.Common.WebView;
 using CoreData.Outlook.Addin.Models;
 using CoreData.Outlook.Addin.Processors;
 using Office = Microsoft.Office.Core;
+using static CoreData.Common.Constants.Outlook;
 
 namespace CoreData.Outlook.Addin
 {
@@ -134,7 +135,7 @@ namespace CoreData.Outlook.Addin
       // SecurityProtocolType name or number; a missing or unparsable value falls back to TLS 1.2.
       ServicePointManager.SecurityProtocol =
         Enum.TryParse(AddinSettingsProvider.Current.GetValue("SecurityProtocol")?.ToString(), out SecurityProtocolType protocol)
-          ? (SecurityProtocolType)protocol
+          ? protocol
           : SecurityProtocolType.Tls12;
     }
 
@@ -612,7 +613,7 @@ namespace CoreData.Outlook.Addin
     /// The window is centred on the primary screen. The stored value is applied only the next time
     /// the window is opened.
     /// </summary>
-    private void adxRibbonButtonResetWindowPosition_OnClick(object sender, IRibbonControl control, bool presset)
+    private void adxRibbonButtonResetWindowPosition_OnClick(object sender, IRibbonControl control, bool pressed)
     {
       SaveWindowPosition(Screen.PrimaryScreen.Bounds.Width / 2, Screen.PrimaryScreen.Bounds.Height / 2);
 
@@ -895,9 +896,9 @@ namespace CoreData.Outlook.Addin
 
       // The batch limit is 20 mails; a larger selection is refused as a whole, and no mail from it
       // is filed.
-      if (mailItems.Length > 20)
+      if (mailItems.Length > MaxMessageCount)
       {
-        var msg = string.Format("Too many messages. Only {0} messages may be filed at once", 20);
+        var msg = string.Format("Too many messages. Only {0} messages may be filed at once", MaxMessageCount);
         Runtime.Log.Debug(msg);
         MessageBox.Show(msg, "CoreData Outlook Addin", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         return;
@@ -993,7 +994,7 @@ namespace CoreData.Outlook.Addin
       // The wait cursor stays on while the filing UI is built and browsed, and is reset once
       // Browse returns.
       Cursor.Current = Cursors.WaitCursor;
-      object filingInfo = new MailFilingDetails(mailDocuments, type, projectId);
+      var filingInfo = new MailFilingDetails(mailDocuments, type, projectId);
       var webUI = new WebUIForm(_configuration, _mailDocumentProcessor, _webViewOperations);
       // The full call stack is logged whenever the filing UI opens, so the log shows which command
       // started it.
@@ -1005,7 +1006,7 @@ namespace CoreData.Outlook.Addin
         Runtime.Log.Info("Stack trace: " + stackTrace);
       }
 
-      webUI.Browse((MailFilingDetails)filingInfo);
+      webUI.Browse(filingInfo);
       Cursor.Current = Cursors.Default;
     }
     #endregion
@@ -1581,7 +1582,7 @@ namespace CoreData.Outlook.Addin
     private void adxOutlookEvents_OnGetFormRegionIcon(object sender, ADXOlGetFormRegionIconEventArgs e)
     {
       // The CoreData icon replaces the default form region icon for the CoreData region only.
-      if (e.FormRegionName == "CoreData.Region" && e.Icon == (ADXOlFormRegionIcon)Microsoft.Office.Interop.Outlook.OlFormRegionIcon.olFormRegionIconDefault)
+      if (e.FormRegionName == FormRegionName && e.Icon == (ADXOlFormRegionIcon)Microsoft.Office.Interop.Outlook.OlFormRegionIcon.olFormRegionIconDefault)
       {
         e.IconObj = PictureDispConverter.ToIPictureDisp(Properties.Resources.coredata);
       }
@@ -1589,7 +1590,7 @@ namespace CoreData.Outlook.Addin
 
     private void adxOutlookEvents_OnGetFormRegionManifest(object sender, ADXOlGetFormRegionManifestEventArgs e)
     {
-      if (e.FormRegionName == "CoreData.Region")
+      if (e.FormRegionName == FormRegionName)
       {
         e.Manifest = Properties.Resources.Manifest;
       }
@@ -1600,10 +1601,9 @@ namespace CoreData.Outlook.Addin
     /// </summary>
     private void adxOutlookEvents_OnGetFormRegionStorage(object sender, ADXOlGetFormRegionStorageEventArgs e)
     {
-      if (e.FormRegionName == "CoreData.Region")
+      if (e.FormRegionName == FormRegionName)
       {
-        var region = Properties.Resources.BodyFormRegion;
-        e.Region = region;
+        e.Region = Properties.Resources.BodyFormRegion;
       }
       else
         e.Region = null;
